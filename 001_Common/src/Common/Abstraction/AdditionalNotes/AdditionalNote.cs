@@ -1,0 +1,9 @@
+namespace RalsaVia.Abstraction
+{
+	public enum AdditionalNoteType
+	{
+		Info,
+		Warning,
+		Error,
+	}
+}

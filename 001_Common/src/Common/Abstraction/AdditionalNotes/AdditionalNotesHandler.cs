@@ -1,0 +1,6 @@
+using System.Collections.Generic;
+
+namespace RalsaVia.Abstraction
+{
+	public delegate void NewAdditionalNotesResolver(IReadOnlyCollection<AdditionalNote> additionalNotes);
+}

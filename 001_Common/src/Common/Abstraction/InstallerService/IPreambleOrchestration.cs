@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace RalsaVia.Abstraction
+{
+	public interface IPreambleOrchestration
+	{
+		IInstalledApplication InstalledApplication { get; }
+
+		Task<PreambleResults> DoWork();
+	}
+}

@@ -1,0 +1,9 @@
+namespace RalsaVia.Abstraction
+{
+	public enum CompletedStatus
+	{
+		Successful,
+		Failed,
+		Canceled,
+	}
+}

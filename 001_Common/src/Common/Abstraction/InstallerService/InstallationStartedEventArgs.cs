@@ -1,0 +1,10 @@
+namespace RalsaVia.Abstraction
+{
+	public enum InstallationAction
+	{
+		Install,
+		Repair,
+		DownloadOnly,
+		Uninstall,
+	}
+}

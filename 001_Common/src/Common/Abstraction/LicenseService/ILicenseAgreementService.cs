@@ -1,0 +1,7 @@
+namespace RalsaVia.Abstraction
+{
+	public interface ILicenseAgreementService
+	{
+		string GetEULA();
+	}
+}

@@ -1,0 +1,8 @@
+namespace RalsaVia.Abstraction
+{
+	public interface IHelpService
+	{
+		void ShowHelp(HelpTopic topic);
+		void ShowHelp(string url);
+	}
+}

@@ -1,0 +1,7 @@
+namespace RalsaVia.Abstraction
+{
+	public enum HelpTopic
+	{
+		InstallGuides = 0,
+	}
+}

@@ -1,0 +1,11 @@
+namespace RalsaVia.Abstraction
+{
+	public enum LicensingFailureReaction
+	{
+		Retry,
+		CancelInstall,
+		ContinueUnlicensed,
+	}
+
+	public delegate LicensingFailureReaction LFDSLicenseFailureHandler(ISupportSiteApplicationPackageInfo packageInfo);
+}

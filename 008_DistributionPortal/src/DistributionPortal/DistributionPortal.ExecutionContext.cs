@@ -1,0 +1,12 @@
+namespace DistributionPortal
+{
+    public enum ExecutionContext
+    {
+        NotSet,
+        Dev,
+        Test,
+        Staging,
+        Prod,
+        OldProd
+    }
+}

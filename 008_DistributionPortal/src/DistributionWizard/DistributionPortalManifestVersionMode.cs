@@ -1,0 +1,10 @@
+namespace DistributionPortal
+{
+    public enum DistributionPortalManifestVersionMode
+    {
+        Offline,
+        FailedToRetrieve,
+        UpToDate,
+        NewVersion
+    }
+}

@@ -1,0 +1,7 @@
+namespace DistributionPortal
+{
+    public interface IHeightDependsOnWidth
+    {
+        int GetHeight(int proposedWidth);
+    }
+}

@@ -1,0 +1,10 @@
+namespace DistributionPortal
+{
+    public enum ToastNotificationType
+    {
+        Info,
+        Warning,
+        Error,
+        Success
+    }
+}
