@@ -2,7 +2,6 @@ using RalsaVia.Abstraction;
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using static RalsaVia.Abstraction.IInstallationEngine;
 
 namespace RalsaVia.Abstraction
 {

@@ -20,5 +20,9 @@ namespace RalsaVia.Abstraction
 		InstallLog_AllActionsComplete,
 		InstallLog_ManualLicensingReminder,
 		InstallLog_ExtractingCanceled,
+		FragmentDetection,
+		FragmentMessage,
+		InstallMessage,
+		UninstallMessage,
 	}
 }

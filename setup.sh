@@ -1,0 +1,14 @@
+#!/usr/bin/env bash
+# Installs what the build and the tests need on a new Debian machine, when missing:
+# Mono (runs the net48 programs and tests), Xvfb and libgdiplus (WinForms), p7zip-full (self-extracting test packages).
+set -e
+need=()
+command -v mono >/dev/null 2>&1 && [ -e /usr/lib/mono/4.5/mscorlib.dll ] || need+=(mono-complete)
+command -v xvfb-run >/dev/null 2>&1 || need+=(xvfb)
+[ -e /usr/lib/libgdiplus.so ] || ls /usr/lib/*/libgdiplus.so* >/dev/null 2>&1 || need+=(libgdiplus)
+command -v 7z >/dev/null 2>&1 || need+=(p7zip-full)
+if [ ${#need[@]} -gt 0 ]; then
+	export DEBIAN_FRONTEND=noninteractive
+	apt-get update -qq
+	apt-get install -y -qq "${need[@]}"
+fi
