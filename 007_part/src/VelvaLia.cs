@@ -163,7 +163,7 @@ namespace Obnevio.VelvaLia
     /// <summary>
     /// Encapsulates constants for well-known custom application attributes.
     /// </summary>
-    public class WellKnownApplicationAttributes : MarshalByRefObject
+    public partial class WellKnownApplicationAttributes : MarshalByRefObject
     {
         #region Standard attributes
 
@@ -1281,7 +1281,7 @@ namespace Obnevio.VelvaLia
     /// reject an attempt to validate an invalid product
     /// combination.
     /// </summary>
-    public sealed class ApplicationLimit: MarshalByRefObject
+    public sealed partial class ApplicationLimit: MarshalByRefObject
     {
         #region Private Members
 
@@ -2112,7 +2112,7 @@ namespace Obnevio.VelvaLia
     /// <summary>
     /// Encapsulates well-known license entry guids.
     /// </summary>
-    public class WellKnownGuids : MarshalByRefObject
+    public partial class WellKnownGuids : MarshalByRefObject
     {
         /// <summary>Guid for full user licenses.</summary>
         public static readonly ValueType Full;
