@@ -525,7 +525,7 @@ namespace Obnevio.LicenseManager.LMO
                 ProviderID = helper.ProviderID,
                 SamlNameID = helper.SamlNameID,
                 OverwriteSamlMapping = helper.OverwriteSamlMapping,
-                HelperType = Trustee2UpdateHelper.EnumType.User,
+                HelperType = (int)TrusteeType.User,
             };
         }
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Web.Services.Protocols;
 using System.Collections.Generic;
 using System;
-using Obnevio.LicenseManager.SdkWrapper;
 
 namespace Obnevio.LicenseManager.LMO
 {

@@ -1,7 +1,4 @@
-using Obnevio.LicenseManager.Common;
 using Obnevio.LicenseManager.LMO.LicenseManagerService;
-using Obnevio.LicenseManager.RestSM.Objects;
-using Obnevio.LicenseManager.Utils;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -753,7 +750,7 @@ namespace Obnevio.LicenseManager.LMO
                 // build test connection url
                 var uriBuilder = m_Database.GetUriBuilder("/lflicmgr/identityprovider/testldapconnection", qs);
 
-                WebUtils.SendRequest("PUT", uriBuilder.Uri);
+                WebUtils.SendRequest("PUT", uriBuilder.Uri).Close();
             }
             catch (Exception x)
             {
@@ -780,7 +777,7 @@ namespace Obnevio.LicenseManager.LMO
                 // build cache groups url
                 var uriBuilder = m_Database.GetUriBuilder("/lflicmgr/identityprovider/cacheidpdirgroups", qs);
 
-                WebUtils.SendRequest("PUT", uriBuilder.Uri, sidAndNames);
+                WebUtils.SendRequest("PUT", uriBuilder.Uri, sidAndNames).Close();
             }
             catch (Exception x)
             {
@@ -802,7 +799,7 @@ namespace Obnevio.LicenseManager.LMO
     /// <summary>
     /// A class that represents SAML metadata
     /// </summary>
-    public class FederationMetadata
+    public partial class FederationMetadata
     {
         /// <summary>
         /// The metadata issuer.
@@ -811,7 +808,7 @@ namespace Obnevio.LicenseManager.LMO
         {
             get
             {
-                return m_FederationMetadata.Issuer;
+                return m_FederationMetadata?.Issuer;
             }
         }
         /// <summary>
@@ -821,7 +818,7 @@ namespace Obnevio.LicenseManager.LMO
         {
             get
             {
-                return m_FederationMetadata.Endpoint;
+                return m_FederationMetadata?.Endpoint;
             }
         }
         /// <summary>
@@ -831,17 +828,8 @@ namespace Obnevio.LicenseManager.LMO
         {
             get
             {
-                return m_FederationMetadata.Certificates;
+                return m_FederationMetadata?.Certificates;
             }
-        }
-
-        /// <summary>
-        /// Creates a new FederationMetadata instance. 
-        /// </summary>
-        /// <param name="metadata">The underlying data model object.</param> 
-        public FederationMetadata(Obnevio.LicenseManager.LMO.LicenseManagerService.FederationMetadata metadata)
-        {
-            m_FederationMetadata = metadata;
         }
 
         protected Obnevio.LicenseManager.LMO.LicenseManagerService.FederationMetadata m_FederationMetadata;

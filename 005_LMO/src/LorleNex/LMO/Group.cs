@@ -4,7 +4,6 @@ using System.Net;
 using Obnevio.LicenseManager.LMO.LicenseManagerService;
 using System.Collections.Specialized;
 using System.Security.Cryptography.X509Certificates;
-using Obnevio.SDKUtils;
 using System.Net.Http;
 using Newtonsoft.Json;
 using System.Linq;

@@ -160,7 +160,7 @@ namespace Obnevio.LicenseManager.LMO
             {
                 UriBuilder builder = GetUriBuilder("/lflicmgr/licensemanager/closeOperation", null);
                 
-                WebUtils.SendRequest("POST", builder.Uri, opToken, null);
+                WebUtils.SendRequest("POST", builder.Uri, opToken, null).Close();
             }
             catch (Exception e)
             {
@@ -498,7 +498,7 @@ namespace Obnevio.LicenseManager.LMO
 
                 UriBuilder builder = GetUriBuilder("/lflicmgr/licdb/setconnectionstring", args);
 
-                WebUtils.SendRequest("PUT", builder.Uri, null, null);
+                WebUtils.SendRequest("PUT", builder.Uri, null, null).Close();
             }
             catch (Exception e)
             {
@@ -818,7 +818,7 @@ namespace Obnevio.LicenseManager.LMO
             try
             {   
                 UriBuilder builder = GetUriBuilder("/lflicmgr/license/importmasterlicense");
-                using (HttpWebResponse response = WebUtils.SendRequest("POST", builder.Uri, null, null))
+                using (HttpWebResponse response = WebUtils.SendRequest("POST", builder.Uri, licenseData, null))
                 {
                     int res = WebUtils.DeserializeFromStream<int>(response.GetResponseStream());
 
@@ -960,7 +960,7 @@ namespace Obnevio.LicenseManager.LMO
                 var args = new ImportMasterLicenseWithMapArgs { LicenseData = licenseData, FeatureMap = featureMap, AffectAppLimitUuids = affectAppLimitUuids, TargetAppLimit = targetAppLimit, ForceApp = forceApp, ForceOrg = forceOrg };
 
                 UriBuilder builder = GetUriBuilder("/lflicmgr/license/importmasterlicensewithmap");
-                WebUtils.SendRequest("POST", builder.Uri, args, null);
+                WebUtils.SendRequest("POST", builder.Uri, args, null).Close();
                 m_Database.Flags &= ~(int)LicenseDatabaseFlags.kLicenseInvalid;
             }
             catch (Exception e)
@@ -976,7 +976,7 @@ namespace Obnevio.LicenseManager.LMO
                 var args = new UseActicationKeyWithMapArgs { ActivationKey = activationKey, FeatureMask = licenseFeatureMask, FeatureMap = featureMap, AffectAppLimitUuids = affectAppLimitUuids, TargetAppLimit = targetAppLimit, ForceApp = forceApp, ForceOrg = forceOrg };
 
                 UriBuilder builder = GetUriBuilder("/lflicmgr/license/useactivationkeywithmap");
-                WebUtils.SendRequest("POST", builder.Uri, args, null);
+                WebUtils.SendRequest("POST", builder.Uri, args, null).Close();
                 m_Database.Flags &= ~(int)LicenseDatabaseFlags.kLicenseInvalid;
             }
             catch (Exception e)
@@ -1177,7 +1177,7 @@ namespace Obnevio.LicenseManager.LMO
                 var args = new ReactivateMasterWithMapArgs { FeatureMap = featureMap, FeatureMask = licenseFeatureMask, AffectAppLimitUuids = affectAppLimitUuids, TargetAppLimit = targetAppLimit, ForceApp = forceApp, ForceOrg = forceOrg };
 
                 UriBuilder builder = GetUriBuilder("/lflicmgr/license/reactivatemasterlicensewithmap");
-                WebUtils.SendRequest("POST", builder.Uri, args, null);
+                WebUtils.SendRequest("POST", builder.Uri, args, null).Close();
                 m_Database.Flags &= ~(int)LicenseDatabaseFlags.kLicenseInvalid;
             }
             catch (Exception e)
@@ -1817,7 +1817,7 @@ namespace Obnevio.LicenseManager.LMO
             {
                 var args = new BeginPasswordResetArgs { OrganizationName = organizationName, Username = userName, URL = url };
                 UriBuilder builder = GetUriBuilder("/lflicmgr/trustee/beginpasswordreset", false);
-                WebUtils.SendRequest("POST", builder.Uri, args, null);
+                WebUtils.SendRequest("POST", builder.Uri, args, null).Close();
             }
             catch (Exception e)
             {
@@ -1896,7 +1896,7 @@ namespace Obnevio.LicenseManager.LMO
             try
             {
                 UriBuilder builder = GetUriBuilder("/lflicmgr/trustee/checktokenvalid", false);
-                WebUtils.SendRequest("POST", builder.Uri, token, null);
+                WebUtils.SendRequest("POST", builder.Uri, token, null).Close();
             }
             catch (Exception e)
             {
@@ -2216,7 +2216,7 @@ namespace Obnevio.LicenseManager.LMO
                 }
 
                 UriBuilder builder = GetUriBuilder("/lflicmgr/licdb/setaces");
-                using (HttpWebResponse response = WebUtils.SendRequest("PUT", builder.Uri, aces, null))
+                using (HttpWebResponse response = WebUtils.SendRequest("PUT", builder.Uri, arrayAces, null))
                 {
                     return WebUtils.DeserializeFromStream<int>(response.GetResponseStream());
                 }
@@ -2734,7 +2734,7 @@ namespace Obnevio.LicenseManager.LMO
             try
             {
                 UriBuilder builder = GetUriBuilder("/lflicmgr/audit/trimRecords");
-                WebUtils.SendRequest("PUT", builder.Uri, null, null);
+                WebUtils.SendRequest("PUT", builder.Uri, null, null).Close();
             }
             catch (Exception e)
             {

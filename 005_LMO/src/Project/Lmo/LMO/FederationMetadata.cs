@@ -5,7 +5,7 @@ using Obnevio.LicenseManager.LMO.LicenseManagerService;
 
 namespace Obnevio.LicenseManager.LMO
 {
-    public class FederationMetadata
+    public partial class FederationMetadata
     {
         public string XmlMetadata { get; internal set; }
 
@@ -16,8 +16,13 @@ namespace Obnevio.LicenseManager.LMO
             doc.WriteContentTo(new XmlTextWriter(sw));
             XmlMetadata = outString.ToString();
         }
+        /// <summary>
+        /// Creates a new FederationMetadata instance. 
+        /// </summary>
+        /// <param name="data">The underlying data model object.</param> 
         public FederationMetadata(LicenseManagerService.FederationMetadata data)
         {
+            m_FederationMetadata = data;
             XmlMetadata = data.XmlMetadata;
         }
 

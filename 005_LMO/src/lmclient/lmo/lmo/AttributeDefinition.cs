@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Obnevio.LicenseManager.LMO.LicenseManagerService;
-using Obnevio.LicenseManager.LMO.Util;
 using Newtonsoft.Json;
 
 namespace Obnevio.LicenseManager.LMO

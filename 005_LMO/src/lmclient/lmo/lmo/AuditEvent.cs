@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Obnevio.LicenseManager.LMO.LicenseManagerService;
-using Obnevio.LicenseManager.LMO.Util;
 
 namespace Obnevio.LicenseManager.LMO
 {
