@@ -1,4 +1,3 @@
-using DistributionWizardHostContract;
 using System;
 
 namespace DistributionPortal
@@ -96,7 +95,7 @@ namespace DistributionPortal
         private void ApplyDefaultsForUnspecifiedParameters(string[] commandLineArgs)
         {
 
-            if (ManifestExecutionContext == ExecutionContext.Undefined)
+            if (ManifestExecutionContext == ExecutionContext.NotSet)
             {
                 ManifestExecutionContext = ExecutionContext.Prod;
             }            
@@ -164,7 +163,7 @@ namespace DistributionPortal
 
         private void SetManifestExecutionContext(ExecutionContext context)
         {
-            if (ManifestExecutionContext != ExecutionContext.Undefined && ManifestExecutionContext != context)
+            if (ManifestExecutionContext != ExecutionContext.NotSet && ManifestExecutionContext != context)
             {
                 throw new ArgumentException("Only one of the following parameters can be set: -local, -dev, -test, -staging, -manifest, -oldprod");
             }
