@@ -82,7 +82,8 @@ namespace RalsaVia.UI
                 return;
             }
 
-            if(e.ExitCode == RequireRestartExitCode)
+            // Linux keeps only the low 8 bits of an exit code (100005 arrives as 165).
+            if(e.ExitCode == RequireRestartExitCode || (Environment.OSVersion.Platform == PlatformID.Unix && e.ExitCode == (RequireRestartExitCode & 0xFF)))
             {
                 _hostForm.Tag = "RequireRestart";
             }
