@@ -236,12 +236,26 @@ namespace RalsaVia.Abstraction
     /// </summary>
     public class PreambleResult
     {
+        public PreambleResult()
+        {
+        }
+
         public PreambleResult(string preambleType)
         {
             PreambleType = preambleType;
         }
 
-        public string PreambleType { get; }
+        public PreambleResult(IDictionary<string, string> msiParameters)
+        {
+            MsiParameters = msiParameters;
+        }
+
+        public string PreambleType { get; set; }
+
+        /// <summary>
+        /// MSI parameters (name, value) to be supplied to the MSI to install
+        /// </summary>
+        public IDictionary<string, string> MsiParameters { get; }
 
         /// <summary>
         /// An MSI parameter key to be supplied to the MSI to install

@@ -158,7 +158,7 @@ namespace RalsaVia
             {
                 logger.LogError(ex, $"Failed to connect to Obnevio Directory Server '{connectionInfo.Server}'");
                 var errorMessage = LFDSException.CreateLFDSErrorMessage(ex, false);
-                return new ConnectionResult(null, null, false, string.Format(Errors.LFDS_ServerConnectionFailed, connectionInfo.Server, errorMessage));
+                return new ConnectionResult(null, null, false, string.Format(Errors.LFDS_ServerConnectionFailed, connectionInfo.Server, ex.HResult, errorMessage));
             }
 
             Database database;
@@ -171,7 +171,7 @@ namespace RalsaVia
                 server.Dispose();
                 logger.LogError(ex, $"Failed to find Obnevio Directory Server database '{connectionInfo.Database}' on server '{connectionInfo.Server}'");
                 var errorMessage = LFDSException.CreateLFDSErrorMessage(ex, false);
-                return new ConnectionResult(null, null, false, string.Format(Errors.LFDS_DatabaseNotFound, connectionInfo.Database, connectionInfo.Server, errorMessage));
+                return new ConnectionResult(null, null, false, string.Format(Errors.LFDS_DatabaseNotFound, connectionInfo.Server, Environment.UserDomainName, Environment.UserName, ex.HResult, errorMessage));
             }
 
             try
@@ -183,7 +183,7 @@ namespace RalsaVia
                 server.Dispose();
                 logger.LogError(ex, $"Failed to log into Obnevio Directory Server database '{connectionInfo.Database}' on server '{connectionInfo.Server}'.");
                 var errorMessage = LFDSException.CreateLFDSErrorMessage(ex, false);
-                return new ConnectionResult(null, null, false, string.Format(Errors.LFDS_LoginFailed, errorMessage));
+                return new ConnectionResult(null, null, false, string.Format(Errors.LFDS_LoginFailed, ex.HResult, errorMessage));
             }
 
             return new ConnectionResult(server, database, true, string.Empty);
@@ -219,7 +219,7 @@ namespace RalsaVia
                     List<LicenseBlock> licenseBlocks = new List<LicenseBlock>();
                     ApplicationLimit selectedApp = database.GetApplicationLimitByUuid(appLimitId);
 
-                    if (selectedApp != null && !GetHostByFqdn(out List<Host> hosts))
+                    if (selectedApp != null && GetHostByFqdn(out List<Host> hosts))
                     {
                         foreach (var host in hosts)
                         {
@@ -265,7 +265,7 @@ namespace RalsaVia
 
                 try
                 {
-                    if (!GetHostByFqdn(out List<Host> hosts))
+                    if (GetHostByFqdn(out List<Host> hosts))
                     {
                         var selectedHost = hosts.FirstOrDefault();
                         if (selectedHost != null)
@@ -449,7 +449,7 @@ namespace RalsaVia
             // If no host using fqdn found search host using old short name
             foreach (Host host in allHosts)
             {
-                if (String.Equals(host.Name, shortName, StringComparison.OrdinalIgnoreCase))
+                if (!outHost.Contains(host) && String.Equals(host.Name, shortName, StringComparison.OrdinalIgnoreCase))
                 {
                     outHost.Add(host);
                 }
@@ -458,7 +458,7 @@ namespace RalsaVia
             // Found an existing host so simply return.
             if (outHost.Count > 0)
             {
-                return false;
+                return true;
             }
 
             //

@@ -11,7 +11,6 @@ using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using RalsaVia.Abstraction;
-using RalsaVia.ComponentModel;
 using Microsoft.Win32;
 using WixToolset.Dtf.WindowsInstaller;
 using System.Reflection;
@@ -337,7 +336,7 @@ namespace RalsaVia
 					}
 				}
 
-				CompletedStatus result1 = CompletedStatus.Success;
+				CompletedStatus result1 = CompletedStatus.Successful;
 				if (string.IsNullOrEmpty(uninstallString))
 				{
 					result1 = await RunMsiUninstall(applicationInstallInfo);
@@ -387,7 +386,7 @@ namespace RalsaVia
 				}
 
 				// Check if the product is removed successfully to remove the Obnevio Setup product.
-				if (result1 == CompletedStatus.Success)
+				if (result1 == CompletedStatus.Successful)
 				{
 					var setupProductCheckResult = registry.GetRegistryValue(RegistryHive.LocalMachine, RegistryView.Default,
 						@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", setupProductCode ?? "");
@@ -405,7 +404,7 @@ namespace RalsaVia
 				{
 					logger.LogWarning("Could not repair products using setup packages in unattended mode.");
 					OnInstallationCompleted(applicationInstallInfo.InstanceItem,
-						CompletedStatus.Failure,
+						CompletedStatus.Failed,
 						Errors.Unattended_Repair_Setup_NotSupported,
 						applicationInstallInfo.PackageFolderPath);
 					return;
@@ -423,7 +422,7 @@ namespace RalsaVia
 						logger.LogWarning($"Unknown package type: {applicationInstallInfo.Manifest.PackageType}");
 						var errorMessage = string.Format(Errors.Installer_InvalidPackageType, applicationInstallInfo.Manifest.PackageType);
 						OnInstallationCompleted(applicationInstallInfo.InstanceItem,
-							CompletedStatus.Failure,
+							CompletedStatus.Failed,
 							errorMessage,
 							applicationInstallInfo.PackageFolderPath);
 						break;
@@ -441,7 +440,7 @@ namespace RalsaVia
 			catch (Exception ex)
 			{
 				OnInstallationCompleted(applicationInstallInfo.InstanceItem,
-										CompletedStatus.Failure,
+										CompletedStatus.Failed,
 										ex.Message,
 										applicationInstallInfo.PackageFolderPath);
 				return;
@@ -454,7 +453,7 @@ namespace RalsaVia
 			catch (Exception ex)
 			{
 				OnInstallationCompleted(applicationInstallInfo.InstanceItem,
-										CompletedStatus.Failure,
+										CompletedStatus.Failed,
 										ex.Message,
 										applicationInstallInfo.PackageFolderPath);
 				return;
@@ -475,7 +474,7 @@ namespace RalsaVia
 				await RunMsiInstall(applicationInstallInfo, prereqs);
 				CacheInstallMedia(applicationInstallInfo, true);
 				OnInstallationCompleted(applicationInstallInfo.InstanceItem,
-										CompletedStatus.Success,
+										CompletedStatus.Successful,
 										string.Empty,
 										applicationInstallInfo.PackageFolderPath);
 			}
@@ -503,7 +502,7 @@ namespace RalsaVia
 						};
 						ResolveNewAdditionalNotes(additionalNotes);
 						OnInstallationCompleted(applicationInstallInfo.InstanceItem,
-										CompletedStatus.Failure,
+										CompletedStatus.Failed,
 										ex.Message,
 										applicationInstallInfo.PackageFolderPath);
 					}
@@ -519,7 +518,7 @@ namespace RalsaVia
 						};
 						ResolveNewAdditionalNotes(additionalNotes);
 						OnInstallationCompleted(applicationInstallInfo.InstanceItem,
-											CompletedStatus.Failure,
+											CompletedStatus.Failed,
 											ex.Message,
 											applicationInstallInfo.PackageFolderPath);
 					}
@@ -527,7 +526,7 @@ namespace RalsaVia
 				else
 				{
 					OnInstallationCompleted(applicationInstallInfo.InstanceItem,
-										CompletedStatus.Failure,
+										CompletedStatus.Failed,
 										ex.Message,
 										applicationInstallInfo.PackageFolderPath);
 				}
@@ -578,7 +577,7 @@ namespace RalsaVia
 			catch (Exception ex)
 			{
 				logger.LogError(ex, "Failed to determine the required prerequisites. Stopping the installation from continuing.");
-				throw new Exception(string.Format(Errors.Installer_DeterminePrereqsFailed, ex.Message), ex);
+				throw new Exception(string.Format(Errors.Installer_DeterminePrereqsFailed, manifest.Name, ex.GetType().Name, ex.Message), ex);
 			}
 		}
 
@@ -844,7 +843,7 @@ namespace RalsaVia
 		private async Task<CompletedStatus> RunLFSetupUnInstall(
 			ApplicationInstallInfo applicationInstallInfo, string setupLfPath)
 		{
-			var result = CompletedStatus.Success;
+			var result = CompletedStatus.Successful;
 			var instanceItem = applicationInstallInfo.InstanceItem;
 
 			try
@@ -877,7 +876,7 @@ namespace RalsaVia
 				else
 				{
 					OnInstallationCompleted(instanceItem,
-						CompletedStatus.Success,
+						CompletedStatus.Successful,
 						string.Empty,
 						applicationInstallInfo.PackageFolderPath);
 				}
@@ -886,10 +885,10 @@ namespace RalsaVia
 			{
 				logger.LogError(ex, $"Failed to uninstall {instanceItem.Application.ApplicationName}.");
 				OnInstallationCompleted(instanceItem,
-										CompletedStatus.Failure,
+										CompletedStatus.Failed,
 										ex.Message,
 										applicationInstallInfo.PackageFolderPath);
-				result = CompletedStatus.Failure;
+				result = CompletedStatus.Failed;
 			}
 
 			return result;
@@ -991,7 +990,7 @@ namespace RalsaVia
 
 				CacheInstallMedia(applicationInstallInfo, true);
 				OnInstallationCompleted(instanceItem,
-										CompletedStatus.Success,
+										CompletedStatus.Successful,
 										string.Empty,
 										applicationInstallInfo.PackageFolderPath);
 			}
@@ -1007,7 +1006,7 @@ namespace RalsaVia
 				logger.LogError(ex, $"Failed to install {instanceItem.Application.ApplicationName} using {manifest.InstallerFile}.");
 				string errorMessage = string.Format(Errors.Installation_FailedDueToError, instanceItem.Application.ApplicationName, ex.Message);
 				OnInstallationCompleted(instanceItem,
-										CompletedStatus.Failure,
+										CompletedStatus.Failed,
 										errorMessage,
 										applicationInstallInfo.PackageFolderPath);
 			}
@@ -1047,7 +1046,7 @@ namespace RalsaVia
 
 		private async Task<CompletedStatus> RunMsiUninstall(ApplicationInstallInfo applicationInstallInfo)
 		{
-			var status = CompletedStatus.Success;
+			var status = CompletedStatus.Successful;
 			MsiInstallHelper helper = null;
 			try
 			{
@@ -1064,7 +1063,7 @@ namespace RalsaVia
 
 					await helper.UninstallProduct();
 					OnInstallationCompleted(applicationInstallInfo.InstanceItem,
-											CompletedStatus.Success,
+											CompletedStatus.Successful,
 											string.Empty,
 											applicationInstallInfo.PackageFolderPath);
 				}
@@ -1079,10 +1078,10 @@ namespace RalsaVia
 				catch (Exception ex)
 				{
 					OnInstallationCompleted(applicationInstallInfo.InstanceItem,
-											CompletedStatus.Failure,
+											CompletedStatus.Failed,
 											ex.Message,
 											applicationInstallInfo.PackageFolderPath);
-					return CompletedStatus.Failure;
+					return CompletedStatus.Failed;
 				}
 			}
 			finally
@@ -1155,7 +1154,7 @@ namespace RalsaVia
 				}
 			}
 
-			return LicensingFailureReaction.UnknownLicense;
+			return LicensingFailureReaction.CancelInstall;
 		}
 
 		private LicenseReviewReaction HandleLicenseReview(ISupportSiteApplicationPackageInfo packageInfo, LicenseBlock license)
@@ -1170,7 +1169,7 @@ namespace RalsaVia
 				}
 			}
 
-			return LicenseReviewReaction.Decline;
+			return LicenseReviewReaction.Cancel;
 		}
 
 		private Guid? ResolveLicenseAmbiguity(ISupportSiteApplicationPackageInfo packageInfo,
@@ -1248,7 +1247,7 @@ namespace RalsaVia
 				{
 					ResolveNewAdditionalNotes(additionalNotes.Select(message => new AdditionalNote
 					{
-						Type = AdditionalNoteType.Skip,
+						Type = AdditionalNoteType.Warning,
 						Note = message
 					}).ToList());
 				}

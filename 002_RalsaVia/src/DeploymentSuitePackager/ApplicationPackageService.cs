@@ -39,7 +39,7 @@ namespace RalsaVia
             if ((@do && !VerifyChecksum(thisLogger, source, instanceItem)))
             {
                 string error = Errors.ExtractionError_MismatchedChecksums;
-                OnExtractionCompleted(instanceItem, CompletedStatus.Failure, null, null, null, source, error);
+                OnExtractionCompleted(instanceItem, CompletedStatus.Failed, null, null, null, source, error);
                 return;
             }
 
@@ -49,7 +49,7 @@ namespace RalsaVia
             if (!VerifySignature(instanceItem, thisLogger, source))
             {
                 string error = Errors.ExtractionError_InvalidSignature;
-                OnExtractionCompleted(instanceItem, CompletedStatus.Failure, null, null, null, source, error);
+                OnExtractionCompleted(instanceItem, CompletedStatus.Failed, null, null, null, source, error);
                 return;
             }
 
@@ -62,7 +62,7 @@ namespace RalsaVia
             if (!await ExtractPackage(instanceItem, thisLogger, source, outputPath))
             {
                 string error = Errors.ExtractionError_CantUnzip;
-                OnExtractionCompleted(instanceItem, CompletedStatus.Failure, null, null, null, source, error);
+                OnExtractionCompleted(instanceItem, CompletedStatus.Failed, null, null, null, source, error);
                 return;
             }
 
@@ -74,12 +74,12 @@ namespace RalsaVia
             {
                 if (instanceItem.CancellationTokenSource.IsCancellationRequested)
                 {
-                    OnExtractionCompleted(instanceItem, CompletedStatus.Cancelled, null, null, null, source, string.Empty);
+                    OnExtractionCompleted(instanceItem, CompletedStatus.Canceled, null, null, null, source, string.Empty);
                     return;
                 }
 
                 string error = Errors.ExtractionError_InvalidManifest;
-                OnExtractionCompleted(instanceItem, CompletedStatus.Failure, null, null, null, source, error);
+                OnExtractionCompleted(instanceItem, CompletedStatus.Failed, null, null, null, source, error);
                 return;
             }
 
@@ -91,17 +91,17 @@ namespace RalsaVia
             {
                 if (instanceItem.CancellationTokenSource.IsCancellationRequested)
                 {
-                    OnExtractionCompleted(instanceItem, CompletedStatus.Cancelled, null, null, null, source, string.Empty);
+                    OnExtractionCompleted(instanceItem, CompletedStatus.Canceled, null, null, null, source, string.Empty);
                     return;
                 }
 
                 string error = string.Format(Errors.ExtractionError_NoPackageForProduct, manifest.ID);
-                OnExtractionCompleted(instanceItem, CompletedStatus.Failure, null, null, null, source, error);
+                OnExtractionCompleted(instanceItem, CompletedStatus.Failed, null, null, null, source, error);
                 return;
             }
 
             OnExtractionProgress(instanceItem.Application, 5, totalSteps);
-            CompletedStatus status = instanceItem.CancellationTokenSource.IsCancellationRequested ? CompletedStatus.Cancelled : CompletedStatus.Success;
+            CompletedStatus status = instanceItem.CancellationTokenSource.IsCancellationRequested ? CompletedStatus.Canceled : CompletedStatus.Successful;
             OnExtractionCompleted(instanceItem, status, manifest, package, outputPath, source, string.Empty);
         }
 

@@ -151,6 +151,15 @@ namespace RalsaVia.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to CENTRALCONFIG.
+        /// </summary>
+        internal static string CentralConfig_PackageKey {
+            get {
+                return ResourceManager.GetString("CentralConfig_PackageKey", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to License file not found at the specified path..
         /// </summary>
         internal static string CommandLineParameterError_License_FileNotFound {
@@ -1091,6 +1100,24 @@ namespace RalsaVia.Properties {
         internal static string License_SelectedLicense_NotFound {
             get {
                 return ResourceManager.GetString("License_SelectedLicense_NotFound", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to LICENSEFILE.
+        /// </summary>
+        internal static string LicenseManager_LicenseFilePathPackageKey {
+            get {
+                return ResourceManager.GetString("LicenseManager_LicenseFilePathPackageKey", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to LicenseManager.
+        /// </summary>
+        internal static string LicenseManager_Name {
+            get {
+                return ResourceManager.GetString("LicenseManager_Name", resourceCulture);
             }
         }
         

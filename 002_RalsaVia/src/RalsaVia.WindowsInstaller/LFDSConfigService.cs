@@ -39,14 +39,14 @@ namespace RalsaVia
             string suffix = string.Empty;
             switch (_options.ReleaseFeedExecutionContext)
             {
-                case ExecutionContext.DEV:
-                case ExecutionContext.LOCALHOST:
+                case ExecutionContext.Dev:
+                case ExecutionContext.Test:
                     suffix = "_Dev";
                     break;
-                case ExecutionContext.STAGING:
+                case ExecutionContext.Staging:
                     suffix = "_Staging";
                     break;
-                case ExecutionContext.OLDPROD:
+                case ExecutionContext.OldProd:
                     suffix = "_OldProd";
                     break;
                 default:
@@ -65,11 +65,11 @@ namespace RalsaVia
 
             try
             {
-                licensingMode = StringToEnum<LicensingMode>(registryService.GetRegistryValue(RegistryKey_UseLFDS, out licensingModeRegistryHive), LicensingMode.RemoteLicensing);
-                if (licensingModeRegistryHive == RegistryHive.LocalMachine && licensingMode == LicensingMode.RemoteLicensing)
+                licensingMode = StringToEnum<LicensingMode>(registryService.GetRegistryValue(RegistryKey_UseLFDS, out licensingModeRegistryHive), LicensingMode.UseLFDS);
+                if (licensingModeRegistryHive == RegistryHive.LocalMachine && licensingMode == LicensingMode.UseLFDS)
                 {
                     // If UseLFDS = RemoteLicensing and is stored in HKLM, then pretend like UseLFDS = Invalid to avoid locking the user into Remote Licensing unnecessarily.
-                    licensingMode = LicensingMode.Invalid;
+                    licensingMode = LicensingMode.NotSet;
                 }
                 string lfdsServer = registryService.GetRegistryValue(RegistryKey_Server, out lfdsServerRegistryHive);
                 string lfdsDatabase = registryService.GetRegistryValue(RegistryKey_Database, out lfdsDatabaseRegistryHive);

@@ -90,19 +90,25 @@ namespace RalsaVia
                 httpClient = new HttpClient();
                 switch (options.SupportSiteApiExecutionContext)
                 {
-                    case ExecutionContext.DEV:
-                    case ExecutionContext.LOCALHOST:
+                    case ExecutionContext.Dev:
+                    case ExecutionContext.Test:
                         httpClient.BaseAddress = new Uri("https://dev.installer-api.example/api/");
                         break;
-                    case ExecutionContext.STAGING:
+                    case ExecutionContext.Staging:
                         httpClient.BaseAddress = new Uri("https://staging.installer-api.example/api/");
                         break;
-                    case ExecutionContext.DEFAULT:
-                    case ExecutionContext.OLDPROD:
+                    case ExecutionContext.Prod:
+                    case ExecutionContext.OldProd:
                         httpClient.BaseAddress = new Uri("https://installer-api.example/api/");
                         break;
                     default:
                         break;
+                }
+                // A setting may point the Support Site API at another host (e.g. a stand-in on this machine).
+                string supportSiteApiUrl = DependencyInjector.GetService<IRegistryService>().GetRegistryValue("supportSiteApiUrl", out _);
+                if (!string.IsNullOrEmpty(supportSiteApiUrl))
+                {
+                    httpClient.BaseAddress = new Uri(supportSiteApiUrl);
                 }
                 httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("text/plain"));
                 httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));

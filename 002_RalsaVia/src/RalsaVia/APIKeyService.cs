@@ -74,7 +74,7 @@ namespace RalsaVia
             string context = string.Empty;
             switch (_options.ReleaseFeedExecutionContext)
             {
-                case ExecutionContext.Prod:
+                case ExecutionContext.Test:
                 case ExecutionContext.Dev:
                     context = "_Dev";
                     break;
@@ -85,7 +85,7 @@ namespace RalsaVia
                     context = "_OldProd";
                     break;
                 default:
-                case ExecutionContext.Release:
+                case ExecutionContext.Prod:
                     context = string.Empty;
                     break;
             }

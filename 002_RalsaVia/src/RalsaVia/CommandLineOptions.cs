@@ -94,12 +94,12 @@ namespace RalsaVia
 
         private void ApplyDefaultsForUnspecifiedParameters()
         {
-            if (SupportSiteApiExecutionContext == ExecutionContext.None)
+            if (SupportSiteApiExecutionContext == ExecutionContext.NotSet)
             {
                 SupportSiteApiExecutionContext = ExecutionContext.Prod;
             }
 
-            if (ReleaseFeedExecutionContext == ExecutionContext.None)
+            if (ReleaseFeedExecutionContext == ExecutionContext.NotSet)
             {
                 ReleaseFeedExecutionContext = ExecutionContext.Prod;
             }
@@ -173,7 +173,7 @@ namespace RalsaVia
 
         private void SetReleaseFeedExecutionContext(ExecutionContext context)
         {
-            if (ReleaseFeedExecutionContext != ExecutionContext.None && ReleaseFeedExecutionContext != context)
+            if (ReleaseFeedExecutionContext != ExecutionContext.NotSet && ReleaseFeedExecutionContext != context)
             {
                 throw new NotSupportedException($"Only one of the following parameters can be set: -local, -dev, -test, -releasefeed");
             }
@@ -183,7 +183,7 @@ namespace RalsaVia
 
         private void SetSupportSiteApiExecutionContext(ExecutionContext context)
         {
-            if (SupportSiteApiExecutionContext != ExecutionContext.None && SupportSiteApiExecutionContext != context)
+            if (SupportSiteApiExecutionContext != ExecutionContext.NotSet && SupportSiteApiExecutionContext != context)
             {
                 throw new NotSupportedException($"Only one of the following parameters can be set: -local, -dev, -test, -supportsiteapi");
             }

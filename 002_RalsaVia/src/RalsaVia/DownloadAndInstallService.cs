@@ -211,7 +211,7 @@ namespace RalsaVia
                         instanceItem.Status = InstallationInstanceItemStatus.Skipped;
                         instanceItem.FailureReason = Properties.Resources.Exception_Not_Eligible_Application;
                         OnInstallationItemChanged(instanceItem);
-                        OnNewMessage(InstallationInstanceMessageType.InstanceItemSkipped, instanceItem);
+                        OnNewMessage(InstallationInstanceMessageType.InstallLog_ActionSkipped, instanceItem);
                         removeApps.Add(instanceItem.Application);
                     }
                     else if (instanceItem.Application.InstalledVersion != null && instanceItem.Application.InstalledVersion.CompareTo(instanceItem.Application.AvailableVersion) >= 0)
@@ -219,7 +219,7 @@ namespace RalsaVia
                         instanceItem.Status = InstallationInstanceItemStatus.Skipped;
                         instanceItem.FailureReason = Properties.Resources.InstallLog_Skipped_NoUpdate;
                         OnInstallationItemChanged(instanceItem);
-                        OnNewMessage(InstallationInstanceMessageType.InstanceItemSkipped, instanceItem);
+                        OnNewMessage(InstallationInstanceMessageType.InstallLog_ActionSkipped, instanceItem);
                         removeApps.Add(instanceItem.Application);
                     }
                     else
@@ -235,7 +235,7 @@ namespace RalsaVia
                                 instanceItem.Status = InstallationInstanceItemStatus.Failed;
                                 instanceItem.FailureReason = ex.Message;
                                 OnInstallationItemChanged(instanceItem);
-                                OnNewMessage(InstallationInstanceMessageType.InstanceItemFailure, instanceItem);
+                                OnNewMessage(InstallationInstanceMessageType.InstallLog_ActionFailed, instanceItem);
                                 removeApps.Add(instanceItem.Application);
                                 continue;
                             }
@@ -244,7 +244,7 @@ namespace RalsaVia
                         downloadService.DownloadApplicationPackages(instanceItem, installationInstance.TempSessionFolder, true);
                     }
                 }
-                else if (droneAction == InstallationAction.Deactivate)
+                else if (droneAction == InstallationAction.Repair)
                 {
                     if (instanceItem.Application.InstalledVersion != null)
                     {
@@ -253,7 +253,7 @@ namespace RalsaVia
                             instanceItem.Status = InstallationInstanceItemStatus.Skipped;
                             instanceItem.FailureReason = Properties.Resources.InstallLog_Skipped_NotProducts;
                             OnInstallationItemChanged(instanceItem);
-                            OnNewMessage(InstallationInstanceMessageType.InstanceItemSkipped, instanceItem);
+                            OnNewMessage(InstallationInstanceMessageType.InstallLog_ActionSkipped, instanceItem);
                             removeApps.Add(instanceItem.Application);
                         }
                         else if (!File.Exists(Path.Combine(new string[] { PathConstants.InstallMediaCache, instanceItem.Application.ProductID, instanceItem.Application.InstalledVersion + ".exe" })))
@@ -261,7 +261,7 @@ namespace RalsaVia
                             instanceItem.Status = InstallationInstanceItemStatus.Skipped;
                             instanceItem.FailureReason = Properties.Resources.InstallLog_Skipped_NoPackageCache;
                             OnInstallationItemChanged(instanceItem);
-                            OnNewMessage(InstallationInstanceMessageType.InstanceItemSkipped, instanceItem);
+                            OnNewMessage(InstallationInstanceMessageType.InstallLog_ActionSkipped, instanceItem);
                             removeApps.Add(instanceItem.Application);
                         }
                         else
@@ -274,18 +274,18 @@ namespace RalsaVia
                         instanceItem.Status = InstallationInstanceItemStatus.Skipped;
                         instanceItem.FailureReason = Properties.Resources.InstallLog_Skipped_NotInstalled;
                         OnInstallationItemChanged(instanceItem);
-                        OnNewMessage(InstallationInstanceMessageType.InstanceItemSkipped, instanceItem);
+                        OnNewMessage(InstallationInstanceMessageType.InstallLog_ActionSkipped, instanceItem);
                         removeApps.Add(instanceItem.Application);
                     }
                 }
-                else if (droneAction == InstallationAction.Download)
+                else if (droneAction == InstallationAction.DownloadOnly)
                 {
                     if (instanceItem.Application.AvailableVersion == null)
                     {
                         instanceItem.Status = InstallationInstanceItemStatus.Skipped;
                         instanceItem.FailureReason = Properties.Resources.Exception_Not_Eligible_Application;
                         OnInstallationItemChanged(instanceItem);
-                        OnNewMessage(InstallationInstanceMessageType.InstanceItemSkipped, instanceItem);
+                        OnNewMessage(InstallationInstanceMessageType.InstallLog_ActionSkipped, instanceItem);
                         removeApps.Add(instanceItem.Application);
                     }
                     else if (string.IsNullOrEmpty(instanceItem.Application.ProductID))
@@ -293,7 +293,7 @@ namespace RalsaVia
                         instanceItem.Status = InstallationInstanceItemStatus.Skipped;
                         instanceItem.FailureReason = Properties.Resources.InstallLog_Skipped_NotProducts;
                         OnInstallationItemChanged(instanceItem);
-                        OnNewMessage(InstallationInstanceMessageType.InstanceItemSkipped, instanceItem);
+                        OnNewMessage(InstallationInstanceMessageType.InstallLog_ActionSkipped, instanceItem);
                         removeApps.Add(instanceItem.Application);
                     }
                     else
@@ -302,7 +302,7 @@ namespace RalsaVia
                         downloadService.DownloadApplicationPackages(instanceItem, downloadPath, false);
                     }
                 }
-                else if(droneAction == InstallationAction.Update)
+                else if(droneAction == InstallationAction.Uninstall)
                 {
                     if (instanceItem.Application.InstalledVersion != null)
                     {
@@ -317,7 +317,7 @@ namespace RalsaVia
                         instanceItem.Status = InstallationInstanceItemStatus.Skipped;
                         instanceItem.FailureReason = Properties.Resources.InstallLog_Skipped_NotInstalled;
                         OnInstallationItemChanged(instanceItem);
-                        OnNewMessage(InstallationInstanceMessageType.InstanceItemSkipped, instanceItem);
+                        OnNewMessage(InstallationInstanceMessageType.InstallLog_ActionSkipped, instanceItem);
                         removeApps.Add(instanceItem.Application);
                     }
                 }
@@ -355,7 +355,7 @@ namespace RalsaVia
             installerService.Reset();
 
             installationInstance = new InstallationInstance(id);
-            OnNewMessage(InstallationInstanceMessageType.InstancePending);
+            OnNewMessage(InstallationInstanceMessageType.InstallLog_Initializing);
 
             var process = new List<IApplicationItem>();
 
@@ -379,12 +379,12 @@ namespace RalsaVia
         {
             if (applicationsStillToProcess.Count == 0 && installationInstance is not null && !installationInstance.IsComplete)
             {
-                OnNewMessage(InstallationInstanceMessageType.InstancePostInstallationSteps);
+                OnNewMessage(InstallationInstanceMessageType.InstallLog_AllActionsComplete);
 
                 var numDeployed = installationInstance.Items.Where(item => item.Action == InstallationAction.Install).Count();
 
-                if (numDeployed > 0 && DependencyInjector.GetService<ILFDSConfigService>().GetLicensingMode() == LicensingMode.Cached)
-                    OnNewMessage(InstallationInstanceMessageType.LFDSWarning);
+                if (numDeployed > 0 && DependencyInjector.GetService<ILFDSConfigService>().GetLicensingMode() == LicensingMode.UseManual)
+                    OnNewMessage(InstallationInstanceMessageType.InstallLog_ManualLicensingReminder);
 
                 installationInstance.IsComplete = true;
             }
@@ -419,7 +419,7 @@ namespace RalsaVia
         /// </summary>
         private void InstallerService_LicenseReview(object sender, LicenseReviewEventArgs e)
         {
-            e.UserDecision = LicenseReviewReaction.Accept;
+            e.UserDecision = LicenseReviewReaction.Continue;
         }
 
         /// <summary>
@@ -472,7 +472,7 @@ namespace RalsaVia
         /// </summary>
         private void InstallerService_LFDSLicenseFailure(object sender, LFDSLicenseFailureEventArgs e)
         {
-            e.UserDecision = LicensingFailureReaction.Continue;
+            e.UserDecision = LicensingFailureReaction.ContinueUnlicensed;
         }
 
         /// <summary>
@@ -545,7 +545,7 @@ namespace RalsaVia
         {
             if (installationProgressControlMap.TryGetValue(e.InstanceItem.Application, out InstallationInstanceItem itemProgress))
             {
-                if (e.Status == CompletedStatus.Succeeded)
+                if (e.Status == CompletedStatus.Successful)
                 {
                     var productId = e.InstanceItem.Application.ProductID;
 
@@ -558,7 +558,7 @@ namespace RalsaVia
                 {
                     itemProgress.Status = InstallationInstanceItemStatus.Canceled;
                     OnInstallationItemChanged(itemProgress);
-                    OnNewMessage(InstallationInstanceMessageType.Canceled, itemProgress);
+                    OnNewMessage(InstallationInstanceMessageType.InstallLog_ExtractingCanceled, itemProgress);
                     MarkApplicationAsComplete(e.InstanceItem);
                 }
                 else
@@ -569,7 +569,7 @@ namespace RalsaVia
                         itemProgress.FailureReason = e.FailureReason;
                     }
                     OnInstallationItemChanged(itemProgress);
-                    OnNewMessage(InstallationInstanceMessageType.ExtractionFailed, itemProgress);
+                    OnNewMessage(InstallationInstanceMessageType.InstallLog_ExtractingFailed, itemProgress);
                     MarkApplicationAsComplete(e.InstanceItem);
                 }
             }
@@ -597,7 +597,7 @@ namespace RalsaVia
         {
             if (installationProgressControlMap.TryGetValue(e.Application, out InstallationInstanceItem itemProgress))
             {
-                OnNewMessage(InstallationInstanceMessageType.ExtractionStarted, itemProgress);
+                OnNewMessage(InstallationInstanceMessageType.InstallLog_ExtractingStarted, itemProgress);
                 OnInstallationItemChanged(itemProgress);
             }
         }
@@ -625,7 +625,7 @@ namespace RalsaVia
                             progressControl.FailureReason = e.FailureReason;
                         }
                         OnInstallationItemChanged(progressControl);
-                        OnNewMessage(InstallationInstanceMessageType.DownloadFailed, progressControl);
+                        OnNewMessage(InstallationInstanceMessageType.InstallLog_DownloadFailed, progressControl);
                         MarkApplicationAsComplete(e.InstanceItem);
                         return;
                     }
@@ -633,24 +633,24 @@ namespace RalsaVia
                     {
                         progressControl.Status = InstallationInstanceItemStatus.Canceled;
                         OnInstallationItemChanged(progressControl);
-                        OnNewMessage(InstallationInstanceMessageType.DownloadFailed_Canceled, progressControl);
+                        OnNewMessage(InstallationInstanceMessageType.InstallLog_DownloadCanceled, progressControl);
                         MarkApplicationAsComplete(e.InstanceItem);
                         return;
                     }
 
-                    OnNewMessage(InstallationInstanceMessageType.DownloadSucceed, progressControl);
-                    if (progressControl.Action == InstallationAction.Install || progressControl.Action == InstallationAction.Deactivate)
+                    OnNewMessage(InstallationInstanceMessageType.InstallLog_DownloadFinished, progressControl);
+                    if (progressControl.Action == InstallationAction.Install || progressControl.Action == InstallationAction.Repair)
                     {
                         // Extract the downloaded package irregardless if it is installation and deactivation,
                         // because the installer package is also required to deactivate a product
-                        progressControl.Status = InstallationInstanceItemStatus.Extracting;
+                        progressControl.Status = InstallationInstanceItemStatus.ActionPreparing;
                         OnInstallationItemChanged(progressControl);
                         await Task.Run(() => packageService.VerifyAndExtractPackage(e.InstanceItem, e.DownloadedFilePath, progressControl.Action), e.InstanceItem.CancellationTokenSource.Token);
                     }
-                    else if (progressControl.Action == InstallationAction.Download)
+                    else if (progressControl.Action == InstallationAction.DownloadOnly)
                     {
                         // Mark as completed
-                        progressControl.Status = InstallationInstanceItemStatus.Complete;
+                        progressControl.Status = InstallationInstanceItemStatus.Actioned;
                         OnInstallationItemChanged(progressControl);
                         MarkApplicationAsComplete(e.InstanceItem);
                     }
@@ -669,7 +669,7 @@ namespace RalsaVia
                         if (installationProgressControlMap.TryGetValue(e.InstanceItem.Application, out InstallationInstanceItem item))
                         {
                             item.FailureReason = ex.Message;
-                            OnNewMessage(InstallationInstanceMessageType.DownloadFailed, item);
+                            OnNewMessage(InstallationInstanceMessageType.InstallLog_DownloadFailed, item);
                             MarkApplicationAsComplete(e.InstanceItem);
                         }
                     }
@@ -706,7 +706,7 @@ namespace RalsaVia
                 itemProgress.Status = InstallationInstanceItemStatus.Downloading;
                 itemProgress.ProgressMaximum = 100;
                 itemProgress.Progress = 0;
-                OnNewMessage(InstallationInstanceMessageType.DownloadStarted, itemProgress);
+                OnNewMessage(InstallationInstanceMessageType.InstallLog_DownloadStarted, itemProgress);
                 OnInstallationItemChanged(itemProgress);
             }
         }
@@ -720,8 +720,8 @@ namespace RalsaVia
         {
             var itemProgress = installationProgressControlMap[application];
             itemProgress.Progress = 0;
-            itemProgress.Status = InstallationInstanceItemStatus.Installing;
-            OnNewMessage(InstallationInstanceMessageType.InstallationStarted, itemProgress);
+            itemProgress.Status = InstallationInstanceItemStatus.Actioning;
+            OnNewMessage(InstallationInstanceMessageType.InstallLog_ActionStarted, itemProgress);
 
             OnInstallationItemChanged(itemProgress);
         }
@@ -738,11 +738,11 @@ namespace RalsaVia
             var itemProgress = installationProgressControlMap[application];
             itemProgress.AdditionalNotes = itemProgress.AdditionalNotes
                 .OrderByDescending(x => GetAdditionalTypeWeight(x.Type)).ToList();
-            if (status == CompletedStatus.Succeeded)
+            if (status == CompletedStatus.Successful)
             {
-                itemProgress.Status = InstallationInstanceItemStatus.Complete;
+                itemProgress.Status = InstallationInstanceItemStatus.Actioned;
                 OnInstallationItemChanged(itemProgress);
-                OnNewMessage(InstallationInstanceMessageType.InstanceItemComplete, itemProgress);
+                OnNewMessage(InstallationInstanceMessageType.InstallLog_ActionFinished, itemProgress);
             }
             else if (status == CompletedStatus.Failed)
             {
@@ -752,7 +752,7 @@ namespace RalsaVia
                     itemProgress.FailureReason = failureReason;
                 }
                 OnInstallationItemChanged(itemProgress);
-                OnNewMessage(InstallationInstanceMessageType.InstanceItemFailure, itemProgress);
+                OnNewMessage(InstallationInstanceMessageType.InstallLog_ActionFailed, itemProgress);
             }
             else if (status == CompletedStatus.Canceled)
             {
@@ -762,7 +762,7 @@ namespace RalsaVia
                     itemProgress.FailureReason = failureReason;
                 }
                 OnInstallationItemChanged(itemProgress);
-                OnNewMessage(InstallationInstanceMessageType.InstanceCancel, itemProgress);
+                OnNewMessage(InstallationInstanceMessageType.InstallLog_ActionCanceled, itemProgress);
             }
         }
 
@@ -892,7 +892,7 @@ namespace RalsaVia
                     return 100;
                 case AdditionalNoteType.Warning:
                     return 50;
-                case AdditionalNoteType.Information:
+                case AdditionalNoteType.Info:
                     return 20;
                 default:
                     return 1;

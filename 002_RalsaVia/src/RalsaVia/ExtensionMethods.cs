@@ -41,6 +41,10 @@ namespace RalsaVia
                 {
                     msiParams[preambleResult.MsiParameterKey] = preambleResult.MsiParameterValue;
                 }
+                foreach (KeyValuePair<string, string> msiParameter in preambleResult.MsiParameters ?? new Dictionary<string, string>())
+                {
+                    msiParams[msiParameter.Key] = msiParameter.Value;
+                }
             }
             return msiParams.AsReadOnly();
         }

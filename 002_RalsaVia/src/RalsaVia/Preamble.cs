@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 
 namespace RalsaVia
 {
-    class Preamble : IPreamble
+    partial class Preamble : IPreamble
     {
         public string PreambleType { get; set; }
 
@@ -37,10 +37,10 @@ namespace RalsaVia
                         LicenseResult licenseResult = await GetLicenseAndReturnPath(info, Services.Logger);
                         if (!licenseResult.Successful)
                         {
-                            return new PreambleResult(licenseResult.LicenseError);
+                            return new PreambleResult(PreambleType) { LicenseError = licenseResult.LicenseError };
                         }
 
-                        if (licenseResult.LFDSProductId != null && info.InstalledApplication.Features.Contains(Properties.Resources.LicenseManager_Name))
+                        if (licenseResult.LFDSProductId != null && info.InstalledApplication?.Features?.Contains(Properties.Resources.LicenseManager_Name) == true)
                         {
                             var licenseManager = DependencyInjector.GetService<ILicenseManager>();
                             var referencesPath = licenseManager.GetLicenseManagerReferencesFilePath();
@@ -79,7 +79,7 @@ namespace RalsaVia
                         MsiParameters msiParams = new MsiParameters();
                         msiParams.Add(Resources.LicenseManager_LicenseFilePathPackageKey, licenseResult.LicensePath);
 
-                        return new PreambleResult(msiParams);
+                        return new PreambleResult(msiParams) { PreambleType = PreambleType, LFDSProductId = licenseResult.LFDSProductId, Serial = licenseResult.Serial };
                     }
 
                 case PreambleTypes.GetCentralConfig:
@@ -91,7 +91,7 @@ namespace RalsaVia
                         }
 
                         MsiParameters msiParams = new MsiParameters();
-                        msiParams.Add(Resources.CentralConfig_PackageKey, Data);
+                        msiParams.Add(Resources.CentralConfig_PackageKey, configPath);
                         return new PreambleResult(msiParams);
                     }
             }
@@ -124,7 +124,7 @@ namespace RalsaVia
                 return new LicenseResult(false, null, Resources.LicensingNeeded);
             }
 
-            if (info.Config.LicensingMode == ConfigLicensingMode.LicensePath)
+            if (info.Config.LicensingMode == ConfigLicensingMode.File)
             {
                 logger.LogMessage($"A license for ${info.PackageInfo.ProductName} was provided by a command line parameter.");
                 File.Copy(info.Config.LicensePath, newLicensePath, true);
@@ -136,7 +136,7 @@ namespace RalsaVia
                 return await LicenseWithLFDS(info.Config, info, newLicensePath, logger);
             }
 
-            if (info.Config.LicensingMode == ConfigLicensingMode.Activation)
+            if (info.Config.LicensingMode == ConfigLicensingMode.Key)
             {
                 if (string.IsNullOrEmpty(info.Config.ActivationKey))
                 {
@@ -254,9 +254,9 @@ namespace RalsaVia
 
                 switch (reaction)
                 {
-                    case LicenseReviewReaction.OK:
+                    case LicenseReviewReaction.Continue:
                         return selectedLicenseBlock.ApplicationId;
-                    case LicenseReviewReaction.ContinueUnlicensed:
+                    case LicenseReviewReaction.ContinueWithoutLicensing:
                         return null;
                     case LicenseReviewReaction.Cancel:
                         logger.LogMessage($"User canceled during reviewing license block {selectedLicenseBlock.ApplicationId}. Canceling installation.");
@@ -318,7 +318,7 @@ namespace RalsaVia
             {
                 logger.LogMessage($"Failed to acquire license from Obnevio Directory Server for {applicationName}. User has chosen to retry.");
             }
-            else if (reaction == LicensingFailureReaction.Cancel)
+            else if (reaction == LicensingFailureReaction.CancelInstall)
             {
                 logger.LogMessage($"Failed to acquire license from Obnevio Directory Server for {applicationName}. User has chosen to abort the install.");
                 // canceled - abort install wherever user is in the wizard

@@ -1,5 +1,4 @@
 using RalsaVia.Abstraction;
-using RalsaVia.ComponentModel;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;
@@ -91,6 +90,7 @@ namespace RalsaVia
             DependencyInjector.RegisterService<IApplicationsService, ApplicationsService>();
             DependencyInjector.RegisterService<ICommandLineOptions, CommandLineOptions>();
             DependencyInjector.RegisterService<ICustomReleaseFeedService, CustomReleaseFeedService>();
+            DependencyInjector.RegisterService<ILicenseManager, LicenseManager>();
         }
     }
 }

@@ -56,7 +56,7 @@ namespace RalsaVia
                 }
                 catch (Exception e2)
                 {
-                    var errorMessage = string.Format(Errors.Logger_LogFileWriteError, e2.Message);
+                    var errorMessage = string.Format(Errors.Logger_LogFileWriteError, _logFile, e2.Message);
                     var errorEventArgs = new ApplicationErrorEventArgs(typeof(ILoggerService), errorMessage, e2);
                     ApplicationErrorService.OnErrorOccurred(errorEventArgs);
                 }
@@ -94,7 +94,7 @@ namespace RalsaVia
             }
             catch (Exception ex)
             {
-                var errorMessage = string.Format(Errors.Logger_LogFileWriteError, ex.Message);
+                var errorMessage = string.Format(Errors.Logger_LogFileWriteError, _logFile, ex.Message);
                 var errorEventArgs = new ApplicationErrorEventArgs(typeof(ILoggerService), errorMessage, ex);
                 ApplicationErrorService.OnErrorOccurred(errorEventArgs);
             }
@@ -138,7 +138,7 @@ namespace RalsaVia
                 var now = DateTime.Now;
                 var timeAsUniqueLog = now.ToString("yyyy-MM-dd hhmmss");
                 var version = installationAction == InstallationAction.Uninstall ||
-                                 installationAction == InstallationAction.RemoveOptionalComponent
+                                 installationAction == InstallationAction.Repair
                                 ? application.InstalledVersion
                                 : application.AvailableVersion;
 

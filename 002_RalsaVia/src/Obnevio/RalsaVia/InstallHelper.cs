@@ -1,5 +1,4 @@
 using RalsaVia.Abstraction;
-using RalsaVia.ComponentModel;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -106,7 +105,7 @@ namespace RalsaVia
                 prereqsChecked = true;
                 InstallProduct(result);
 
-                if (action == InstallationAction.Install && config.LicensingMode == ConfigLicensingMode.LFDS && result.RequireLicense && string.IsNullOrEmpty(result.LicenseError))
+                if (action == InstallationAction.Install && config?.LicensingMode == ConfigLicensingMode.LFDS && result.RequireLicense && string.IsNullOrEmpty(result.LicenseError))
                 {
                     await TrackLFDSInstalledProduct(result);
                 }
@@ -302,7 +301,7 @@ namespace RalsaVia
                         }
                         else if (process.ExitCode != 0)
                         {
-                            throw new Exception(string.Format(RalsaVia.Properties.Resources.Install_Prereq_UnexpectedExitCode, process.ExitCode));
+                            throw new Exception(string.Format(RalsaVia.Properties.Resources.Install_Prereq_UnexpectedExitCode, prereqs[i].Name, process.ExitCode));
                         }
                         progress.IncrementProgressForPrereq();
                         OnProgressChanged(progressMessage, prereqsChecked);

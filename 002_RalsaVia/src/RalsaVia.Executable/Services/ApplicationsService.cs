@@ -7,16 +7,12 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using RalsaVia.Abstraction;
-using RalsaVia.ComponentModel;
-using RalsaVia.Configurations;
 using RalsaVia.Exceptions;
 using RalsaVia.Properties;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using WixToolset.Dtf.WindowsInstaller;
 using Installation = WixToolset.Dtf.WindowsInstaller.Installation;
-using RegistryKey = RalsaVia.Abstraction.RegistryKey;
-using RegistryValue = RalsaVia.Abstraction.RegistryValue;
 
 namespace RalsaVia
 {
@@ -81,7 +77,7 @@ namespace RalsaVia
             if (TryParsePackageName(packagePath, out var productId, out var availableVersion))
             {
                 // Add to installed app lists so that we can determine installed version in case a previous version is already installed
-                var (_, installedApps) = await CalculatedAvailableAndInstalledApplications(FallbackLoadApplications.Error);
+                var (_, installedApps) = await CalculatedAvailableAndInstalledApplications(FallbackLoadApplications.AllLocal);
                 return CreateItemForLocalPackageInternal(packagePath, productId, availableVersion,
                     installedApps.Select(x => x.InstalledApplication));
             }
@@ -175,7 +171,7 @@ namespace RalsaVia
             // We don't want *any* inconsistencies like invalid JSON, mistyped fields in our files, etc. to be not reported, so we'll catch all exceptions here
             catch (Exception ex)
             {
-                defaultFallbackLoadApplications = FallbackLoadApplications.Error;
+                defaultFallbackLoadApplications = FallbackLoadApplications.AllLocal;
                 throw new ApplicationListFailedLoadException(ex.Message);
             }
         }
@@ -560,7 +556,7 @@ namespace RalsaVia
 
         private async Task<IEnumerable<SupportSiteApplicationPackageInfo>> GetEligibleApplications(FallbackLoadApplications fallback)
         {
-            if (fallback == FallbackLoadApplications.Success || fallback == FallbackLoadApplications.Error)
+            if (fallback == FallbackLoadApplications.SupportSiteApiLocal || fallback == FallbackLoadApplications.AllLocal)
             {
                 return new List<SupportSiteApplicationPackageInfo>();
             }
@@ -622,7 +618,7 @@ namespace RalsaVia
                     });
                 }
             }
-            if (apiKeyService.IsOfflineMode() == false && fallback != FallbackLoadApplications.Error)
+            if (apiKeyService.IsOfflineMode() == false && fallback != FallbackLoadApplications.AllLocal)
             {
                 var releaseFeedUri = GetReleaseFeedUri();
                 try
@@ -726,17 +722,24 @@ namespace RalsaVia
 
         private string GetReleaseFeedUri()
         {
+            // A setting may point the release feed at another host (e.g. a stand-in on this machine).
+            var releaseFeedUrl = DependencyInjector.GetService<IRegistryService>().GetRegistryValue("releaseFeedUrl", out _);
+            if (!string.IsNullOrEmpty(releaseFeedUrl))
+            {
+                return releaseFeedUrl;
+            }
+
             var cliOptions = DependencyInjector.GetService<ICommandLineOptions>();
             switch (cliOptions.ReleaseFeedExecutionContext)
             {
-                case ExecutionContext.Sandbox:
-                case ExecutionContext.Default:
+                case ExecutionContext.Prod:
+                case ExecutionContext.OldProd:
                     return "https://release-feed.example/releasefeed.json";
-                case ExecutionContext.SandboxSandbox:
+                case ExecutionContext.Staging:
                     return "https://release-feed-sandbox.example/releasefeed.json";
-                case ExecutionContext.Localhost:
+                case ExecutionContext.Dev:
                     return "https://release-feed-local.example/releasefeed.json";
-                case ExecutionContext.WorkstationTest:
+                case ExecutionContext.Test:
                     return "https://release-feed-test.example/releasefeed.json";
                 default:
                     return null;
@@ -747,7 +750,7 @@ namespace RalsaVia
         public async Task<IEnumerable<IApplicationItem>> CreateItemsForLocalPackage(IEnumerable<string> packagePaths)
         {
             // Add to installed app lists so that we can determine installed version in case a previous version is already installed
-            var (_, installedApps) = await CalculatedAvailableAndInstalledApplications(FallbackLoadApplications.Error);
+            var (_, installedApps) = await CalculatedAvailableAndInstalledApplications(FallbackLoadApplications.AllLocal);
             var applications = new List<IApplicationItem>();
             foreach (var packagePath in packagePaths)
             {

@@ -1,5 +1,4 @@
 using RalsaVia.Abstraction;
-using RalsaVia.ComponentModel;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System.Collections.Generic;

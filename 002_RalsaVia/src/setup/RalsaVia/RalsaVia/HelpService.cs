@@ -13,7 +13,7 @@ namespace RalsaVia
         public HelpService()
         {
             this.logger = DependencyInjector.GetService<ILoggerService>();
-            this.helpURLsByTopic[HelpTopic.LaunchInstaller] = "https://doc.obnevio.com/obnevio.documentation/12/userguide/en-us/content/install-overview.htm";
+            this.helpURLsByTopic[HelpTopic.InstallGuides] = "https://doc.obnevio.com/obnevio.documentation/12/userguide/en-us/content/install-overview.htm";
         }
 
         public void ShowHelp(HelpTopic topic)

@@ -1,0 +1,67 @@
+using System;
+using System.Diagnostics;
+using System.Threading.Tasks;
+
+namespace RalsaVia
+{
+    /// <summary>
+    /// This wrapper class provides an asynchronous implementation of the System.Diagnostics.Process class.
+    /// (The same helper as DistributionPortal's AsyncProcess, also returning the process ID.)
+    /// </summary>
+    internal static class AsyncProcess
+    {
+        /// <summary>
+        /// Runs a process and returns its ID and exit code. Callers can optionally specify callbacks to consume the process's output and error streams as lines of text.
+        /// </summary>
+        /// <param name="fileName">The name of the file containing the process's executable.</param>
+        /// <param name="arguments">The process's command line arguments.</param>
+        /// <param name="outputDataReceived">An optional lambda function to receive the process's output stream.</param>
+        /// <param name="errorDataReceived">An optional lambda function to receive the process's error stream.</param>
+        /// <returns>Returns the process's ID and exit code.</returns>
+        public async static Task<(int ProcessId, int ExitCode)> RunProcessAsync(string fileName, string arguments, DataReceivedEventHandler outputDataReceived = null, DataReceivedEventHandler errorDataReceived = null)
+        {
+            if (outputDataReceived == null)
+            {
+                outputDataReceived = delegate { };
+            }
+
+            if (errorDataReceived == null)
+            {
+                errorDataReceived = delegate { };
+            }
+
+            // Callers quote the file name as a Windows command line would; Process quotes it itself (and Mono would not find it).
+            using (Process process = new Process()
+            {
+                StartInfo = { FileName = fileName.Trim('"'), Arguments = arguments, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true },
+                EnableRaisingEvents = true,
+            })
+            {
+                return await RunProcessAsync(process, outputDataReceived, errorDataReceived).ConfigureAwait(false);
+            }
+        }
+
+        private static Task<(int ProcessId, int ExitCode)> RunProcessAsync(Process process, DataReceivedEventHandler outputDataReceived, DataReceivedEventHandler errorDataReceived)
+        {
+            TaskCompletionSource<(int ProcessId, int ExitCode)> tcs = new TaskCompletionSource<(int ProcessId, int ExitCode)>();
+
+            process.Exited += (sender, args) =>
+            {
+                tcs.TrySetResult((process.Id, process.ExitCode));
+            };
+
+            process.OutputDataReceived += outputDataReceived;
+            process.ErrorDataReceived += errorDataReceived;
+
+            if (!process.Start())
+            {
+                throw new InvalidOperationException("Could not start process: " + process);
+            }
+
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+
+            return tcs.Task;
+        }
+    }
+}
