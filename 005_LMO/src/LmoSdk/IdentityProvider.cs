@@ -788,9 +788,9 @@ namespace Obnevio.LicenseManager.LMO
         /// <summary>
         /// Gets the SCIM imported groups on an identity provider.
         /// </summary>
-        public void GetScimImportedGroups()
+        public Group[] GetScimImportedGroups()
         {
-            m_Database.GetScimImportedGroups(m_IdentityProvider.ID);
+            return m_Database.GetScimImportedGroups(m_IdentityProvider.ID);
         }
 
         #endregion
