@@ -35,14 +35,14 @@ namespace RalsaVia.Tests
 		}
 
 		// The shipped product catalogue (the byte[] resource Releases).
-		private static JObject CatalogueEntry(string productId)
+		internal static JObject CatalogueEntry(string productId, string catalogue = "Releases")
 		{
 			var resources = new ResourceManager("RalsaVia.Properties.Resources", typeof(RalsaViaHelper).Assembly);
-			var releases = JArray.Parse(Encoding.UTF8.GetString((byte[])resources.GetObject("Releases")));
+			var releases = JArray.Parse(Encoding.UTF8.GetString((byte[])resources.GetObject(catalogue)));
 			return releases.Cast<JObject>().Single(r => (string)r["ProductId"] == productId);
 		}
 
-		private void InstallProduct(JObject product, string version)
+		internal static void InstallProduct(JObject product, string version)
 		{
 			File.WriteAllText(Environment.GetEnvironmentVariable("MSI_PRODUCT_STORE"), JsonConvert.SerializeObject(new[] { new
 			{
@@ -56,18 +56,48 @@ namespace RalsaVia.Tests
 		}
 
 		// A self-extracting package "<ProductId> <Version>.exe" taking the 7-Zip SFX switches -y -o"<dir>" (a managed exe, run by Mono).
-		private string MakePackage(string productId, string version, Dictionary<string, string> files)
+		internal static string MakePackage(string folder, string productId, string version, Dictionary<string, byte[]> files)
 		{
-			string entries = string.Join(",", files.Select(f => $"{{\"{f.Key}\", \"{Convert.ToBase64String(Encoding.UTF8.GetBytes(f.Value))}\"}}"));
+			string entries = string.Join(",", files.Select(f => $"{{\"{f.Key}\", \"{Convert.ToBase64String(f.Value)}\"}}"));
 			string source = "using System; using System.IO; using System.Linq; class Sfx { static int Main(string[] args) { "
 				+ "string dir = args.First(a => a.StartsWith(\"-o\")).Substring(2).Trim('\"'); Directory.CreateDirectory(dir); "
 				+ $"foreach (var f in new System.Collections.Generic.Dictionary<string, string> {{ {entries} }}) "
 				+ "File.WriteAllBytes(Path.Combine(dir, f.Key), Convert.FromBase64String(f.Value)); return 0; } }";
-			string package = Path.Combine(root, $"{productId} {version}.exe");
+			return Compile(source, Path.Combine(folder, $"{productId} {version}.exe"));
+		}
+
+		// A managed exe (run by Mono) from C# source.
+		internal static string Compile(string source, string exe)
+		{
 			var result = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(
-				new System.CodeDom.Compiler.CompilerParameters(new[] { "System.Core.dll" }, package) { GenerateExecutable = true }, source);
+				new System.CodeDom.Compiler.CompilerParameters(new[] { "System.Core.dll" }, exe) { GenerateExecutable = true }, source);
 			Assert.Empty(result.Errors);
-			return package;
+			return exe;
+		}
+
+		// Authenticode stand-in: the package is signed by the vendor (trust catalogue in the folder, $AUTHENTICODE_CATALOG).
+		internal static void Sign(string folder, string package)
+		{
+			string catalog = Path.Combine(folder, "trust-catalog.txt");
+			using (var sha = System.Security.Cryptography.SHA256.Create())
+			{
+				File.AppendAllText(catalog, BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(package))).Replace("-", "") + " CN=Obnevio Inc., O=Obnevio Inc., C=US\n");
+			}
+			Environment.SetEnvironmentVariable("AUTHENTICODE_CATALOG", catalog);
+		}
+
+		// One installation instance of one item through the engine, until it completes (or the time runs out).
+		internal static async Task<InstallationInstance> RunInstance(InstallationAction action, IApplicationItem item, InstanceCreationOptions options)
+		{
+			var engine = DependencyInjector.GetService<IDownloadAndInstallService>();
+			var id = Guid.NewGuid();
+			engine.CreateInstance(id, new[] { action }, new[] { item });
+			var instance = engine.ContinueInstance(id, options);
+			for (int i = 0; i < 600 && !instance.IsComplete; i++)
+			{
+				await Task.Delay(100);
+			}
+			return instance;
 		}
 
 		[Fact]
@@ -108,14 +138,7 @@ namespace RalsaVia.Tests
 			await applications.LoadApplications(FallbackLoadApplications.AllLocal);
 			var item = (await applications.GetApplications()).Single(a => a.ProductID == ApplicationItemIds.RepositoryServer);
 
-			var engine = DependencyInjector.GetService<IDownloadAndInstallService>();
-			var id = Guid.NewGuid();
-			engine.CreateInstance(id, new[] { InstallationAction.Uninstall }, new[] { item });
-			var instance = engine.ContinueInstance(id, new InstanceCreationOptions(root, null, null, false, root));
-			for (int i = 0; i < 300 && !instance.IsComplete; i++)
-			{
-				await Task.Delay(100);
-			}
+			var instance = await RunInstance(InstallationAction.Uninstall, item, new InstanceCreationOptions(root, null, null, false, root));
 
 			Assert.True(instance.IsComplete);
 			Assert.Equal(InstallationInstanceItemStatus.Actioned, instance.Items.Single().Status);
@@ -139,24 +162,11 @@ namespace RalsaVia.Tests
 				ID = ApplicationItemIds.RepositoryServer, Name = (string)product["ProductName"], Version = "12.0.0.0", InstallerFile = "RepositoryServer.msi",
 				PackageType = "LFMsi", PackageTypeVersion = 2, Preambles = new[] { new { PreambleType = "GetLicense" } },
 			});
-			string package = MakePackage(ApplicationItemIds.RepositoryServer, "12.0.0.0", new Dictionary<string, string> { { "package.manifest", manifest }, { "RepositoryServer.msi", msi } });
-			// Authenticode stand-in: the package is signed by the vendor.
-			string catalog = Path.Combine(root, "trust-catalog.txt");
-			using (var sha = System.Security.Cryptography.SHA256.Create())
-			{
-				File.WriteAllText(catalog, BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(package))).Replace("-", "") + " CN=Obnevio Inc., O=Obnevio Inc., C=US\n");
-			}
-			Environment.SetEnvironmentVariable("AUTHENTICODE_CATALOG", catalog);
+			string package = MakePackage(root, ApplicationItemIds.RepositoryServer, "12.0.0.0", new Dictionary<string, byte[]> { { "package.manifest", Encoding.UTF8.GetBytes(manifest) }, { "RepositoryServer.msi", Encoding.UTF8.GetBytes(msi) } });
+			Sign(root, package);
 
 			var item = await DependencyInjector.GetService<IApplicationsService>().CreateItemForLocalPackage(package);
-			var engine = DependencyInjector.GetService<IDownloadAndInstallService>();
-			var id = Guid.NewGuid();
-			engine.CreateInstance(id, new[] { InstallationAction.Install }, new[] { item });
-			var instance = engine.ContinueInstance(id, new InstanceCreationOptions(root, null, null, true, Path.Combine(root, "temp")));
-			for (int i = 0; i < 600 && !instance.IsComplete; i++)
-			{
-				await Task.Delay(100);
-			}
+			var instance = await RunInstance(InstallationAction.Install, item, new InstanceCreationOptions(root, null, null, true, Path.Combine(root, "temp")));
 			Environment.SetEnvironmentVariable("AUTHENTICODE_CATALOG", null);
 
 			var done = instance.Items.Single();

@@ -369,8 +369,10 @@ namespace RalsaVia
 						if (uninstallString.Contains(knownProductBasePath))
 						{
 							isKnownSetuplfProduct = true;
+							// Mono on Linux knows no Common Files folder (""): then Windows' environment variable for it names it.
+							string commonFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFilesX86);
 							var filePath = Path.Combine(
-								Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFilesX86), "Obnevio",
+								commonFilesX86 != "" ? commonFilesX86 : Environment.GetEnvironmentVariable("CommonProgramFiles(x86)") ?? "", "Obnevio",
 								knownProductBasePath, "SetupLf.exe");
 							result1 = await RunLFSetupUnInstall(applicationInstallInfo, filePath);
 							break;
@@ -388,8 +390,8 @@ namespace RalsaVia
 				// Check if the product is removed successfully to remove the Obnevio Setup product.
 				if (result1 == CompletedStatus.Successful)
 				{
-					var setupProductCheckResult = registry.GetRegistryValue(RegistryHive.LocalMachine, RegistryView.Default,
-						@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", setupProductCode ?? "");
+					var setupProductCheckResult = setupProductCode == null ? null : registry.GetRegistryValue(RegistryHive.LocalMachine, RegistryView.Default,
+						@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + setupProductCode, null);
 					if (setupProductCheckResult != null && setupProductCheckResult.DoesKeyExist)
 					{
 						await AsyncProcess.RunProcessAsync("msiexec.exe", "/x " + setupProductCode + " /qn", null, null);
@@ -405,7 +407,7 @@ namespace RalsaVia
 					logger.LogWarning("Could not repair products using setup packages in unattended mode.");
 					OnInstallationCompleted(applicationInstallInfo.InstanceItem,
 						CompletedStatus.Failed,
-						Errors.Unattended_Repair_Setup_NotSupported,
+						string.Format(Errors.Unattended_Repair_Setup_NotSupported, applicationInstallInfo.InstanceItem.Application.ApplicationName),
 						applicationInstallInfo.PackageFolderPath);
 					return;
 				}

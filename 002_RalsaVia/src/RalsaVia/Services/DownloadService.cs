@@ -95,6 +95,7 @@ namespace RalsaVia
                     {
                         switch (instanceItem.Action)
                         {
+                            case InstallationAction.Repair:
                             case InstallationAction.Uninstall:
                                 {
                                     string package = Path.Combine(PathConstants.InstallMediaCache, instanceItem.Application.ProductID, $"{instanceItem.Application.InstalledVersion}.exe");
