@@ -323,7 +323,7 @@ namespace RalsaVia
             }
 
             // Populate body
-            string installerNo = $"{serial};{WindowsIdentity.GetCurrent().User.Value}";
+            string installerNo = $"{serial};{GetCurrentUserSid()}";
             string installer = "1";
             string currentlyInstalledProductId = $"{productId?.ToString() ?? ""}";
             string currentlyInstalledProductName = application.ApplicationName;
@@ -350,6 +350,19 @@ namespace RalsaVia
             // Response not actually used for anything, just here to get a response from the server
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
             { }
+        }
+
+        // Mono has no SIDs (WindowsIdentity.User throws NotImplementedException): the user's name stands in there.
+        private static string GetCurrentUserSid()
+        {
+            try
+            {
+                return WindowsIdentity.GetCurrent().User.Value;
+            }
+            catch (NotImplementedException)
+            {
+                return WindowsIdentity.GetCurrent().Name;
+            }
         }
 
         private List<ApplicationLimit> GetCompatibleLimits(string productId, Version version)

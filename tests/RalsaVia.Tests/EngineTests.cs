@@ -86,6 +86,28 @@ namespace RalsaVia.Tests
 			Environment.SetEnvironmentVariable("AUTHENTICODE_CATALOG", catalog);
 		}
 
+		// A signed Repository Server 12.0.0.0 package whose manifest asks for a licence (GetLicense preamble) and whose ".msi"
+		// (Windows Installer stand-in) installs readme.txt into installDir.
+		internal static string MakeLicensedPackage(string folder, string installDir)
+		{
+			var product = CatalogueEntry(ApplicationItemIds.RepositoryServer);
+			string msi = JsonConvert.SerializeObject(new
+			{
+				Property = new Dictionary<string, string> { { "ProductCode", "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}" }, { "UpgradeCode", (string)product["UpgradeCode"] },
+					{ "ProductName", (string)product["ProductName"] }, { "ProductVersion", "12.0.0.0" }, { "INSTALLDIR", installDir } },
+				Feature = new Dictionary<string, int> { { "Server", 1 } },
+				File = new Dictionary<string, string> { { "readme.txt", "Repository Server" } },
+			});
+			string manifest = JsonConvert.SerializeObject(new
+			{
+				ID = ApplicationItemIds.RepositoryServer, Name = (string)product["ProductName"], Version = "12.0.0.0", InstallerFile = "RepositoryServer.msi",
+				PackageType = "LFMsi", PackageTypeVersion = 2, Preambles = new[] { new { PreambleType = "GetLicense" } },
+			});
+			string package = MakePackage(folder, ApplicationItemIds.RepositoryServer, "12.0.0.0", new Dictionary<string, byte[]> { { "package.manifest", Encoding.UTF8.GetBytes(manifest) }, { "RepositoryServer.msi", Encoding.UTF8.GetBytes(msi) } });
+			Sign(folder, package);
+			return package;
+		}
+
 		// One installation instance of one item through the engine, until it completes (or the time runs out).
 		internal static async Task<InstallationInstance> RunInstance(InstallationAction action, IApplicationItem item, InstanceCreationOptions options)
 		{
@@ -148,22 +170,8 @@ namespace RalsaVia.Tests
 		[Fact]
 		public async Task InstallInstance_ExtractsTheSignedPackageAndInstallsItsMsi_UnlicensedWithANote()
 		{
-			var product = CatalogueEntry(ApplicationItemIds.RepositoryServer);
 			string installDir = Path.Combine(root, "installed");
-			string msi = JsonConvert.SerializeObject(new
-			{
-				Property = new Dictionary<string, string> { { "ProductCode", "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}" }, { "UpgradeCode", (string)product["UpgradeCode"] },
-					{ "ProductName", (string)product["ProductName"] }, { "ProductVersion", "12.0.0.0" }, { "INSTALLDIR", installDir } },
-				Feature = new Dictionary<string, int> { { "Server", 1 } },
-				File = new Dictionary<string, string> { { "readme.txt", "Repository Server" } },
-			});
-			string manifest = JsonConvert.SerializeObject(new
-			{
-				ID = ApplicationItemIds.RepositoryServer, Name = (string)product["ProductName"], Version = "12.0.0.0", InstallerFile = "RepositoryServer.msi",
-				PackageType = "LFMsi", PackageTypeVersion = 2, Preambles = new[] { new { PreambleType = "GetLicense" } },
-			});
-			string package = MakePackage(root, ApplicationItemIds.RepositoryServer, "12.0.0.0", new Dictionary<string, byte[]> { { "package.manifest", Encoding.UTF8.GetBytes(manifest) }, { "RepositoryServer.msi", Encoding.UTF8.GetBytes(msi) } });
-			Sign(root, package);
+			string package = MakeLicensedPackage(root, installDir);
 
 			var item = await DependencyInjector.GetService<IApplicationsService>().CreateItemForLocalPackage(package);
 			var instance = await RunInstance(InstallationAction.Install, item, new InstanceCreationOptions(root, null, null, true, Path.Combine(root, "temp")));
