@@ -61,7 +61,7 @@ namespace RalsaVia
             OnExtractionProgress(instanceItem.Application, 2, totalSteps, Resources.ExtractionStep_ExtractingPackage);
             if (!await ExtractPackage(instanceItem, thisLogger, source, outputPath))
             {
-                string error = Errors.ExtractionError_CantUnzip;
+                string error = string.Format(Errors.ExtractionError_CantUnzip, source);
                 OnExtractionCompleted(instanceItem, CompletedStatus.Failed, null, null, null, source, error);
                 return;
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Threading.Tasks;
 
 namespace RalsaVia
@@ -30,6 +31,12 @@ namespace RalsaVia
                 errorDataReceived = delegate { };
             }
 
+            // A package copied on Linux loses its execute bit, which Windows files do not have.
+            if (Environment.OSVersion.Platform == PlatformID.Unix && File.Exists(fileName.Trim('"')))
+            {
+                Process.Start("chmod", "+x \"" + fileName.Trim('"') + "\"").WaitForExit();
+            }
+
             // Callers quote the file name as a Windows command line would; Process quotes it itself (and Mono would not find it).
             using (Process process = new Process()
             {
@@ -43,11 +50,11 @@ namespace RalsaVia
 
         private static Task<(int ProcessId, int ExitCode)> RunProcessAsync(Process process, DataReceivedEventHandler outputDataReceived, DataReceivedEventHandler errorDataReceived)
         {
-            TaskCompletionSource<(int ProcessId, int ExitCode)> tcs = new TaskCompletionSource<(int ProcessId, int ExitCode)>();
+            TaskCompletionSource<int> tcs = new TaskCompletionSource<int>();
 
             process.Exited += (sender, args) =>
             {
-                tcs.TrySetResult((process.Id, process.ExitCode));
+                tcs.TrySetResult(process.ExitCode);
             };
 
             process.OutputDataReceived += outputDataReceived;
@@ -58,10 +65,12 @@ namespace RalsaVia
                 throw new InvalidOperationException("Could not start process: " + process);
             }
 
+            // Mono cannot always tell the ID of a process that has exited, so it is read now.
+            int processId = process.Id;
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
 
-            return tcs.Task;
+            return tcs.Task.ContinueWith(exited => (processId, exited.Result), TaskContinuationOptions.ExecuteSynchronously);
         }
     }
 }

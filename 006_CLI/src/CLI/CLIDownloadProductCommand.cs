@@ -11,7 +11,7 @@ namespace RalsaVia.CLI
 
         public CLIDownloadProductCommand() 
         {
-            _command = new Command (NoTranslation.LFGet_Command_Download_Product, Resource.DownloadProductCmdDesc);
+            _command = new Command (NoTranslation.DalneDor_Command_Download_Product, Resource.DownloadProductCmdDesc);
             _command.Add(destOption);
             _command.Add(installationCodeOption);
             _command.Add(productOption);
@@ -36,7 +36,7 @@ namespace RalsaVia.CLI
         }
         protected override InstallationAction GetInstallationActionInternal(ParseResult parseResult)
         {
-            return InstallationAction.Download;
+            return InstallationAction.DownloadOnly;
         }
         protected override InstanceCreationOptions GetInstanceCreationOptionsInternal(ParseResult parseResult, IApplicationItem applicationItem, ILFDSConfigService lfdsConfigService, string tempDir)
         {

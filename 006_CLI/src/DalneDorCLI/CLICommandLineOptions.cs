@@ -7,7 +7,7 @@ namespace RalsaVia.CLI
     {
         public bool BypassLicenseAgreement => true;
 
-        private readonly RalsaVia.Abstraction.ExecutionContext _context = RalsaVia.Abstraction.ExecutionContext.Production;
+        private readonly RalsaVia.Abstraction.ExecutionContext _context = RalsaVia.Abstraction.ExecutionContext.Prod;
 
         public ExecutionContext ReleaseFeedExecutionContext => _context;
 
@@ -25,7 +25,7 @@ namespace RalsaVia.CLI
                 switch (env.Trim().ToLower())
                 {
                     case "dev":
-                        _context = RalsaVia.Abstraction.ExecutionContext.Development;
+                        _context = RalsaVia.Abstraction.ExecutionContext.Dev;
                         break;
                     case "test":
                         _context = RalsaVia.Abstraction.ExecutionContext.Test;
@@ -34,7 +34,7 @@ namespace RalsaVia.CLI
                         _context = RalsaVia.Abstraction.ExecutionContext.Staging;
                         break;
                     case "oldprod":
-                        _context = RalsaVia.Abstraction.ExecutionContext.OldProduction;
+                        _context = RalsaVia.Abstraction.ExecutionContext.OldProd;
                         break;
                     default:
                         break;

@@ -5,18 +5,19 @@ namespace RalsaVia.CLI
 {
     internal class Program
     {
-        private static async Task Main(string[] args)
+        private static async Task<int> Main(string[] args)
         {
             Command rootCmd = new RootCommand(Resource.AppDesc);
             rootCmd.Add(new CLIDownloadProductCommand().DefineCommand());
             rootCmd.Add(new CLIInstallLocalPackageCommand().DefineCommand());
             rootCmd.Add(new CLIInstallProductCommand().DefineCommand());
             rootCmd.Add(new CLIRepairProductCommand().DefineCommand());
-            rootCmd.Add(new CLISetupLFInstallerCommand().DefineCommand());
+            // setup-installer: CLISetupLFInstallerCommand is not in the repository yet (issue "LFGet online").
+            // rootCmd.Add(new CLISetupLFInstallerCommand().DefineCommand());
             rootCmd.Add(new CLIUninstallProductCommand().DefineCommand());
 
             ParseResult parseResult = rootCmd.Parse(args);
-            await parseResult.InvokeAsync();
+            return await parseResult.InvokeAsync();
         }
     }
 }

@@ -283,7 +283,8 @@ namespace RalsaVia
                         {
                             IncrementPrereqInstallProgress(1000000);
                         }
-                        if (process.ExitCode == 3010) // restart required
+                        // restart required (Linux keeps only the low 8 bits of the exit code: 3010 arrives as 194)
+                        if (process.ExitCode == 3010 || (Environment.OSVersion.Platform == PlatformID.Unix && process.ExitCode == (3010 & 0xFF)))
                         {
                             logger.LogMessage("A restart is required to complete the install of prerequisite '" + prereqs[i].Name + "'.");
                             RebootRequiredEventArgs args = new RebootRequiredEventArgs(application, prereqs[i].Name);

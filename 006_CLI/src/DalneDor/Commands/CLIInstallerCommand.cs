@@ -41,6 +41,7 @@ namespace RalsaVia.CLI
         private bool _isCanceling;
         protected bool _applicationLogged;
         protected bool IsExtracting = false;
+        private volatile bool _succeeded;
 
         public CLIInstallerCommand()
         {
@@ -199,7 +200,7 @@ namespace RalsaVia.CLI
             var tempFolder = parseResult.GetValue<string>(this.tempFolderOption);
             if (string.IsNullOrEmpty(tempFolder))
             {
-                tempFolder = @"C:\Temp\";
+                tempFolder = PathConstants.TempFolder;
             }
 
             var fullPath = Path.GetFullPath(tempFolder);
@@ -217,7 +218,7 @@ namespace RalsaVia.CLI
             var logPath = parseResult.GetValue<string>(this.logOption);
             if (string.IsNullOrEmpty(logPath))
             {
-                var defaultLogPath = PathConstants.DalneDorLogsFolder;
+                var defaultLogPath = PathConstants.LFGetLogsFolder;
                 Console.WriteLine(logPath ?? string.Format(Resource.LogDefaultDirMsg, defaultLogPath));
 
                 logPath = defaultLogPath;
@@ -247,17 +248,17 @@ namespace RalsaVia.CLI
 
         protected ILFDSConfigService GetLFDSConfigInternal(ParseResult parseResult)
         {
-            return new CLILFDSConfigService();
+            return new LFDSConfigService();
         }
 
         protected ConfigLicensingMode GetCLILicensingMode(string? mode)
         {
             return (mode?.ToLower()?.Trim() ?? string.Empty) switch
             {
-                "file" =>  ConfigLicensingMode.LicenseFile,
-                "key" =>  ConfigLicensingMode.ActivationKey,
-                "lfds" =>  ConfigLicensingMode.LFDSServer,
-                _ =>  ConfigLicensingMode.NoValue,
+                "file" =>  ConfigLicensingMode.File,
+                "key" =>  ConfigLicensingMode.Key,
+                "lfds" =>  ConfigLicensingMode.LFDS,
+                _ =>  ConfigLicensingMode.None,
             };
         }
 
@@ -270,7 +271,7 @@ namespace RalsaVia.CLI
             return command;
         }
 
-        protected async Task HandleAsync(ParseResult parseResult)
+        protected async Task<int> HandleAsync(ParseResult parseResult)
         {
             try
             {
@@ -287,6 +288,7 @@ namespace RalsaVia.CLI
                 };
 
                 await HandleInternalAsync(parseResult);
+                return _succeeded ? 0 : 1;
             }
             catch (AggregateException ex)
             {
@@ -298,17 +300,18 @@ namespace RalsaVia.CLI
                     Console.WriteLine(string.Format(Resource.ErrorMsg, innerEx.Message));
                     Console.WriteLine();
                 }
+                return 1;
             }
             catch (Exception ex)
             {
-                Console.Write(string.Format(Resource.ErrorMsg, ex.Message));
-                return;
+                Console.WriteLine(string.Format(Resource.ErrorMsg, ex.Message));
+                return 1;
             }
         }
 
         private async Task HandleInternalAsync(ParseResult parseResult)
         {
-            RalsaViaHelper.RegisterLaserfichInstallerServices();
+            RalsaViaHelper.RegisterDalsavelInstallerServices();
 
             ILoggerService logger = GetLoggerServiceInternal(parseResult);
             DependencyInjector.RegisterService<ILoggerService, LoggerServiceAdapter>(logger);
@@ -449,32 +452,32 @@ namespace RalsaVia.CLI
 
             switch (e.Message.MessageType)
             {
-                case InstallationInstanceMessageType.DownloadingStarted:
+                case InstallationInstanceMessageType.InstallLog_DownloadStarted:
                     Console.WriteLine();
                     this.LogOutput(Resource.DownloadStartedMsg);
                     IsExtracting = false;
                     break;
-                case InstallationInstanceMessageType.DownloadingSucceeded:
+                case InstallationInstanceMessageType.InstallLog_DownloadFinished:
                     Console.WriteLine();
                     this.LogOutput(Resource.DownloadSuccessedMsg);
                     break;
-                case InstallationInstanceMessageType.DownloadingFailed:
+                case InstallationInstanceMessageType.InstallLog_DownloadFailed:
                     Console.WriteLine();
                     this.LogOutput(Resource.DownloadFailedMsg);
                     break;
-                case InstallationInstanceMessageType.DownloadingCanceled:
+                case InstallationInstanceMessageType.InstallLog_DownloadCanceled:
                     Console.WriteLine();
                     this.LogOutput(Resource.DownloadCanceledMsg);
                     break;
-                case InstallationInstanceMessageType.ExtractionStarted:
+                case InstallationInstanceMessageType.InstallLog_ExtractingStarted:
                     IsExtracting = true;
                     break;
-                case InstallationInstanceMessageType.ExtractionFailed:
+                case InstallationInstanceMessageType.InstallLog_ExtractingFailed:
                     Console.WriteLine();
                     this.LogOutput(Resource.ExtractionFailedMsg);
                     IsExtracting = false;
                     break;
-                case InstallationInstanceMessageType.ExtractionCanceled:
+                case InstallationInstanceMessageType.InstallLog_ExtractingCanceled:
                     Console.WriteLine();
                     this.LogOutput(Resource.ExtractionCanceled);
                     break;
@@ -482,7 +485,7 @@ namespace RalsaVia.CLI
                     break;
             }
 
-            if (e.Message.MessageType == InstallationInstanceMessageType.InstallationStarted)
+            if (e.Message.MessageType == InstallationInstanceMessageType.InstallLog_ActionStarted)
             {
                 Console.WriteLine();
                 switch (e.Message.Action)
@@ -503,7 +506,7 @@ namespace RalsaVia.CLI
                         break;
                 }
             }
-            else if (e.Message.MessageType == InstallationInstanceMessageType.InstallationSucceeded)
+            else if (e.Message.MessageType == InstallationInstanceMessageType.InstallLog_ActionFinished)
             {
                 Console.WriteLine();
                 switch (e.Message.Action)
@@ -521,7 +524,7 @@ namespace RalsaVia.CLI
                         break;
                 }
             }
-            else if (e.Message.MessageType == InstallationInstanceMessageType.InstallationCanceled)
+            else if (e.Message.MessageType == InstallationInstanceMessageType.InstallLog_ActionCanceled)
             {
                 Console.WriteLine();
                 switch (e.Message.Action)
@@ -539,7 +542,7 @@ namespace RalsaVia.CLI
                         break;
                 }
             }
-            else if (e.Message.MessageType == InstallationInstanceMessageType.InstallationFailed)
+            else if (e.Message.MessageType == InstallationInstanceMessageType.InstallLog_ActionFailed)
             {
                 Console.WriteLine();
                 switch (e.Message.Action)
@@ -560,6 +563,7 @@ namespace RalsaVia.CLI
 
             if (IsApplicationFinalStatus(e.Message.Action, e.Message.MessageType))
             {
+                _succeeded = e.Message.MessageType == InstallationInstanceMessageType.InstallLog_ActionFinished || e.Message.MessageType == InstallationInstanceMessageType.InstallLog_DownloadFinished;
                 if (!string.IsNullOrEmpty(e.Message.FailureReason))
                 {
                     Console.WriteLine("\r\n" + e.Message.FailureReason);
@@ -602,7 +606,7 @@ namespace RalsaVia.CLI
             }
 
             var progress = (e.Item.Progress * 100 / e.Item.ProgressMaximum);
-            if (progress > 0 && e.Item.Status != InstallationInstanceItemStatus.Waiting)
+            if (progress > 0 && e.Item.Status != InstallationInstanceItemStatus.NotStarted)
             {
                 LogOutput(DetectItemAction(e.Item), progress);
             }
@@ -655,7 +659,7 @@ namespace RalsaVia.CLI
             return item.Status switch
             {
                 InstallationInstanceItemStatus.Downloading => Resource.DownloadingMsg,
-                InstallationInstanceItemStatus.Extracting => item.Action switch
+                InstallationInstanceItemStatus.ActionPreparing => item.Action switch
                 {
                     InstallationAction.Install => Resource.InstallingMsg,
                     InstallationAction.Repair => Resource.RepairingMsg,
@@ -708,14 +712,14 @@ namespace RalsaVia.CLI
         public static void Validate(ApplicationConfig config, bool isOffline = false)
         {
             List<Exception> exceptions = new List<Exception>();
-            if (config.LicensingMode == ConfigLicensingMode.LicenseFile)
+            if (config.LicensingMode == ConfigLicensingMode.File)
             {
                 if (string.IsNullOrEmpty(config.LicensePath) || !File.Exists(config.LicensePath))
                 {
                     exceptions.Add(new ArgumentException(Resource.InvalidLicensePath));
                 }
             }
-            else if (config.LicensingMode == ConfigLicensingMode.ActivationKey)
+            else if (config.LicensingMode == ConfigLicensingMode.Key)
             {
                 if (isOffline)
                 {
@@ -726,7 +730,7 @@ namespace RalsaVia.CLI
                     exceptions.Add(new ArgumentException(Resource.RequiredActivationKey));
                 }
             }
-            else if (config.LicensingMode == ConfigLicensingMode.LFDSServer)
+            else if (config.LicensingMode == ConfigLicensingMode.LFDS)
             {
                 if (string.IsNullOrEmpty(config.LicenseServer))
                 {
@@ -790,15 +794,15 @@ namespace RalsaVia.CLI
         {
             return type switch
             {
-                InstallationInstanceMessageType.DownloadingSucceeded when action == InstallationAction.Copy => true,
-                InstallationInstanceMessageType.DownloadingFailed => true,
-                InstallationInstanceMessageType.DownloadingCanceled => true,
-                InstallationInstanceMessageType.ExtractionFailed => true,
-                InstallationInstanceMessageType.InstallationSucceeded => true,
-                InstallationInstanceMessageType.InstallationFailed => true,
-                InstallationInstanceMessageType.InstallationCanceled => true,
-                InstallationInstanceMessageType.InstallationBlocked => true,
-                InstallationInstanceMessageType.ExtractionCanceled => true,
+                InstallationInstanceMessageType.InstallLog_DownloadFinished when action == InstallationAction.DownloadOnly => true,
+                InstallationInstanceMessageType.InstallLog_DownloadFailed => true,
+                InstallationInstanceMessageType.InstallLog_DownloadCanceled => true,
+                InstallationInstanceMessageType.InstallLog_ExtractingFailed => true,
+                InstallationInstanceMessageType.InstallLog_ActionFinished => true,
+                InstallationInstanceMessageType.InstallLog_ActionFailed => true,
+                InstallationInstanceMessageType.InstallLog_ActionCanceled => true,
+                InstallationInstanceMessageType.InstallLog_ActionSkipped => true,
+                InstallationInstanceMessageType.InstallLog_ExtractingCanceled => true,
                 _ => false,
             };
         }

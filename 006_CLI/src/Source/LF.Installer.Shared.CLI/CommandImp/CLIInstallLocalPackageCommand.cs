@@ -94,19 +94,19 @@ namespace RalsaVia.CLI
             };
             AddCustomLocationFromCentralConfig(applicationConfig);
             ShowCustomLocation(applicationItem, applicationConfig);
-            Validate(applicationConfig, ignoreLicenseKey: true);
+            Validate(applicationConfig, isOffline: true);
             items.Add(applicationItem.ProductID, applicationConfig);
             return new InstanceCreationOptions(
-                pheValue: string.Empty,
-                plaintextCentralConfig: plaintextCentralConfig,
-                items: items,
-                useLocalPackage: true,
-                tempDir: tempDir);
+                downloadPath: string.Empty,
+                centralConfigFile: plaintextCentralConfig,
+                configuration: items,
+                isLocalPackage: true,
+                tempPath: tempDir);
         }
 
         protected override IAPIKeyService GetAPIKeyServiceInternal(ParseResult parseResult)
         {
-            return new CLIAPIKeyService(useLocalPackage: true, InstallationCode: null);
+            return new CLIAPIKeyService(offline: true, apiKey: null);
         }
 
         protected override Task ReleaseResources()
@@ -117,7 +117,7 @@ namespace RalsaVia.CLI
         protected override void DownloadInstallServiceItemChangedInternal(object sender, InstallationInstanceItemChangedEventArgs e)
         {
             var item = e.Item;
-            if (item is null || item.Status != InstallationInstanceItemStatus.Running)
+            if (item is null || item.Status != InstallationInstanceItemStatus.Actioning)
             {
                 base.DownloadInstallServiceItemChangedInternal(sender, e);
             }

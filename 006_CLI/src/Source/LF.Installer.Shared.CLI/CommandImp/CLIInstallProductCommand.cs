@@ -85,20 +85,20 @@ namespace RalsaVia.CLI
             };
             AddCustomLocationFromCentralConfig(applicationConfig);
             ShowCustomLocation(applicationItem, applicationConfig);
-            Validate(applicationConfig,ignoreLicenseKey:false);
+            Validate(applicationConfig, isOffline: false);
             items.Add(productId, applicationConfig);
             return new InstanceCreationOptions(
-                pheValue: string.Empty,
-                plaintextCentralConfig: plaintextCentralConfig,
-                items: items,
-                useLocalPackage: false,
-                tempDir: tempDir);
+                downloadPath: string.Empty,
+                centralConfigFile: plaintextCentralConfig,
+                configuration: items,
+                isLocalPackage: false,
+                tempPath: tempDir);
         }
 
         protected override IAPIKeyService GetAPIKeyServiceInternal(ParseResult parseResult)
         {
             var installationCode = parseResult.GetValue<string>(installationCodeOption)?.Trim() ?? string.Empty;
-            return new CLIAPIKeyService(useLocalPackage: false, InstallationCode: installationCode);
+            return new CLIAPIKeyService(offline: false, apiKey: installationCode);
         }
 
         protected override Task ReleaseResources()

@@ -55,7 +55,7 @@ namespace RalsaVia.CLI
         protected override IAPIKeyService GetAPIKeyServiceInternal(ParseResult parseResult)
         {
             string installationCode = string.Empty;
-            return new CLIAPIKeyService(useLocalPackage: true, installationCode);
+            return new CLIAPIKeyService(offline: true, installationCode);
         }
 
         protected override ICommandLineOptions GetCommandLineOptionsInternal(ParseResult parseResult)
@@ -78,11 +78,11 @@ namespace RalsaVia.CLI
             };
             items.Add(productId, applicationConfig);
             return new InstanceCreationOptions(
-                pheValue: string.Empty,
-                plaintextCentralConfig: string.Empty,
-                items: items,
-                useLocalPackage: false,
-                tempDir: tempDir);
+                downloadPath: string.Empty,
+                centralConfigFile: string.Empty,
+                configuration: items,
+                isLocalPackage: false,
+                tempPath: tempDir);
         }
 
         protected override Task ReleaseResources()

@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography;
+using Newtonsoft.Json;
+
+namespace LFGet.Tests
+{
+    /// <summary>
+    /// Builds a local package "&lt;ProductId&gt; &lt;Version&gt;.exe" the way the engine expects one: a 7-Zip self-extractor for Linux
+    /// (p7zip-full's 7zCon.sfx followed by a 7z archive) holding package.manifest and the product's ".msi" (a JSON file of
+    /// tables for the Windows Installer stand-in).
+    /// </summary>
+    internal static class TestPackage
+    {
+        public const string ProductId = "AssessmentTool";
+        public const string ProductName = "LFGet test product";
+        public const string UpgradeCode = "{D606CD2B-BBAC-5973-B844-CE1873EFF53E}";
+        private const string Sfx = "/usr/lib/p7zip/7zCon.sfx";
+
+        public static string Create(string folder, string version, string installDir, object[] prereqs = null)
+        {
+            string content = Path.Combine(folder, "content");
+            Directory.CreateDirectory(content);
+            string msi = ProductId + ".msi";
+            File.WriteAllText(Path.Combine(content, "package.manifest"), JsonConvert.SerializeObject(new
+            {
+                ID = ProductId,
+                Name = ProductName,
+                Version = version,
+                InstallerFile = msi,
+                PackageType = "LFMsi",
+                PackageTypeVersion = 1,
+                LaunchUnattended = true,
+                RequiresElevation = false,
+                Prereqs = prereqs ?? new object[0],
+                Preambles = new object[0],
+            }));
+            File.WriteAllText(Path.Combine(content, msi), JsonConvert.SerializeObject(new
+            {
+                Property = new Dictionary<string, string>
+                {
+                    ["ProductCode"] = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}",
+                    ["UpgradeCode"] = UpgradeCode,
+                    ["ProductName"] = ProductName,
+                    ["ProductVersion"] = version,
+                    ["ALLUSERS"] = "1",
+                    ["INSTALLDIR"] = installDir,
+                },
+                Feature = new Dictionary<string, int> { ["Main"] = 1 },
+                File = new Dictionary<string, string> { ["readme.txt"] = ProductName + " " + version },
+            }));
+
+            string archive = Path.Combine(folder, "content.7z");
+            Exec("7z", "a -bd -y \"" + archive + "\" .", content);
+            string package = Path.Combine(folder, ProductId + " " + version + ".exe");
+            using (var output = File.Create(package))
+            {
+                foreach (var part in new[] { Sfx, archive })
+                {
+                    using (var input = File.OpenRead(part))
+                    {
+                        input.CopyTo(output);
+                    }
+                }
+            }
+            Exec("chmod", "+x \"" + package + "\"", folder);
+            return package;
+        }
+
+        /// <summary>Lists the package in the Authenticode stand-in's trust catalogue as signed by the maker.</summary>
+        public static void Sign(string package, string catalog)
+        {
+            using (var sha256 = SHA256.Create())
+            using (var stream = File.OpenRead(package))
+            {
+                File.AppendAllText(catalog, BitConverter.ToString(sha256.ComputeHash(stream)).Replace("-", "") + " CN=Obnevio Inc., O=Obnevio Inc., C=US\n");
+            }
+        }
+
+        private static void Exec(string file, string arguments, string workingDirectory)
+        {
+            var psi = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = workingDirectory };
+            using (var process = Process.Start(psi))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                {
+                    throw new InvalidOperationException(file + " " + arguments + " failed: " + output);
+                }
+            }
+        }
+    }
+}
