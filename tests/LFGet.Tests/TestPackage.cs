@@ -52,9 +52,22 @@ namespace LFGet.Tests
                 File = new Dictionary<string, string> { ["readme.txt"] = ProductName + " " + version },
             }));
 
-            string archive = Path.Combine(folder, "content.7z");
+            return SelfExtractor(content, Path.Combine(folder, ProductId + " " + version + ".exe"));
+        }
+
+        /// <summary>The installer's plugins archive as the support site serves it: "DistributionPortalPlugins &lt;Version&gt;.exe" holding LFGet/plugin.txt.</summary>
+        public static string CreatePluginsArchive(string folder, string version)
+        {
+            string content = Path.Combine(folder, "plugins", "LFGet");
+            Directory.CreateDirectory(content);
+            File.WriteAllText(Path.Combine(content, "plugin.txt"), "plugins " + version);
+            return SelfExtractor(Path.GetDirectoryName(content), Path.Combine(folder, "DistributionPortalPlugins " + version + ".exe"));
+        }
+
+        private static string SelfExtractor(string content, string package)
+        {
+            string archive = content + ".7z";
             Exec("7z", "a -bd -y \"" + archive + "\" .", content);
-            string package = Path.Combine(folder, ProductId + " " + version + ".exe");
             using (var output = File.Create(package))
             {
                 foreach (var part in new[] { Sfx, archive })
@@ -65,7 +78,7 @@ namespace LFGet.Tests
                     }
                 }
             }
-            Exec("chmod", "+x \"" + package + "\"", folder);
+            Exec("chmod", "+x \"" + package + "\"", content);
             return package;
         }
 

@@ -12,8 +12,7 @@ namespace RalsaVia.CLI
             rootCmd.Add(new CLIInstallLocalPackageCommand().DefineCommand());
             rootCmd.Add(new CLIInstallProductCommand().DefineCommand());
             rootCmd.Add(new CLIRepairProductCommand().DefineCommand());
-            // setup-installer: CLISetupLFInstallerCommand is not in the repository yet (issue "LFGet online").
-            // rootCmd.Add(new CLISetupLFInstallerCommand().DefineCommand());
+            rootCmd.Add(new CLISetupLFInstallerCommand().DefineCommand());
             rootCmd.Add(new CLIUninstallProductCommand().DefineCommand());
 
             ParseResult parseResult = rootCmd.Parse(args);

@@ -41,7 +41,7 @@ namespace RalsaVia.CLI
         private bool _isCanceling;
         protected bool _applicationLogged;
         protected bool IsExtracting = false;
-        private volatile bool _succeeded;
+        protected volatile bool _succeeded;
 
         public CLIInstallerCommand()
         {
