@@ -22,7 +22,7 @@ namespace RalsaVia.WebUI
 
             if (ValidateEnum(request.LicensingMode, out LicensingMode licenseMode))
             {
-                if (licenseMode == LicensingMode.ApplicationLevelLicensing)
+                if (licenseMode == LicensingMode.UseLFDS)
                 {
                     if (string.IsNullOrEmpty(request.LFDSServer))
                     {

@@ -179,13 +179,13 @@ namespace RalsaVia.WebUI.ApiControllers
                         var contingencyInfo = _applicationService.GetContingencyInfo(product.ProductID);
                         if(contingencyInfo == null)
                         {
-                            model.LicensingMode = (int)LicensingMode.OnPremises;
+                            model.LicensingMode = (int)LicensingMode.UseManual;
                             model.ErrorMessage = Resources.Exception_Application_Not_Found;
                             configs.Add(product.ProductID, model);
                             continue;
                         }
 
-                        model.LicensingMode = (int)LicensingMode.OnPremises;
+                        model.LicensingMode = (int)LicensingMode.UseManual;
                         if (contingencyInfo.NumericProductIds?.Count() > 0)
                         {
                             model.LicensingMode = settings.LicensingMode;
@@ -193,7 +193,7 @@ namespace RalsaVia.WebUI.ApiControllers
 
                         var application = applications.FirstOrDefault(x => x.ProductID == product.ProductID);
                         model.ActivationKeys = application?.ActivationKeys;
-                        if(model.LicensingMode == (int)LicensingMode.Online && (model.ActivationKeys?.Count() ?? 0) == 0)
+                        if(model.LicensingMode == (int)LicensingMode.UseActivation && (model.ActivationKeys?.Count() ?? 0) == 0)
                         {
                             model.ErrorMessage = Resources.Exception_Product_No_ActivationKeys;
                         }
@@ -202,7 +202,7 @@ namespace RalsaVia.WebUI.ApiControllers
                     }
                 }
 
-                if (settings.LicensingMode == (int)LicensingMode.LFDSCloud)
+                if (settings.LicensingMode == (int)LicensingMode.UseLFDS)
                 {
                     var lfdsModel = new LFDSConfigViewModel();
                     lfdsModel.LFDSServer = settings.LFDSServer;
@@ -224,7 +224,7 @@ namespace RalsaVia.WebUI.ApiControllers
                     {
                         if (await service.IsConnected())
                         {
-                            foreach (var config in configs.Values.Where(x => x.LicensingMode == (int)LicensingMode.LFDSCloud))
+                            foreach (var config in configs.Values.Where(x => x.LicensingMode == (int)LicensingMode.UseLFDS))
                             {
                                 try
                                 {
@@ -267,7 +267,7 @@ namespace RalsaVia.WebUI.ApiControllers
                         {
                             lfdsModel.ErrorMessage = Resources.Exception_LFDS_Failed_To_Connect;
 
-                            foreach (var config in configs.Values.Where(x => x.LicensingMode == (int)LicensingMode.LFDSCloud))
+                            foreach (var config in configs.Values.Where(x => x.LicensingMode == (int)LicensingMode.UseLFDS))
                             {
                                 config.AvailableApplications = new List<LicensingApplication>();
                                 config.ErrorMessage = Resources.Exception_LFDS_Failed_To_Connect;
@@ -370,7 +370,7 @@ namespace RalsaVia.WebUI.ApiControllers
                 }
                 else if (request.Type == EndpointType.SuppportSiteApi)
                 {
-                    model.Endpoint = EndpointUtil.GetSupportSiteApiUrl(ExecutionContext.Production);
+                    model.Endpoint = EndpointUtil.GetSupportSiteApiUrl(ExecutionContext.Prod);
                     try
                     {
                         using (var httpClient = new HttpClient())
@@ -511,13 +511,13 @@ namespace RalsaVia.WebUI.ApiControllers
         {
             switch (_options.SupportSiteApiExecutionContext)
             {
-                case ExecutionContext.Auto:
-                case ExecutionContext.UITest:
+                case ExecutionContext.Dev:
+                case ExecutionContext.Test:
                     return @"https://preview.support.example/activationkeys/";
-                case ExecutionContext.Testing:
+                case ExecutionContext.Staging:
                     return @"https://staging.support.example/activationkeys/";
-                case ExecutionContext.Production:
-                case ExecutionContext.E2ETest:
+                case ExecutionContext.Prod:
+                case ExecutionContext.OldProd:
                     return @"https://support.example/activationkeys/";
                 default:
                     return null;

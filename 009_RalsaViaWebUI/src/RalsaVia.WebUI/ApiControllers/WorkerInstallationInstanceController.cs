@@ -114,9 +114,9 @@ namespace RalsaVia.WebUI.ApiControllers
             // calculate shoud run installer as admin
             foreach (var (app, action) in selectedApplications.Zip(installationActions, (app, action) => (App: app, Action: action)))
             {
-                if (((action == InstallationAction.New) ||
+                if (((action == InstallationAction.Repair) ||
                     (action == InstallationAction.Install) ||
-                    (action == InstallationAction.Update))
+                    (action == InstallationAction.Uninstall))
                     && app.RequiresElevation)
                 {
                     requireRunningAsAdmin = true;
@@ -271,7 +271,7 @@ namespace RalsaVia.WebUI.ApiControllers
             {
                 throw new InvalidOperationException("The instance has not created.");
             }
-            var response = await _httpClient.PostAsJsonAsync($"http://localhost:{Port}/api/installation/log", action);
+            var response = await _httpClient.PostAsJsonAsync($"http://localhost:{Port}/api/installation/{id}/action", action);
 
             return ResponseMessage(response);
         }
@@ -506,7 +506,7 @@ namespace RalsaVia.WebUI.ApiControllers
                     remainMessagesPos++;
                 }
                 // finish the installation
-                if (messages.Where(x => x.MessageType == InstallationInstanceMessageType.FinishedGlobalAction).Count() > 0)
+                if (messages.Where(x => x.MessageType == InstallationInstanceMessageType.InstallLog_AllActionsComplete).Count() > 0)
                 {
                     _instanceViewModel.IsComplete = true;
                 }

@@ -130,7 +130,7 @@ namespace RalsaVia.WebUI.ApiControllers
         {
           return Task.FromResult(RawNotFound());
         }
-        if (action.Action == InstallationInstanceAction.OpenFolder)
+        if (action.Action == InstallationInstanceAction.OpenDownloadFolder)
         {
           DependencyInjector.GetService<IInstallerService>().OpenDownloadFolder(instance.DownloadPath);
         }

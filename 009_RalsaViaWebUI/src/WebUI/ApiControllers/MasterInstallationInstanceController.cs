@@ -293,7 +293,7 @@ namespace RalsaVia.WebUI.ApiControllers
           (app, action) => (app, action)))
       {
         if (action == InstallationAction.Install
-          ||  action == InstallationAction.Update
+          ||  action == InstallationAction.Uninstall
           ||  action == InstallationAction.Repair)
         {
           if (app.RequiresElevation)

@@ -3,24 +3,18 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq.Expressions;
 using RalsaVia.Abstraction;
-using RalsaVia.Abstraction.Wix;
 using RalsaVia.Exceptions;
-using RalsaVia.WebUI.ExceptionResults;
 using RalsaVia.WebUI.Models;
 using Microsoft.Owin;
 using Newtonsoft.Json;
 using System.Linq;
-using RalsaVia.Abstraction.Msi;
-using RalsaVia.WebUI.Client;
 using System.Security.AccessControl;
 using System.Resources;
-using RalsaVia.WebUI.Resources;
+using RalsaVia.WebUI.Properties;
 using System.Diagnostics;
-using RalsaVia.WebUI.TaskRunners;
 using WixToolset.Dtf.WindowsInstaller;
 using System.Web.Http;
 using System.Threading.Tasks;
-using RalsaVia.WebUI.Configuration;
 
 namespace RalsaVia.WebUI.ApiControllers
 {
@@ -31,12 +25,16 @@ namespace RalsaVia.WebUI.ApiControllers
     {
         static List<CentralConfigurationViewModel> _centralConfigurations
             = new List<CentralConfigurationViewModel>();
+        static bool _parentCommandLineRead;
 
         /// <summary>
         /// Initialize a CentralController
         /// </summary>
         public CentralConfigurationController()
         {
+            // Web API creates a controller per request: take the parent's -file once, not once per request.
+            if (_parentCommandLineRead) return;
+            _parentCommandLineRead = true;
             var commandLineArgs = new WebUICommandLineArgs();
             int pid = commandLineArgs.GetPID();
 

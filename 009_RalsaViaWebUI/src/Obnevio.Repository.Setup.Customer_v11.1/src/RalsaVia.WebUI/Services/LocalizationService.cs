@@ -35,8 +35,8 @@ namespace RalsaVia.WebUI.Services
             string opsSuffix = string.Empty;
             switch (_options.ReleaseFeedExecutionContext)
             {
-                case ExecutionContext.Local:
-                case ExecutionContext.Alpha:
+                case ExecutionContext.Dev:
+                case ExecutionContext.Test:
                     opsSuffix = "_Dev";
                     break;
                 case ExecutionContext.Staging:

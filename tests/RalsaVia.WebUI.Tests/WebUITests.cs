@@ -1,0 +1,348 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RalsaVia.WebUI.Tests
+{
+    /// <summary>
+    /// Drives the running web UI (RalsaVia.WebUI.exe, see WebUIProcess) through its routes and /ws.
+    /// </summary>
+    public class WebUITests : IDisposable
+    {
+        private const string ProductId = "AdminHub"; // a product of the engine's release list (002 Releases resource)
+        private const string UpgradeCode = "{08FECD9D-094D-5886-8E3F-F8C5A05B4045}";
+        // The engine caches install media machine-wide (CommonApplicationData, /usr/share under Mono) by product and version:
+        // a version of its own keeps each test's package apart, and Dispose removes its cached copy.
+        private readonly string _version = "1.0." + new Random().Next(1, 65000) + ".0";
+        private WebUIProcess _webProcess;
+        private WebUIProcess _web => _webProcess ?? (_webProcess = new WebUIProcess());
+
+        public void Dispose()
+        {
+            _webProcess?.Dispose();
+            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Obnevio", "LFInstaller", "InstallMediaCache", ProductId, _version + ".exe"));
+        }
+
+        private async Task<(HttpStatusCode Status, JToken Body)> SendAsync(HttpMethod method, string route, object body = null)
+        {
+            var request = new HttpRequestMessage(method, route);
+            if (body != null) request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            var response = await _web.Http.SendAsync(request);
+            var text = await response.Content.ReadAsStringAsync();
+            return (response.StatusCode, string.IsNullOrEmpty(text) ? null : JToken.Parse(text));
+        }
+
+        /// <summary>Offline mode, manual licensing, a local release feed (with one generated, trusted package).</summary>
+        private async Task UseLocalFeedAsync(bool withPackage = true)
+        {
+            var feed = Path.Combine(_web.Root, "feed");
+            if (withPackage) CreatePackage(feed, _version, Path.Combine(_web.Root, "app"));
+            var (status, _) = await SendAsync(HttpMethod.Put, "api/application/settings", new { Offline = true, LicensingMode = 3, LocalReleaseFeed = feed });
+            Assert.Equal(HttpStatusCode.OK, status);
+        }
+
+        [Fact]
+        public async Task Root_ServesThePageAndTheLocalizationScript()
+        {
+            var page = await _web.Http.GetAsync("");
+            Assert.Equal("text/html", page.Content.Headers.ContentType.MediaType);
+            Assert.Contains("api/application", await page.Content.ReadAsStringAsync());
+
+            var script = await _web.Http.GetStringAsync("localization.js?culture=en");
+            Assert.StartsWith("var localize = (function() {", script);
+            Assert.Contains("\"Suite_Title_AdminHub\": \"Admin Hub\"", script);
+        }
+
+        [Fact]
+        public async Task ListApplications_AnswersTheLocalReleaseFeed()
+        {
+            await UseLocalFeedAsync();
+
+            var (status, body) = await SendAsync(HttpMethod.Get, "api/application");
+
+            Assert.Equal(HttpStatusCode.OK, status);
+            var app = Assert.Single(body);
+            Assert.Equal(ProductId, (string)app["ProductID"]);
+            Assert.Equal(_version, (string)app["AvailableVersion"]);
+        }
+
+        [Fact]
+        public async Task Settings_RoundTripThroughTheRegistry()
+        {
+            var feed = Path.Combine(_web.Root, "feed");
+            var (status, _) = await SendAsync(HttpMethod.Put, "api/application/settings",
+                new { Offline = true, LicensingMode = 1, LFDSServer = "lfds.test", LFDSDatabase = "db1", LocalReleaseFeed = feed });
+            var (_, settings) = await SendAsync(HttpMethod.Get, "api/application/settings");
+
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal(1, (int)settings["LicensingMode"]);
+            Assert.Equal("lfds.test", (string)settings["LFDSServer"]);
+            Assert.Equal("db1", (string)settings["LFDSDatabase"]);
+            Assert.True((bool)settings["IsOffline"]);
+            Assert.Equal(feed, (string)settings["LocalReleaseFeed"]);
+        }
+
+        [Fact]
+        public async Task UpdateSettings_WithoutApiKeyOnline_Answers400()
+        {
+            var (status, body) = await SendAsync(HttpMethod.Put, "api/application/settings", new { Offline = false, ApiKey = "", LicensingMode = 3 });
+
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal("Settings_Keyword_Api_Key", (string)body["Data"]["Keyword"]);
+        }
+
+        [Fact]
+        public async Task EndpointTest_ReachesTheConfiguredReleaseFeed()
+        {
+            _webProcess = new WebUIProcess(prepare: web => web.WriteSetting("releaseFeedUrl", $"http://localhost:{web.Port}/"));
+
+            var (status, body) = await SendAsync(HttpMethod.Put, "api/application/endpoint/test", new { Type = 0 });
+
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal($"http://localhost:{_web.Port}/", (string)body["Endpoint"]);
+            Assert.True((bool)body["IsSuccessful"], (string)body["ErrorMessage"]);
+        }
+
+        [Fact]
+        public async Task ApplicationConfig_UnknownProduct_CarriesTheResourceError()
+        {
+            await UseLocalFeedAsync(withPackage: false);
+            var (status, body) = await SendAsync(HttpMethod.Post, "api/application/config",
+                new { Products = new[] { new { ProductID = "NoSuchProduct", Version = "1.0" } } });
+
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal("The application was not found.", (string)body["Products"][0]["ErrorMessage"]);
+        }
+
+        [Fact]
+        public async Task CentralConfiguration_CreateUpdateGetDelete()
+        {
+            var file = Path.Combine(_web.Root, "central.json");
+            File.WriteAllText(file, "[{\"Id\":\"FormsSetup\",\"Services\":[{\"Name\":\"svc\",\"DisplayName\":\"Service\",\"Account\":\"a\"}]}]");
+
+            var (_, created) = await SendAsync(HttpMethod.Post, "api/centralconfiguration", new { Path = file });
+            var id = (string)created["Id"];
+            var (status, _) = await SendAsync(HttpMethod.Put, "api/centralconfiguration/" + id, new
+            {
+                Configurations = new[] { new { Id = "FormsSetup", Services = new[] { new { Name = "svc", Account = "b" } }, CustomInstallLocation = new { INSTALLDIR = "/opt/forms" } } }
+            });
+            var (_, read) = await SendAsync(HttpMethod.Get, "api/centralconfiguration/" + id);
+            await SendAsync(HttpMethod.Delete, "api/centralconfiguration/" + id);
+            var (_, list) = await SendAsync(HttpMethod.Get, "api/centralconfiguration");
+
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal("b", (string)read["Configurations"][0]["Services"][0]["Account"]);
+            Assert.Equal("/opt/forms", (string)JArray.Parse(File.ReadAllText(file))[0]["CustomInstallLocation"]["INSTALLDIR"]);
+            Assert.Empty(list);
+        }
+
+        [Fact]
+        public async Task CentralConfiguration_InvalidCustomInstallLocation_Answers400()
+        {
+            var (_, created) = await SendAsync(HttpMethod.Post, "api/centralconfiguration", new { Path = Path.Combine(_web.Root, "new.json") });
+
+            var (status, body) = await SendAsync(HttpMethod.Put, "api/centralconfiguration/" + (string)created["Id"], new
+            {
+                Configurations = new[] { new { Id = "FormsSetup", CustomInstallLocation = new { INSTALLDIR = "relative/path" } } }
+            });
+
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal("Forms", (string)body["Data"]["Product"]);
+        }
+
+        [Fact]
+        public async Task CentralConfiguration_TakesTheParentsFileOnce()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "central-" + Guid.NewGuid().ToString("N") + ".json");
+            _webProcess = new WebUIProcess("-file \"" + file + "\"");
+
+            await SendAsync(HttpMethod.Get, "api/centralconfiguration");
+            var (_, list) = await SendAsync(HttpMethod.Get, "api/centralconfiguration");
+
+            var entry = Assert.Single(list);
+            Assert.Equal(file, (string)entry["Path"]);
+            Assert.True((bool)entry["OpenFromExternal"]);
+        }
+
+        [Fact]
+        public async Task LaunchConfigHub_StartsTheInstalledConfigHubWithPidAndFile()
+        {
+            var hub = Path.Combine(_web.Root, "hub");
+            Directory.CreateDirectory(hub);
+            var exe = Path.Combine(hub, "DistributionPortalCentralConfig.exe");
+            File.WriteAllText(exe, $"#!/bin/sh\necho \"$@\" > \"{hub}/args.txt\"\n");
+            Process.Start("chmod", $"+x \"{exe}\"").WaitForExit();
+            File.WriteAllText(Path.Combine(_web.Root, "msi-products.json"), JsonConvert.SerializeObject(new[]
+            {
+                new { ProductCode = "{" + Guid.NewGuid() + "}", UpgradeCode = "{AA2F6572-454D-429E-A06F-B3A3FF5278D7}", ProductName = "Config Hub", ProductVersion = "1.0.0.0", InstallLocation = hub }
+            }));
+
+            using (var ws = await _web.ConnectAsync())
+            {
+                await WebUIProcess.SendAsync(ws, new JObject { ["CommandType"] = "RalsaVia.WebUI.Services.LaunchConfigHubCommand", ["Id"] = 7, ["CentralConfigFile"] = "/data/central.json" });
+                var reply = await WebUIProcess.ReceiveAsync(ws, "LaunchCentralConfigResult");
+                Assert.Null((string)reply["Payload"]["ErrorMessage"]);
+            }
+            var args = Path.Combine(hub, "args.txt");
+            for (int i = 0; i < 100 && !File.Exists(args); i++) await Task.Delay(100);
+            Assert.Equal($"-pid {_web.ParentId} -file /data/central.json", File.ReadAllText(args).Trim());
+        }
+
+        [Fact]
+        public async Task BrowseLocation_AnswersTheFolderChosenInTheDialog()
+        {
+            using (var ws = await _web.ConnectAsync())
+            {
+                await WebUIProcess.SendAsync(ws, new JObject
+                {
+                    ["CommandType"] = "RalsaVia.WebUI.Services.BrowseLocationCommand", ["Id"] = 5, ["Description"] = "Pick", ["DefaultLocation"] = Path.Combine(_web.Root, "missing", "sub"),
+                });
+                _web.XDoTool("search --sync --name \"^Browse For Folder$\" sleep 1 windowfocus key Return");
+
+                var reply = await WebUIProcess.ReceiveAsync(ws, "SetLocation");
+                Assert.Equal(_web.Root, (string)reply["Payload"]["Path"]); // the nearest existing folder of the default
+            }
+            Assert.False(_web.Host.WaitForExit(3000)); // the dialog thread's Application.ExitThread must not end the web UI
+        }
+
+        [Fact]
+        public async Task Ping_Echoes()
+        {
+            using (var ws = await _web.ConnectAsync())
+            {
+                await WebUIProcess.SendAsync(ws, new JObject { ["CommandType"] = "RalsaVia.WebUI.Services.PingCommand", ["Ticks"] = 1 });
+                var reply = await WebUIProcess.ReceiveAsync(ws, "Ping");
+                Assert.True((long)reply["Payload"]["Ticks"] > 1);
+            }
+        }
+
+        [Fact]
+        public async Task InstallationInstance_InstallsTheLocalPackageAndReportsOnTheWebSocket()
+        {
+            await UseLocalFeedAsync();
+            using (var ws = await _web.ConnectAsync())
+            {
+                var (_, instance) = await SendAsync(HttpMethod.Post, "api/installationinstance",
+                    new { Products = new[] { new { ProductID = ProductId, Action = 0 } } });
+                var id = (string)instance["Id"];
+                var (status, _) = await SendAsync(HttpMethod.Post, $"api/installationinstance/{id}/continue",
+                    new { DownloadPath = (string)null, CentralConfigFile = (string)null, Configuration = new { } });
+                Assert.Equal(HttpStatusCode.OK, status);
+
+                JObject message;
+                do
+                {
+                    message = await WebUIProcess.ReceiveAsync(ws, "InstallationLog", 180);
+                } while ((int)message["Payload"]["MessageType"] != 12); // InstallLog_AllActionsComplete
+
+                var (_, done) = await SendAsync(HttpMethod.Get, "api/installationinstance/" + id);
+                Assert.True((bool)done["IsComplete"]);
+                Assert.Null((string)done["Items"][0]["FailureReason"]);
+                Assert.Contains("Obnevio Admin Hub", File.ReadAllText(Path.Combine(_web.Root, "msi-products.json")));
+            }
+        }
+
+        [Fact]
+        public async Task DeleteInstallationInstance_RemovesIt()
+        {
+            await UseLocalFeedAsync();
+            var (_, instance) = await SendAsync(HttpMethod.Post, "api/installationinstance",
+                new { Products = new[] { new { ProductID = ProductId, Action = 0 } } });
+            var route = "api/installationinstance/" + (string)instance["Id"];
+
+            var (deleted, _) = await SendAsync(HttpMethod.Delete, route);
+            var (status, _) = await SendAsync(HttpMethod.Get, route);
+            var (_, list) = await SendAsync(HttpMethod.Get, "api/installationinstance");
+
+            Assert.Equal(HttpStatusCode.OK, deleted);
+            Assert.Equal(HttpStatusCode.NotFound, status);
+            Assert.Empty(list);
+        }
+
+        [Fact]
+        public async Task CloseDialogAction_EndsTheWebUI()
+        {
+            await UseLocalFeedAsync();
+            var (_, instance) = await SendAsync(HttpMethod.Post, "api/installationinstance",
+                new { Products = new[] { new { ProductID = ProductId, Action = 0 } } });
+
+            await SendAsync(HttpMethod.Post, $"api/installationinstance/{(string)instance["Id"]}/action", new { Action = 1 });
+
+            Assert.True(_web.Host.WaitForExit(20000));
+            Assert.Equal(0, _web.Host.ExitCode);
+        }
+
+        [Fact]
+        public async Task RestartPortalCommand_EndsWithPortalRestart()
+        {
+            using (var ws = await _web.ConnectAsync())
+            {
+                await WebUIProcess.SendAsync(ws, new JObject { ["CommandType"] = "RalsaVia.WebUI.Services.RestartPortalCommand" });
+
+                Assert.True(_web.Host.WaitForExit(20000));
+                Assert.Equal(100005 & 0xFF, _web.Host.ExitCode); // WebUIProcessExitCodes.PortalRestart, 8 bits on Linux
+            }
+        }
+
+        [Fact]
+        public void ParentExit_EndsTheWebUI()
+        {
+            Assert.True(_web.EndParent());
+            Assert.Equal(0, _web.Host.ExitCode);
+        }
+
+        /// <summary>
+        /// A local package "&lt;ProductId&gt; &lt;Version&gt;.exe" as the engine takes one: a 7-Zip self-extractor (p7zip's
+        /// 7zCon.sfx + a 7z archive) of package.manifest and an ".msi" for the Windows Installer stand-in; its hash goes into
+        /// the trust catalogue of the Authenticode stand-in as Obnevio's.
+        /// </summary>
+        private string CreatePackage(string folder, string version, string installDir)
+        {
+            var content = Path.Combine(_web.Root, "content");
+            Directory.CreateDirectory(content);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(content, "package.manifest"), JsonConvert.SerializeObject(new
+            {
+                ID = ProductId, Name = "Obnevio Admin Hub", Version = version, InstallerFile = ProductId + ".msi", PackageType = "LFMsi",
+                PackageTypeVersion = 2, LaunchUnattended = true, RequiresElevation = false, Prereqs = new object[0], Preambles = new object[0],
+            }));
+            File.WriteAllText(Path.Combine(content, ProductId + ".msi"), JsonConvert.SerializeObject(new
+            {
+                Property = new Dictionary<string, string>
+                {
+                    ["ProductCode"] = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}", ["UpgradeCode"] = UpgradeCode,
+                    ["ProductName"] = "Obnevio Admin Hub", ["ProductVersion"] = version, ["ALLUSERS"] = "1", ["INSTALLDIR"] = installDir,
+                },
+                Feature = new Dictionary<string, int> { ["Main"] = 1 },
+                File = new Dictionary<string, string> { ["readme.txt"] = "Admin Hub " + version },
+            }));
+            var archive = Path.Combine(_web.Root, "content.7z");
+            using (var zip = Process.Start(new ProcessStartInfo("7z", $"a -bd -y \"{archive}\" .") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = content }))
+            {
+                zip.StandardOutput.ReadToEnd();
+                zip.WaitForExit();
+            }
+            var package = Path.Combine(folder, $"{ProductId} {version}.exe");
+            File.WriteAllBytes(package, File.ReadAllBytes("/usr/lib/p7zip/7zCon.sfx").Concat(File.ReadAllBytes(archive)).ToArray());
+            Process.Start("chmod", $"+x \"{package}\"").WaitForExit();
+
+            using (var sha = SHA256.Create())
+            {
+                File.AppendAllText(_web.TrustCatalog, BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(package))).Replace("-", "") + " CN=Obnevio Inc., O=Obnevio Inc., C=US\n");
+            }
+            return package;
+        }
+    }
+}
