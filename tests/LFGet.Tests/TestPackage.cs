@@ -19,14 +19,17 @@ namespace LFGet.Tests
         public const string UpgradeCode = "{D606CD2B-BBAC-5973-B844-CE1873EFF53E}";
         private const string Sfx = "/usr/lib/p7zip/7zCon.sfx";
 
-        public static string Create(string folder, string version, string installDir, object[] prereqs = null)
+        /// <param name="productId">another product of the release list, with its <paramref name="upgradeCode"/></param>
+        /// <param name="preambles">the package's preambles, e.g. GetLicense</param>
+        public static string Create(string folder, string version, string installDir, object[] prereqs = null,
+            string productId = ProductId, string upgradeCode = UpgradeCode, object[] preambles = null)
         {
             string content = Path.Combine(folder, "content");
             Directory.CreateDirectory(content);
-            string msi = ProductId + ".msi";
+            string msi = productId + ".msi";
             File.WriteAllText(Path.Combine(content, "package.manifest"), JsonConvert.SerializeObject(new
             {
-                ID = ProductId,
+                ID = productId,
                 Name = ProductName,
                 Version = version,
                 InstallerFile = msi,
@@ -35,14 +38,14 @@ namespace LFGet.Tests
                 LaunchUnattended = true,
                 RequiresElevation = false,
                 Prereqs = prereqs ?? new object[0],
-                Preambles = new object[0],
+                Preambles = preambles ?? new object[0],
             }));
             File.WriteAllText(Path.Combine(content, msi), JsonConvert.SerializeObject(new
             {
                 Property = new Dictionary<string, string>
                 {
                     ["ProductCode"] = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}",
-                    ["UpgradeCode"] = UpgradeCode,
+                    ["UpgradeCode"] = upgradeCode,
                     ["ProductName"] = ProductName,
                     ["ProductVersion"] = version,
                     ["ALLUSERS"] = "1",
@@ -52,7 +55,7 @@ namespace LFGet.Tests
                 File = new Dictionary<string, string> { ["readme.txt"] = ProductName + " " + version },
             }));
 
-            return SelfExtractor(content, Path.Combine(folder, ProductId + " " + version + ".exe"));
+            return SelfExtractor(content, Path.Combine(folder, productId + " " + version + ".exe"));
         }
 
         /// <summary>The installer's plugins archive as the support site serves it: "DistributionPortalPlugins &lt;Version&gt;.exe" holding LFGet/plugin.txt.</summary>

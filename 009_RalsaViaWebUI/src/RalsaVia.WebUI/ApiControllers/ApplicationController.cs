@@ -300,7 +300,7 @@ namespace RalsaVia.WebUI.ApiControllers
 
                 var model = new LicensingApplicationInstance();
 
-                using (var service = new LFDSService(registerRequest.LFDSServer, registerRequest.LFDSDatabase, true))
+                using (var service = new LFDSService(registerRequest.LFDSServer, registerRequest.LFDSDatabase, _lfdsConfigService.GetConnectionInfo().UseSSL))
                 {
                     if (await service.IsConnected())
                     {
