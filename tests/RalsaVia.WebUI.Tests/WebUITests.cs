@@ -303,6 +303,105 @@ namespace RalsaVia.WebUI.Tests
             Assert.Equal(0, _web.Host.ExitCode);
         }
 
+        // Not root, so not elevated: AdminHub requires elevation (engine release list), so the instance goes to a worker.
+        private const string NonElevatedUser = "nobody:nogroup";
+
+        [Fact]
+        public async Task InstallationInstanceNeedingElevation_RunsInAWorkerAndReportsOnTheMastersWebSocket()
+        {
+            _webProcess = new WebUIProcess(user: NonElevatedUser);
+            await UseLocalFeedAsync();
+            using (var ws = await _web.ConnectAsync())
+            {
+                var id = await CreateWorkerInstanceAsync();
+                var worker = FindWorker(id);
+                var (status, _) = await SendAsync(HttpMethod.Post, $"api/installationinstance/{id}/continue",
+                    new { DownloadPath = (string)null, CentralConfigFile = (string)null, Configuration = new { } });
+                Assert.Equal(HttpStatusCode.OK, status);
+
+                JObject message;
+                do
+                {
+                    message = await WebUIProcess.ReceiveAsync(ws, "InstallationLog", 180); // relayed from the worker's /ws
+                } while ((int)message["Payload"]["MessageType"] != 12); // InstallLog_AllActionsComplete
+
+                var (_, done) = await SendAsync(HttpMethod.Get, "api/installationinstance/" + id);
+                Assert.True((bool)done["IsComplete"]);
+                Assert.Null((string)done["Items"][0]["FailureReason"]);
+                Assert.Contains("Obnevio Admin Hub", File.ReadAllText(Path.Combine(_web.Root, "msi-products.json")));
+                var (deleted, _) = await SendAsync(HttpMethod.Delete, "api/installationinstance/" + id);
+                Assert.Equal(HttpStatusCode.OK, deleted);
+                Assert.True(HasExited(worker));
+            }
+        }
+
+        [Fact]
+        public async Task InstallationInstanceNeedingElevation_CancelAndDeleteReachTheWorker()
+        {
+            _webProcess = new WebUIProcess(user: NonElevatedUser);
+            await UseLocalFeedAsync();
+            var id = await CreateWorkerInstanceAsync();
+            var worker = FindWorker(id);
+
+            var (canceled, _) = await SendAsync(HttpMethod.Post, $"api/installationinstance/{id}/cancel", new { Items = (object)null });
+            var (_, instance) = await SendAsync(HttpMethod.Get, "api/installationinstance/" + id);
+            var (deleted, _) = await SendAsync(HttpMethod.Delete, "api/installationinstance/" + id);
+
+            Assert.Equal(HttpStatusCode.OK, canceled);
+            Assert.True((bool)instance["Items"][0]["IsCanceling"]);
+            Assert.Equal(HttpStatusCode.OK, deleted);
+            Assert.True(HasExited(worker)); // its instance is gone
+            Assert.Equal(HttpStatusCode.NotFound, (await SendAsync(HttpMethod.Get, "api/installationinstance/" + id)).Status);
+        }
+
+        [Fact]
+        public void Worker_WithoutItsDataFile_ExitsWithErrorReadingDataFile()
+        {
+            var home = Path.Combine(Path.GetTempPath(), "webui-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RalsaVia.WebUI.exe");
+            var psi = new ProcessStartInfo("xvfb-run", $"-a mono \"{exe}\" -port:0 -pid:{Process.GetCurrentProcess().Id} -instance:{Guid.NewGuid()}") { UseShellExecute = false };
+            psi.EnvironmentVariables["HOME"] = home;
+            using (var worker = Process.Start(psi))
+            {
+                Assert.True(worker.WaitForExit(60000));
+                Assert.Equal(100001 & 0xFF, worker.ExitCode); // WebUIProcessExitCodes.ErrorReadingDataFile, 8 bits on Linux
+            }
+            Directory.Delete(home, true);
+        }
+
+        /// <summary>A new instance of ProductId, once the master's worker answers for it.</summary>
+        private async Task<string> CreateWorkerInstanceAsync()
+        {
+            var (_, instance) = await SendAsync(HttpMethod.Post, "api/installationinstance",
+                new { Products = new[] { new { ProductID = ProductId, Action = 0 } } });
+            var id = (string)instance["Id"];
+            for (int i = 0; i < 120; i++)
+            {
+                var (status, body) = await SendAsync(HttpMethod.Get, "api/installationinstance/" + id);
+                if (status == HttpStatusCode.OK && (bool)body["Created"] && body["Items"].Any()) return id; // the worker's instance
+                await Task.Delay(500);
+            }
+            throw new InvalidOperationException("No worker answered: " + _web.Output);
+        }
+
+        /// <summary>Whether the process ends within 20 s (Mono's WaitForExit does not wait for a process it did not start).</summary>
+        private static bool HasExited(Process process)
+        {
+            for (int i = 0; i < 200 && !process.HasExited; i++) System.Threading.Thread.Sleep(100);
+            return process.HasExited;
+        }
+
+        /// <summary>The worker process of an instance (RalsaVia.WebUI.exe ... -instance:ID).</summary>
+        private static Process FindWorker(string id)
+        {
+            return Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(d => d.All(char.IsDigit)).Where(d =>
+            {
+                try { return File.ReadAllText($"/proc/{d}/cmdline").Contains("-instance:" + id); }
+                catch (IOException) { return false; }
+            }).Select(d => Process.GetProcessById(int.Parse(d))).Single();
+        }
+
         /// <summary>
         /// A local package "&lt;ProductId&gt; &lt;Version&gt;.exe" as the engine takes one: a 7-Zip self-extractor (p7zip's
         /// 7zCon.sfx + a 7z archive) of package.manifest and an ".msi" for the Windows Installer stand-in; its hash goes into

@@ -2,6 +2,7 @@ using RalsaVia.Abstraction;
 using RalsaVia.WebUI.ApiControllers;
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -10,6 +11,8 @@ namespace RalsaVia.WebUI
 	/// <summary>
 	/// RalsaVia.WebUI.exe -port:N -pid:N [-wid:H]: serves the installer web UI on localhost:N until the parent process N ends
 	/// or the window is told to close or restart the portal.
+	/// With -instance:GUID it is the worker of a master web UI (WorkerInstallationInstanceController): it runs that installation
+	/// instance from the master's data file, serves it until the master deletes it, then ends.
 	/// </summary>
 	public static class Program
 	{
@@ -26,7 +29,16 @@ namespace RalsaVia.WebUI
 			DependencyInjector.GetService<IWin32Window>(); // the window belongs to this thread, which runs its message loop
 			WorkerInstallationInstanceController.SetParentProcess(parentProcess);
 
+			Guid? instance = commandLineArgs.GetInstance();
+			if (instance.HasValue)
+			{
+				CreateInstance(instance.Value);
+			}
 			_webApp = InstallerWebApp.Start(commandLineArgs.GetPort());
+			if (instance.HasValue)
+			{
+				new Thread(() => WaitForInstanceEnd(instance.Value)) { IsBackground = true }.Start();
+			}
 
 			new Thread(() => WaitForParentExit(parentProcess)) { IsBackground = true }.Start();
 			while (true)
@@ -53,6 +65,49 @@ namespace RalsaVia.WebUI
 			{
 				Environment.Exit(exitCode);
 			}
+		}
+
+		/// <summary>
+		/// The worker's instance from the data file the master wrote (RalsaViaHelper.SerializeData).
+		/// </summary>
+		private static void CreateInstance(Guid id)
+		{
+			var logger = DependencyInjector.GetService<ILoggerService>();
+			var dataFile = Path.Combine(PathConstants.TempFolder, string.Format(PathConstants.RalsaViaWebUIDataFile, id));
+			string json = null;
+			IDownloadAndInstallData data = null;
+			try
+			{
+				json = File.ReadAllText(dataFile);
+				File.Delete(dataFile);
+			}
+			catch (Exception ex)
+			{
+				logger.LogError(ex, "Could not read " + dataFile + ": " + ex.Message);
+				Exit(WebUIProcessExitCodes.ErrorReadingDataFile);
+			}
+			try
+			{
+				data = RalsaViaHelper.DeserializeData(json);
+			}
+			catch (Exception ex)
+			{
+				logger.LogError(ex, "Could not deserialize " + dataFile + ": " + ex.Message);
+				Exit(WebUIProcessExitCodes.ErrorDeserializingDataFile);
+			}
+			DependencyInjector.GetService<IDownloadAndInstallService>().CreateInstance(id, data.InstallationActions, data.Applications);
+		}
+
+		private static void WaitForInstanceEnd(Guid id)
+		{
+			var downloadAndInstallService = DependencyInjector.GetService<IDownloadAndInstallService>();
+			// a complete instance is still served: the master proxies its routes until it deletes it
+			while (downloadAndInstallService.GetInstance()?.Id == id)
+			{
+				Thread.Sleep(500);
+			}
+			Thread.Sleep(1000); // the reply to the master's delete
+			Exit(WebUIProcessExitCodes.Successful);
 		}
 
 		private static void WaitForParentExit(int pid)

@@ -5,7 +5,7 @@ using System.Linq;
 namespace RalsaVia.WebUI
 {
     /// <summary>
-    /// The web UI's command line: -port:N -pid:N [-wid:H] [-instance:GUID] (as the portal and the master web UI start it; -wid and -instance are not read here).
+    /// The web UI's command line: -port:N -pid:N [-wid:H] [-instance:GUID] (as the portal and the master web UI start it; -wid is not read here).
     /// </summary>
     public class WebUICommandLineArgs
     {
@@ -15,6 +15,9 @@ namespace RalsaVia.WebUI
         public int GetPID() => int.TryParse(GetValue("pid"), out int pid) ? pid : Process.GetCurrentProcess().Id;
 
         public int GetPort() => int.TryParse(GetValue("port"), out int port) ? port : 0;
+
+        /// <summary>The installation instance a worker process runs; null for the web UI itself.</summary>
+        public Guid? GetInstance() => Guid.TryParse(GetValue("instance"), out Guid id) ? id : (Guid?)null;
 
         private string GetValue(string name)
         {

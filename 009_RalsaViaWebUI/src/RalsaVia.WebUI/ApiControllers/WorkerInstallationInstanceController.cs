@@ -126,7 +126,8 @@ namespace RalsaVia.WebUI.ApiControllers
 
            // launch UI process with selected cmd parameters
 
-            string webUIExeFile = Process.GetCurrentProcess().MainModule.FileName;
+            // the entry assembly: under Mono the main module is the runtime
+            string webUIExeFile = System.Reflection.Assembly.GetEntryAssembly().Location;
             ProcessStartInfo processStartInfo = new ProcessStartInfo()
             {
                 FileName = webUIExeFile,
@@ -558,11 +559,13 @@ namespace RalsaVia.WebUI.ApiControllers
                 return;
             }
 
-            if (exitCode == 100002)
+            // Linux keeps only the low 8 bits of an exit code (100001 arrives as 161, 100002 as 162).
+            bool unix = Environment.OSVersion.Platform == PlatformID.Unix;
+            if (exitCode == 100002 || (unix && exitCode == (100002 & 0xFF)))
             {
                 _instanceViewModel.ErrorMessage = Errors.ElevatedProcessFile_Failure;
             }
-            else if (exitCode == 100001)
+            else if (exitCode == 100001 || (unix && exitCode == (100001 & 0xFF)))
             {
                 _instanceViewModel.ErrorMessage = Errors.ElevatedProcessFile_Failure;
             }
