@@ -86,6 +86,16 @@ namespace DistributionPortal
             if (isDevEnvironment)
             {
                 ParseDebugParameters(commandLineArgs);
+
+                // No environment on the command line: let the developer choose one.
+                if (ManifestExecutionContext == ExecutionContext.NotSet)
+                {
+                    using (var dialog = new ChooseEnvironmentDialog())
+                    {
+                        dialog.ShowDialog();
+                        ParseDebugParameters(new[] { dialog.GetEnv() });
+                    }
+                }
             }
 
             // Set defaults or take necessary next steps, since we've now parsed the arguments we're ready to act on them.

@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+// The library example (example/PortalControls.csproj) uses the internal ControlExtensions and AsyncProcess.
+[assembly: InternalsVisibleTo("PortalControls")]
