@@ -89,8 +89,8 @@ namespace DistributionPortal.Tests
             _portal.XDoTool($"key --window {_portal.Window("RalsaVia update")} space"); // Update (it has the focus)
 
             Assert.True(_portal.Host.WaitForExit(30000));
-            // LFGet (its output joins the screen's) found the package file and took it apart: "RalsaVia" is no product of its list.
-            _portal.WaitFor(() => _portal.Output.ToString().Contains("The package name is invalid"));
+            // LFGet (its output joins the screen's) took the installer's package and stopped at its signature (the test file is empty).
+            _portal.WaitFor(() => _portal.Output.ToString().Contains("Invalid user signature"));
             Assert.Contains($"Log folder (default): {_portal.Home}/.local/share/Obnevio/LFGet/Logs", _portal.Output.ToString());
         }
     }
