@@ -123,6 +123,17 @@ namespace RalsaVia.Tests
 		}
 
 		[Fact]
+		public async Task LicenseService_RefusesALicenseTheReaderCannotVerify()
+		{
+			// The licence reader (007) verifies every licence before it is saved; it cannot verify any here.
+			string path = Path.Combine(root, "lf.licx");
+			var licenseService = DependencyInjector.GetService<IApplicationLicenseService>();
+
+			Assert.False(await licenseService.SaveLicenseToFile("<License><Application Name=\"Repository Server\" Version=\"12.0\"/></License>", path));
+			Assert.False(File.Exists(path));
+		}
+
+		[Fact]
 		public async Task LocalPackage_BecomesAnItemOfTheCatalogueProductWithItsInstalledVersion()
 		{
 			var product = CatalogueEntry(ApplicationItemIds.RepositoryServer);
