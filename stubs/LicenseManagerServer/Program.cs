@@ -7,7 +7,8 @@
 //          "Users":        {"<name>": "<password>"},              named sign-in (Login2/LoginObnevio/LoginLDAP/LoginRepository), in every realm
 //          "WindowsUsers": ["<name>" | "*"],                      users the secur32 stand-in's token "SSPI-STANDIN:<name>" may name
 //          "MetricsFile":  "<path>"}                              optional: each datacollection/metricsproxy record is appended as a JSON line
-// Policy: this server never issues a licence: license/getlicense, application/register, selfuserlicenserequest and every master-licence
+// Policy: this server never issues a licence: license/getlicense, application/register, selfuserlicenserequest, any user or device
+//         carrying licences, and every master-licence
 //         import, activation, reactivation and deactivation answer 403. Sign-in is a plain stand-in (no Kerberos/NTLM, no signed assertion,
 //         MFA codes not checked); a wrong password is refused (401). A password-reset mail is printed on stdout instead of being sent.
 // State:  in memory, per realm, with real IDs; the server's own operations leave audit records and activity events.
@@ -127,7 +128,10 @@ namespace LicenseManagerServer
 					call.Realm = FindRealm(realm);
 				object result;
 				lock (Realms) // one request at a time: the objects are plain collections
+				{
+					Routes.RefuseLicenceAssignment(call);
 					result = handler(call);
+				}
 				if (result is Answer answer)
 				{
 					status = answer.Status;

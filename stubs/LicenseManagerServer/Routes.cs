@@ -30,9 +30,16 @@ namespace LicenseManagerServer
 		/// <summary>This server issues no licence: the request is refused (403), audited as a failure and shown in the activity feed.</summary>
 		static object Refuse(Call c, string what)
 		{
-			c.Realm.Audit(c.Who, c.Session?.Sid, "MasterLicense", "Refused", what + " refused", true);
-			c.Realm.Event(1, what + " refused");
+			c.Realm?.Audit(c.Who, c.Session?.Sid, "MasterLicense", "Refused", what + " refused", true);
+			c.Realm?.Event(1, what + " refused");
 			throw new Refusal(403, what + " refused: this licence server stand-in issues and changes no licences.");
+		}
+
+		/// <summary>Users and devices carry licences: a body that assigns any is refused like every other licence request.</summary>
+		public static void RefuseLicenceAssignment(Call c)
+		{
+			if (c.Body?.TrimStart().StartsWith("{") == true && c.Obj["Licenses"] is JArray licences && licences.Count > 0)
+				Refuse(c, "Assigning licences");
 		}
 
 		static T Remember<T>(Call c, string auditObject, string name, T row) { Audit(c, auditObject, "Register", name); return row; }

@@ -179,6 +179,8 @@ namespace Obnevio.LicenseManager.LMO.Tests
 			var other = Server.Connect(lms.Authority, false).GetDatabaseByRealmName("realm1");
 			other.LoginObnevio(null, user.Name, "pw" + stamp);
 			Assert.Equal(user.Name, other.GetSelfUser().Name);
+			user.Licenses = new[] { Guid.NewGuid() };
+			Assert.Throws<LicenseServerForbiddenException>(() => user.Update()); // no licence is ever assigned
 			user.Unregister();
 			Assert.Throws<LicenseServerTrusteeNotFoundException>(() => db.GetUser(user.SIDString));
 		}
