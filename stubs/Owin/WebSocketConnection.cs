@@ -21,7 +21,7 @@ namespace Owin.WebSocket
 		private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
 		private System.Net.WebSockets.WebSocket _webSocket;
 
-		protected WebSocketConnection(int maxMessageSize = 1024 * 64)
+		protected WebSocketConnection(int maxMessageSize)
 		{
 			_maxMessageSize = maxMessageSize;
 		}
