@@ -34,7 +34,10 @@ namespace RalsaVia
             // A package copied on Linux loses its execute bit, which Windows files do not have.
             if (Environment.OSVersion.Platform == PlatformID.Unix && File.Exists(fileName.Trim('"')))
             {
-                Process.Start("chmod", "+x \"" + fileName.Trim('"') + "\"").WaitForExit();
+                using (Process chmod = Process.Start("chmod", "+x \"" + fileName.Trim('"') + "\""))
+                {
+                    chmod.WaitForExit();
+                }
             }
 
             // Callers quote the file name as a Windows command line would; Process quotes it itself (and Mono would not find it).

@@ -200,7 +200,8 @@ namespace RalsaVia.CLI
             var tempFolder = parseResult.GetValue<string>(this.tempFolderOption);
             if (string.IsNullOrEmpty(tempFolder))
             {
-                tempFolder = PathConstants.TempFolder;
+                // C:\Temp\ means nothing on Linux, where the installer's own temp folder is used.
+                tempFolder = Environment.OSVersion.Platform == PlatformID.Unix ? PathConstants.TempFolder : @"C:\Temp\";
             }
 
             var fullPath = Path.GetFullPath(tempFolder);

@@ -183,7 +183,7 @@ namespace RalsaVia.CLI
                 LogOutput(string.Format(Resource.ExtractionStartedMsg, PathConstants.PluginsFolder));
                 if (Environment.OSVersion.Platform == PlatformID.Unix)
                 {
-                    Process.Start("chmod", "+x \"" + PathConstants.PluginsArchiveFile + "\"").WaitForExit();
+                    using (Process chmod = Process.Start("chmod", "+x \"" + PathConstants.PluginsArchiveFile + "\"")) chmod.WaitForExit();
                 }
                 var startInfo = new ProcessStartInfo(PathConstants.PluginsArchiveFile, "-y -o\"" + PathConstants.PluginsFolder + "\"")
                 {
