@@ -49,13 +49,19 @@ namespace RalsaVia.WebUI
 			}
 		}
 
+		[System.Runtime.InteropServices.DllImport("libc", EntryPoint = "_exit")]
+		private static extern void ExitNow(int exitCode);
+
 		/// <summary>
 		/// Closes the web sockets and the web app, then ends the process.
 		/// </summary>
 		internal static void Exit(int exitCode)
 		{
-			// Mono's WinForms can hold the X display in a hung dialog thread, which keeps Environment.Exit waiting: end anyway.
-			new Thread(() => { Thread.Sleep(5000); Process.GetCurrentProcess().Kill(); }) { IsBackground = true }.Start();
+			// Mono's WinForms can hold the X display in a hung dialog thread, which keeps Environment.Exit waiting: end anyway, with the exit code.
+			if (Environment.OSVersion.Platform == PlatformID.Unix)
+			{
+				new Thread(() => { Thread.Sleep(5000); ExitNow(exitCode); }) { IsBackground = true }.Start();
+			}
 			try
 			{
 				InstallerWebApp.DisposeWebSocketConnection();
