@@ -23,6 +23,7 @@ namespace RalsaVia.WebUI.Tests
     {
         private const string ProductId = "AdminHub"; // a product of the engine's release list (002 Releases resource)
         private const string UpgradeCode = "{08FECD9D-094D-5886-8E3F-F8C5A05B4045}";
+        private const string SecondProductId = "WorkflowDesigner"; // another product of the release list
         // The engine caches install media machine-wide (CommonApplicationData, /usr/share under Mono) by product and version:
         // a version of its own keeps each test's package apart, and Dispose removes its cached copy.
         private readonly string _version = "1.0." + new Random().Next(1, 65000) + ".0";
@@ -32,7 +33,8 @@ namespace RalsaVia.WebUI.Tests
         public void Dispose()
         {
             _webProcess?.Dispose();
-            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Obnevio", "LFInstaller", "InstallMediaCache", ProductId, _version + ".exe"));
+            foreach (var productId in new[] { ProductId, SecondProductId })
+                File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Obnevio", "LFInstaller", "InstallMediaCache", productId, _version + ".exe"));
         }
 
         private async Task<(HttpStatusCode Status, JToken Body)> SendAsync(HttpMethod method, string route, object body = null)
@@ -255,6 +257,31 @@ namespace RalsaVia.WebUI.Tests
         }
 
         [Fact]
+        public async Task InstallationInstance_OfTwoProducts_InstallsBoth()
+        {
+            CreatePackage(Path.Combine(_web.Root, "feed"), _version, Path.Combine(_web.Root, "app2"), SecondProductId, "{5B900CB6-053E-5AB9-9D46-EA1093A00FAA}", "Obnevio Workflow Designer");
+            await UseLocalFeedAsync();
+            using (var ws = await _web.ConnectAsync())
+            {
+                var (_, instance) = await SendAsync(HttpMethod.Post, "api/installationinstance",
+                    new { Products = new[] { new { ProductID = ProductId, Action = 0 }, new { ProductID = SecondProductId, Action = 0 } } });
+                var id = (string)instance["Id"];
+                await SendAsync(HttpMethod.Post, $"api/installationinstance/{id}/continue",
+                    new { DownloadPath = (string)null, CentralConfigFile = (string)null, Configuration = new { } });
+
+                JObject message;
+                do
+                {
+                    message = await WebUIProcess.ReceiveAsync(ws, "InstallationLog", 120); // both extractions end together and queue their items at once
+                } while ((int)message["Payload"]["MessageType"] != 12); // InstallLog_AllActionsComplete
+
+                var products = File.ReadAllText(Path.Combine(_web.Root, "msi-products.json"));
+                Assert.Contains("Obnevio Admin Hub", products);
+                Assert.Contains("Obnevio Workflow Designer", products);
+            }
+        }
+
+        [Fact]
         public async Task DeleteInstallationInstance_RemovesIt()
         {
             await UseLocalFeedAsync();
@@ -407,33 +434,33 @@ namespace RalsaVia.WebUI.Tests
         /// 7zCon.sfx + a 7z archive) of package.manifest and an ".msi" for the Windows Installer stand-in; its hash goes into
         /// the trust catalogue of the Authenticode stand-in as Obnevio's.
         /// </summary>
-        private string CreatePackage(string folder, string version, string installDir)
+        private string CreatePackage(string folder, string version, string installDir, string productId = ProductId, string upgradeCode = UpgradeCode, string name = "Obnevio Admin Hub")
         {
-            var content = Path.Combine(_web.Root, "content");
+            var content = Path.Combine(_web.Root, "content", productId);
             Directory.CreateDirectory(content);
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(content, "package.manifest"), JsonConvert.SerializeObject(new
             {
-                ID = ProductId, Name = "Obnevio Admin Hub", Version = version, InstallerFile = ProductId + ".msi", PackageType = "LFMsi",
+                ID = productId, Name = name, Version = version, InstallerFile = productId + ".msi", PackageType = "LFMsi",
                 PackageTypeVersion = 2, LaunchUnattended = true, RequiresElevation = false, Prereqs = new object[0], Preambles = new object[0],
             }));
-            File.WriteAllText(Path.Combine(content, ProductId + ".msi"), JsonConvert.SerializeObject(new
+            File.WriteAllText(Path.Combine(content, productId + ".msi"), JsonConvert.SerializeObject(new
             {
                 Property = new Dictionary<string, string>
                 {
-                    ["ProductCode"] = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}", ["UpgradeCode"] = UpgradeCode,
-                    ["ProductName"] = "Obnevio Admin Hub", ["ProductVersion"] = version, ["ALLUSERS"] = "1", ["INSTALLDIR"] = installDir,
+                    ["ProductCode"] = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}", ["UpgradeCode"] = upgradeCode,
+                    ["ProductName"] = name, ["ProductVersion"] = version, ["ALLUSERS"] = "1", ["INSTALLDIR"] = installDir,
                 },
                 Feature = new Dictionary<string, int> { ["Main"] = 1 },
                 File = new Dictionary<string, string> { ["readme.txt"] = "Admin Hub " + version },
             }));
-            var archive = Path.Combine(_web.Root, "content.7z");
+            var archive = content + ".7z";
             using (var zip = Process.Start(new ProcessStartInfo("7z", $"a -bd -y \"{archive}\" .") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = content }))
             {
                 zip.StandardOutput.ReadToEnd();
                 zip.WaitForExit();
             }
-            var package = Path.Combine(folder, $"{ProductId} {version}.exe");
+            var package = Path.Combine(folder, $"{productId} {version}.exe");
             File.WriteAllBytes(package, File.ReadAllBytes("/usr/lib/p7zip/7zCon.sfx").Concat(File.ReadAllBytes(archive)).ToArray());
             Process.Start("chmod", $"+x \"{package}\"").WaitForExit();
 

@@ -117,11 +117,15 @@ namespace RalsaVia
 		{
 			if (!instanceItem.CancellationTokenSource.IsCancellationRequested)
 			{
-				applicationsToProcess.Enqueue(new ApplicationInstallInfo(instanceItem, manifest, applicationPackage, packageFolderPath, sourcePackagePath, config));
-
-				if (applicationBeingProcessed == null)
+				// Items of one instance are queued from the threads that extracted them: the queue and the start are guarded.
+				lock (applicationsToProcess)
 				{
-					ProcessNextApplication();
+					applicationsToProcess.Enqueue(new ApplicationInstallInfo(instanceItem, manifest, applicationPackage, packageFolderPath, sourcePackagePath, config));
+
+					if (applicationBeingProcessed == null)
+					{
+						ProcessNextApplication();
+					}
 				}
 			}
 			else
@@ -273,9 +277,12 @@ namespace RalsaVia
 					mutex = await AcquireInstallMutex();
 				}
 
-				applicationBeingProcessed = applicationsToProcess.Count > 0
-					? applicationsToProcess.Dequeue()
-					: null;
+				lock (applicationsToProcess)
+				{
+					applicationBeingProcessed = applicationsToProcess.Count > 0
+						? applicationsToProcess.Dequeue()
+						: null;
+				}
 
 				if (applicationBeingProcessed != null)
 				{
@@ -298,7 +305,14 @@ namespace RalsaVia
 			}
 			else
 			{
-				applicationBeingProcessed = null;
+				lock (applicationsToProcess)
+				{
+					applicationBeingProcessed = null;
+					if (applicationsToProcess.Count > 0)
+					{
+						ProcessNextApplication();
+					}
+				}
 			}
 		}
 
