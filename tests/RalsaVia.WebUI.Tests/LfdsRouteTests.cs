@@ -114,6 +114,18 @@ namespace RalsaVia.WebUI.Tests
         }
 
         [Fact]
+        public async Task SavingSettings_KeepsTheConfiguredSsl_SoTheLfdsTestStillSucceeds()
+        {
+            var (saved, settings) = await SendAsync(HttpMethod.Put, "api/application/settings",
+                new { Offline = true, LicensingMode = 1, LFDSServer = _server, LFDSDatabase = "realm1", LocalReleaseFeed = Path.Combine(_root, "feed") });
+            var (_, test) = await SendAsync(HttpMethod.Put, "api/application/lfds/test", new { Server = _server, Database = "realm1" });
+
+            Assert.Equal(HttpStatusCode.OK, saved);
+            Assert.False((bool)settings["UseSSL"]);
+            Assert.True((bool)test["IsSuccessful"], (string)test["ErrorMessage"]);
+        }
+
+        [Fact]
         public async Task ApplicationConfig_InLfdsMode_ListsTheLicenseTypesAndThisHostsInstances()
         {
             var (status, body) = await SendAsync(HttpMethod.Post, "api/application/config",

@@ -134,7 +134,7 @@ namespace RalsaVia.WebUI.ApiControllers
                 }
 
                 _lfdsConfigService.SetLicensingMode(licensingMode, true);
-                _lfdsConfigService.SetConnectionInfo(request.LFDSServer, request.LFDSDatabase, true, true);
+                _lfdsConfigService.SetConnectionInfo(request.LFDSServer, request.LFDSDatabase, _lfdsConfigService.GetConnectionInfo().UseSSL, true);
 
                 var model = GetSettingsInternal();
 
