@@ -282,6 +282,39 @@ namespace RalsaVia.WebUI.Tests
         }
 
         [Fact]
+        public async Task OpenDownloadFolderAndInstallationLog_HandTheirFoldersToTheShell()
+        {
+            await UseLocalFeedAsync();
+            var downloads = Path.Combine(_web.Root, "home", "Downloads"); // an instance's default download folder
+            Directory.CreateDirectory(downloads);
+            using (var ws = await _web.ConnectAsync())
+            {
+                var (_, instance) = await SendAsync(HttpMethod.Post, "api/installationinstance",
+                    new { Products = new[] { new { ProductID = ProductId, Action = 0 } } });
+                var id = (string)instance["Id"];
+                var (folder, _) = await SendAsync(HttpMethod.Post, $"api/installationinstance/{id}/action", new { Action = 0 }); // OpenDownloadFolder
+                await SendAsync(HttpMethod.Post, $"api/installationinstance/{id}/continue",
+                    new { DownloadPath = (string)null, CentralConfigFile = (string)null, Configuration = new { } });
+                JObject message;
+                do
+                {
+                    message = await WebUIProcess.ReceiveAsync(ws, "InstallationLog", 180);
+                } while ((int)message["Payload"]["MessageType"] != 12); // InstallLog_AllActionsComplete
+                var (_, done) = await SendAsync(HttpMethod.Get, "api/installationinstance/" + id);
+                var logPath = (string)done["Items"][0]["LogPath"];
+
+                var (log, _) = await SendAsync(HttpMethod.Post, "api/installationinstance/log", new { LogPath = logPath });
+                var (outside, _) = await SendAsync(HttpMethod.Post, "api/installationinstance/log", new { LogPath = _web.Root });
+
+                Assert.Equal(HttpStatusCode.OK, folder);
+                Assert.Equal(HttpStatusCode.OK, log);
+                Assert.Equal(HttpStatusCode.BadRequest, outside);
+                for (int i = 0; i < 100 && (!File.Exists(_web.Opened) || File.ReadAllLines(_web.Opened).Length < 2); i++) await Task.Delay(100);
+                Assert.Equal(new[] { downloads, logPath }, File.ReadAllLines(_web.Opened));
+            }
+        }
+
+        [Fact]
         public async Task DeleteInstallationInstance_RemovesIt()
         {
             await UseLocalFeedAsync();

@@ -87,6 +87,16 @@ namespace RalsaVia
 		[DllImport("kernel32.dll", SetLastError = true)]
 		private static extern bool GetExitCodeProcess(IntPtr hProcess, out int lpExitCode);
 
+		// Mono on Linux knows no Windows folder (""): then Windows' environment variable for it names it.
+		private static string WindowsFolder
+		{
+			get
+			{
+				string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+				return windows != "" ? windows : Environment.GetEnvironmentVariable("windir") ?? "";
+			}
+		}
+
 		public InstallerService()
 		{
 			logger = DependencyInjector.GetService<ILoggerService>();
@@ -161,7 +171,7 @@ namespace RalsaVia
 		{
 			try
 			{
-				string explorerPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe");
+				string explorerPath = Path.Combine(WindowsFolder, "explorer.exe");
 				if (!File.Exists(explorerPath))
 				{
 					throw new FileNotFoundException();
@@ -223,7 +233,7 @@ namespace RalsaVia
 		{
 			try
 			{
-				string explorerPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe");
+				string explorerPath = Path.Combine(WindowsFolder, "explorer.exe");
 				if (!File.Exists(explorerPath))
 				{
 					throw new FileNotFoundException();
@@ -255,7 +265,7 @@ namespace RalsaVia
 			try
 			{
 				Process.Start(
-					Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"),
+					Path.Combine(WindowsFolder, "explorer.exe"),
 					PathConstants.LogsFolder);
 				return true;
 			}
