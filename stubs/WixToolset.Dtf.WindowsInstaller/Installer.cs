@@ -3,7 +3,8 @@
 // Installing writes the package's File rows under INSTALLDIR, publishes its features (Local when 0 < Level <= INSTALLLEVEL,
 // default 1, else Absent) and registers the product with its properties (package, then command line NAME=value / NAME="v v");
 // a related product (same UpgradeCode) of a lower version is removed, a higher one refuses; REINSTALL=... repairs an
-// installed product. The external UI handler gets ActionStart ("Action hh:mm:ss: Name. Description"), ActionData and the
+// installed product. An installed product has its Uninstall\{ProductCode} entry (HKLM per machine, else HKCU), which
+// removal takes away. The external UI handler gets ActionStart ("Action hh:mm:ss: Name. Description"), ActionData and the
 // Progress messages "1: 0 2: <total ticks> 3: 0 4: 0" (reset), "1: 1 2: <ticks> 3: 1" (ticks per ActionData) and
 // "1: 2 2: <ticks> 3: 0" (advance); its Cancel rolls back and throws InstallCanceledException (1602).
 using System;
@@ -226,6 +227,8 @@ namespace WixToolset.Dtf.WindowsInstaller
 				products.RemoveAll(p => p == installed || related.Contains(p));
 				products.Add(product);
 				ProductStore.Save(products);
+				related.ForEach(p => ProductStore.Publish(p, false));
+				ProductStore.Publish(product, true);
 			});
 		}
 
@@ -248,6 +251,7 @@ namespace WixToolset.Dtf.WindowsInstaller
 					}
 					session.ActionStart("UnpublishProduct", "Unpublishing product information");
 					products.Remove(product);
+					ProductStore.Publish(product, false);
 				}
 				else
 				{

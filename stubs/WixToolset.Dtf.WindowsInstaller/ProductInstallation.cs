@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 
@@ -115,6 +116,22 @@ namespace WixToolset.Dtf.WindowsInstaller
 			string path = StorePath;
 			Directory.CreateDirectory(Path.GetDirectoryName(path));
 			File.WriteAllText(path, JsonConvert.SerializeObject(products, settings));
+		}
+
+		// The product's entry under Windows' Uninstall key (Programs and Features): machine-wide for a per-machine product.
+		public static void Publish(ProductRecord product, bool installed)
+		{
+			RegistryKey hive = product.Context == UserContexts.Machine ? Registry.LocalMachine : Registry.CurrentUser;
+			string key = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + product.ProductCode;
+			if (!installed)
+			{
+				hive.DeleteSubKeyTree(key, false);
+				return;
+			}
+			using (RegistryKey entry = hive.CreateSubKey(key))
+			{
+				entry.SetValue("DisplayName", product.ProductName ?? product.ProductCode);
+			}
 		}
 
 		public static ProductRecord Find(List<ProductRecord> products, string productCode)

@@ -70,7 +70,7 @@ namespace RalsaVia.Tests
 		internal static string Compile(string source, string exe)
 		{
 			var result = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(
-				new System.CodeDom.Compiler.CompilerParameters(new[] { "System.Core.dll" }, exe) { GenerateExecutable = true }, source);
+				new System.CodeDom.Compiler.CompilerParameters(new[] { "System.dll", "System.Core.dll" }, exe) { GenerateExecutable = true }, source);
 			Assert.Empty(result.Errors);
 			return exe;
 		}

@@ -14,14 +14,15 @@ using static RalsaVia.Tests.EngineTests;
 namespace RalsaVia.Tests
 {
 	// Products with their own setup program (packages of type LFSetup), through the engine as the programs join it.
-	// The setup program is a small managed exe that records its arguments and ends with a given exit code.
+	// The setup program is a small managed exe that acts as a product's SetupLf: installing, it keeps itself in Common Files (x86)
+	// (Obnevio\LFForms\SetupLf.exe), installs the product's ".msi" (the setup product) through msiexec and adds its own Uninstall
+	// entry; "/remove" takes that entry away. It records its arguments and ends with a given exit code.
 	public class SetupLfTests : IDisposable
 	{
 		private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
 		private readonly string root = Path.Combine(Path.GetTempPath(), "RalsaVia.Tests." + Guid.NewGuid().ToString("N"));
 		private readonly string path = Environment.GetEnvironmentVariable("PATH");
 		private readonly JObject product = CatalogueEntry("FormsSetup", "Releases_SetupLf");
-		private string setupProductCode;
 
 		public SetupLfTests()
 		{
@@ -39,9 +40,9 @@ namespace RalsaVia.Tests
 		{
 			DependencyInjector.DisposeServices();
 			Registry.LocalMachine.DeleteSubKeyTree(UninstallKey + (string)product["Notes"], false);
-			if (setupProductCode != null)
+			foreach (JToken installed in InstalledProducts())
 			{
-				Registry.LocalMachine.DeleteSubKeyTree(UninstallKey + setupProductCode, false);
+				Registry.LocalMachine.DeleteSubKeyTree(UninstallKey + (string)installed["ProductCode"], false);
 			}
 			string cached = Path.Combine(PathConstants.InstallMediaCache, "FormsSetup");
 			if (Directory.Exists(cached))
@@ -58,16 +59,48 @@ namespace RalsaVia.Tests
 
 		private string ArgumentsFile => Path.Combine(root, "setup-arguments.txt");
 
-		// The setup program: appends its arguments (a line each) to the arguments file, ends with the exit code.
+		// The Windows Installer stand-in's products.
+		private static JArray InstalledProducts()
+		{
+			string store = Environment.GetEnvironmentVariable("MSI_PRODUCT_STORE");
+			return File.Exists(store) ? JArray.Parse(File.ReadAllText(store)) : new JArray();
+		}
+
 		private string MakeSetup(string exe, int exitCode)
 		{
 			Directory.CreateDirectory(Path.GetDirectoryName(exe));
-			return Compile("using System.IO; class Setup { static int Main(string[] args) { "
-				+ $"File.AppendAllText(@\"{ArgumentsFile}\", string.Join(\"\\n\", args) + \"\\n\"); return {exitCode}; }} }}", exe);
+			return Compile($$"""
+				using System; using System.Diagnostics; using System.IO; using Microsoft.Win32;
+				class Setup
+				{
+					static int Main(string[] args)
+					{
+						File.AppendAllText(@"{{ArgumentsFile}}", string.Join("\n", args) + "\n");
+						string entry = @"{{UninstallKey + (string)product["Notes"]}}";
+						if (Array.IndexOf(args, "/remove") >= 0)
+						{
+							Registry.LocalMachine.DeleteSubKeyTree(entry, false);
+							return {{exitCode}};
+						}
+						string self = typeof(Setup).Assembly.Location;
+						string commonFiles = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFilesX86);
+						string kept = Path.Combine(commonFiles != "" ? commonFiles : Environment.GetEnvironmentVariable("CommonProgramFiles(x86)"), "Obnevio", "LFForms", "SetupLf.exe");
+						Directory.CreateDirectory(Path.GetDirectoryName(kept));
+						File.Copy(self, kept, true);
+						Process.Start(new ProcessStartInfo("msiexec.exe", "/i \"" + Path.Combine(Path.GetDirectoryName(self), "FormsSetup.msi") + "\" /qn") { UseShellExecute = false }).WaitForExit();
+						using (RegistryKey key = Registry.LocalMachine.CreateSubKey(entry))
+						{
+							key.SetValue("DisplayName", @"{{product["ProductName"]}}");
+							key.SetValue("UninstallString", kept + " /odll /remove");
+						}
+						return {{exitCode}};
+					}
+				}
+				""", exe);
 		}
 
-		// A signed LFSetup package of the product holding its setup program.
-		private string MakeSetupPackage(string folder, string version)
+		// A signed LFSetup package of the product holding its setup program and the setup product's ".msi".
+		private string MakeSetupPackage(string folder, string version, int exitCode = 0)
 		{
 			string manifest = JsonConvert.SerializeObject(new
 			{
@@ -75,29 +108,31 @@ namespace RalsaVia.Tests
 				PackageType = "LFSetup", PackageTypeVersion = 1,
 				Preambles = new[] { new { PreambleType = "GetLicense" }, new { PreambleType = "GetCentralConfig" } },
 			});
+			string msi = JsonConvert.SerializeObject(new
+			{
+				Property = new Dictionary<string, string> { { "ProductCode", "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}" }, { "UpgradeCode", (string)product["UpgradeCode"] },
+					{ "ProductName", (string)product["ProductName"] }, { "ProductVersion", version }, { "ALLUSERS", "1" }, { "INSTALLDIR", Path.Combine(root, "Forms") } },
+				Feature = new Dictionary<string, int> { { "Server", 1 } },
+				File = new Dictionary<string, string> { { "readme.txt", "Forms" } },
+			});
 			string package = MakePackage(folder, "FormsSetup", version, new Dictionary<string, byte[]>
 			{
 				{ "package.manifest", Encoding.UTF8.GetBytes(manifest) },
-				{ "SetupLf.exe", File.ReadAllBytes(MakeSetup(Path.Combine(root, "build", "SetupLf.exe"), 0)) },
+				{ "SetupLf.exe", File.ReadAllBytes(MakeSetup(Path.Combine(root, "build", "SetupLf.exe"), exitCode)) },
+				{ "FormsSetup.msi", Encoding.UTF8.GetBytes(msi) },
 			});
 			Sign(root, package);
 			return package;
 		}
 
-		// The product installed by its setup: the setup product in Windows Installer with its Uninstall entry, and the setup's own.
-		private async Task<IApplicationItem> InstalledSetupProduct()
+		// The product installed by its setup through the engine: the install's item, then the item of the installed product.
+		private async Task<(InstallationInstanceItem Install, IApplicationItem Item)> InstalledSetupProduct(int exitCode = 0)
 		{
-			InstallProduct(product, "11.0.0.0");
-			setupProductCode = (string)JArray.Parse(File.ReadAllText(Environment.GetEnvironmentVariable("MSI_PRODUCT_STORE")))[0]["ProductCode"];
-			Registry.LocalMachine.CreateSubKey(UninstallKey + setupProductCode).Dispose();
-			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(UninstallKey + (string)product["Notes"]))
-			{
-				key.SetValue("DisplayName", (string)product["ProductName"]);
-				key.SetValue("UninstallString", Path.Combine(root, "Obnevio", "LFForms", "SetupLf.exe") + " /odll /remove");
-			}
 			var applications = DependencyInjector.GetService<IApplicationsService>();
+			var package = await applications.CreateItemForLocalPackage(MakeSetupPackage(root, "11.0.0.0", exitCode));
+			var install = await RunInstance(InstallationAction.Install, package, Options(Path.Combine(root, "temp"), new ApplicationConfig { Unattended = true }));
 			await applications.LoadApplications(FallbackLoadApplications.AllLocal);
-			return (await applications.GetApplications()).Single(a => a.ProductID == "FormsSetup");
+			return (install.Items.Single(), (await applications.GetApplications()).Single(a => a.ProductID == "FormsSetup"));
 		}
 
 		private static InstanceCreationOptions Options(string temp, ApplicationConfig config)
@@ -133,31 +168,40 @@ namespace RalsaVia.Tests
 		}
 
 		[Fact]
-		public async Task Uninstall_RunsTheInstalledSetupToRemoveThenRemovesTheSetupProduct()
+		public async Task Uninstall_RunsTheKeptSetupToRemoveThenRemovesTheSetupProduct()
 		{
-			var item = await InstalledSetupProduct();
-			MakeSetup(Path.Combine(root, "Obnevio", "LFForms", "SetupLf.exe"), 0);
+			var (_, item) = await InstalledSetupProduct();
+			File.Delete(ArgumentsFile);
 
 			var instance = await RunInstance(InstallationAction.Uninstall, item, Options(root, new ApplicationConfig { Unattended = true }));
 			// msiexec /x of the setup product follows the setup's completion.
-			for (int i = 0; i < 100 && JArray.Parse(File.ReadAllText(Environment.GetEnvironmentVariable("MSI_PRODUCT_STORE"))).Count > 0; i++)
+			for (int i = 0; i < 100 && InstalledProducts().Count > 0; i++)
 			{
 				await Task.Delay(100);
 			}
 
-			var done = instance.Items.Single();
-			Assert.Equal(InstallationInstanceItemStatus.Actioned, done.Status);
+			Assert.Equal(InstallationInstanceItemStatus.Actioned, instance.Items.Single().Status);
 			Assert.Equal(new[] { "/remove", "/arp", "-silent" }, File.ReadAllLines(ArgumentsFile));
-			Assert.Empty(JArray.Parse(File.ReadAllText(Environment.GetEnvironmentVariable("MSI_PRODUCT_STORE"))));
+			Assert.Empty(InstalledProducts());
+		}
+
+		[Fact]
+		public async Task Setup_EndingWithMinusOne_IsCanceled_OnInstallAndOnUninstall()
+		{
+			var (install, item) = await InstalledSetupProduct(-1);
+
+			var uninstall = (await RunInstance(InstallationAction.Uninstall, item, Options(root, new ApplicationConfig { Unattended = true }))).Items.Single();
+
+			Assert.Equal(InstallationInstanceItemStatus.Canceled, install.Status);
+			Assert.Equal(InstallationInstanceItemStatus.Canceled, uninstall.Status);
+			Assert.Single(InstalledProducts()); // the setup product stays
 		}
 
 		[Fact]
 		public async Task Repair_OfASetupProductUnattended_IsRefused()
 		{
-			var item = await InstalledSetupProduct();
-			string cache = Path.Combine(PathConstants.InstallMediaCache, "FormsSetup");
-			Directory.CreateDirectory(cache);
-			File.Move(MakeSetupPackage(root, "11.0.0.0"), Path.Combine(cache, "11.0.0.0.exe"));
+			var (_, item) = await InstalledSetupProduct();
+			File.Delete(ArgumentsFile);
 
 			var instance = await RunInstance(InstallationAction.Repair, item, Options(Path.Combine(root, "temp"), new ApplicationConfig { Unattended = true }));
 

@@ -890,8 +890,9 @@ namespace RalsaVia
 				int? returnCode = await WaitForEmbeddedSetupLfAsync(processResult.Item1);
 
 				int code = returnCode == null ? processResult.Item2 : returnCode.Value;
+				// cancelled (Linux keeps only the low 8 bits of the exit code: -1 arrives as 255)
 				if (applicationInstallInfo.InstanceItem.CancellationTokenSource.IsCancellationRequested
-				    || code == -1)
+				    || code == -1 || (Environment.OSVersion.Platform == PlatformID.Unix && code == (-1 & 0xFF)))
 				{
 					OnInstallationCompleted(instanceItem,
 						CompletedStatus.Canceled,
@@ -1004,8 +1005,9 @@ namespace RalsaVia
 
 				var processResult = await AsyncProcess.RunProcessAsync("\"" + setupPath + "\"", args, null, null);
 
+				// cancelled (Linux keeps only the low 8 bits of the exit code: -1 arrives as 255)
 				if (applicationInstallInfo.InstanceItem.CancellationTokenSource.IsCancellationRequested
-					|| processResult.Item2 == -1)
+					|| processResult.Item2 == -1 || (Environment.OSVersion.Platform == PlatformID.Unix && processResult.Item2 == (-1 & 0xFF)))
 				{
 					OnInstallationCompleted(instanceItem,
 											CompletedStatus.Canceled,

@@ -17,7 +17,8 @@ namespace WixToolset.Dtf.WindowsInstaller
 			for (int i = 0; i < args.Length; i++)
 			{
 				string option = args[i].ToLowerInvariant();
-				bool hasValue = i + 1 < args.Length && !args[i + 1].StartsWith("/");
+				// The next argument is a value unless it is an option: a Linux path also starts with "/", but has more of them.
+				bool hasValue = i + 1 < args.Length && !(args[i + 1].StartsWith("/") && args[i + 1].IndexOf('/', 1) < 0);
 				if ((option == "/i" || option == "/package") && hasValue)
 				{
 					install = args[++i];
