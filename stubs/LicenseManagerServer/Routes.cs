@@ -38,7 +38,7 @@ namespace LicenseManagerServer
 		/// <summary>Users and devices carry licences: a body that assigns any is refused like every other licence request.</summary>
 		public static void RefuseLicenceAssignment(Call c)
 		{
-			if (c.Body?.TrimStart().StartsWith("{") == true && c.Obj["Licenses"] is JArray licences && licences.Count > 0)
+			if (c.Body?.TrimStart().StartsWith("{") == true && c.Obj.Properties().Any(p => string.Equals(p.Name, "Licenses", StringComparison.OrdinalIgnoreCase) && p.Value is JArray licences && licences.Count > 0))
 				Refuse(c, "Assigning licences");
 		}
 
