@@ -209,7 +209,7 @@ namespace RalsaVia
                     if (instanceItem.Application.AvailableVersion == null && string.IsNullOrEmpty(instanceItem.Application.PackagePath))
                     {
                         instanceItem.Status = InstallationInstanceItemStatus.Skipped;
-                        instanceItem.FailureReason = Properties.Resources.Exception_Not_Eligible_Application;
+                        instanceItem.FailureReason = string.Format(Properties.Resources.Exception_Not_Eligible_Application, instanceItem.Application.ApplicationName);
                         OnInstallationItemChanged(instanceItem);
                         OnNewMessage(InstallationInstanceMessageType.InstallLog_ActionSkipped, instanceItem);
                         removeApps.Add(instanceItem.Application);
@@ -283,7 +283,7 @@ namespace RalsaVia
                     if (instanceItem.Application.AvailableVersion == null)
                     {
                         instanceItem.Status = InstallationInstanceItemStatus.Skipped;
-                        instanceItem.FailureReason = Properties.Resources.Exception_Not_Eligible_Application;
+                        instanceItem.FailureReason = string.Format(Properties.Resources.Exception_Not_Eligible_Application, instanceItem.Application.ApplicationName);
                         OnInstallationItemChanged(instanceItem);
                         OnNewMessage(InstallationInstanceMessageType.InstallLog_ActionSkipped, instanceItem);
                         removeApps.Add(instanceItem.Application);

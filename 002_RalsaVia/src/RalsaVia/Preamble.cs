@@ -166,7 +166,7 @@ namespace RalsaVia
                 if (!isConnectedToLfds)
                 {
                     logger.LogMessage("Failed to connect to Obnevio Directory Server to retrieve a license for " + info.PackageInfo.ProductName + ". Installing unlicensed.");
-                    return new LicenseResult(false, licensePath, Errors.License_FailedToConnectToLFDS);
+                    return new LicenseResult(false, licensePath, string.Format(Errors.License_FailedToConnectToLFDS, config.LicenseServer, $"the realm '{config.LicenseDatabase}' could not be opened"));
                 }
 
                 int maxRetries = 5;
