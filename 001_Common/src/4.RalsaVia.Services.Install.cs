@@ -206,6 +206,15 @@ namespace RalsaVia.Abstraction
         }
     }
 
+    public delegate LicenseReviewReaction LFDSLicenseReviewHandler(ISupportSiteApplicationPackageInfo packageInfo, LicenseBlock license);
+
+    public enum LicenseReviewReaction
+    {
+        Continue,
+        ContinueWithoutLicensing,
+        Cancel,
+    }
+
     /// <summary>
     /// Event args constructor to pass to the service's event
     /// </summary>
