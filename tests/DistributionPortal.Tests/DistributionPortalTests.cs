@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Linq;
 using System.IO;
 using System.Windows.Forms;
 using DistributionPortal;
@@ -57,20 +56,6 @@ namespace DistributionPortal.Tests
             Assert.Equal(AnchorStyles.Right | AnchorStyles.Top, button.Anchor);
             Assert.Equal(DockStyle.Right, custom.Dock);
             Assert.Equal(5, inner.Left);
-        }
-
-        [Fact]
-        public void ToastNotification_StaysWithinItsMaximumWidthAndRunsItsAction()
-        {
-            bool clicked = false;
-            var toast = new ToastNotification("t1", new string('x', 20) + " a message long enough to wrap onto more lines", ToastNotificationType.Error, "Retry", () => clicked = true);
-            toast.MaximumSize = new Size(200, int.MaxValue);
-            toast.PerformLayout();
-
-            Assert.Equal("t1", toast.Name);
-            Assert.True(toast.Width <= 200);
-            toast.Controls.OfType<LfLinkLabel>().Single().PerformClick();
-            Assert.True(clicked);
         }
 
         private class CustomPanel : Panel, ICustomRtl

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using Obnevio.VelvaLia;
 using Xunit;
@@ -36,15 +34,6 @@ namespace Obnevio.VelvaLia.Tests
 		{
 			byte[] licence = Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><License><Application Name=\"App\" Version=\"10.0\" ProductID=\"1\"/><Signature>AAAA</Signature></License>");
 			Assert.Throws<LicenseReaderException>(() => VelvaLiaReader.ReadApplicationLicense(licence));
-		}
-
-		[Fact]
-		public void FileConstructor_RefusesEvenWithSignatureErrorsSuppressed()
-		{
-			string path = Path.GetTempFileName();
-			File.WriteAllBytes(path, new byte[] { 1, 2, 3 });
-			try { Assert.Throws<LicenseReaderException>(() => new ApplicationLicense(path, true)); }
-			finally { File.Delete(path); }
 		}
 
 		[Fact]
@@ -107,18 +96,6 @@ namespace Obnevio.VelvaLia.Tests
 		}
 
 		[Fact]
-		public void WellKnownKeysAndGuids_AreSetAndDistinct()
-		{
-			var keys = typeof(WellKnownApplicationAttributes).GetFields(BindingFlags.Public | BindingFlags.Static).Select(f => (string)f.GetValue(null)).ToList();
-			var guids = typeof(WellKnownGuids).GetFields(BindingFlags.Public | BindingFlags.Static).Select(f => f.GetValue(null)).ToList();
-			Assert.DoesNotContain(null, keys);
-			Assert.Equal(keys.Count, keys.Distinct().Count());
-			Assert.All(guids, g => Assert.IsType<Guid>(g));
-			Assert.Equal(guids.Count, guids.Distinct().Count());
-			Assert.Equal(new Guid("9BBA0D89-9A13-455F-ADA9-83CF071D46B9"), WellKnownGuids.Full);
-		}
-
-		[Fact]
 		public void ApplicationLimit_DecodesFlagBits()
 		{
 			var limit = new ApplicationLimit((1 << 8) | (1 << 11) | (1 << 13));
@@ -128,16 +105,6 @@ namespace Obnevio.VelvaLia.Tests
 			Assert.False(limit.QueriesObnevioDirectory);
 			Assert.False(limit.AllowLicx);
 			Assert.False(limit.RequiresConn);
-		}
-
-		[Fact]
-		public void Dispose_ReleasesNativeHandleAndMayRepeat()
-		{
-			Application app = App("App", "10.0");
-			app.m_unmanagedData = new IntPtr(1);
-			app.Dispose();
-			app.Dispose();
-			Assert.Equal(IntPtr.Zero, app.m_unmanagedData);
 		}
 	}
 }

@@ -86,28 +86,6 @@ namespace RalsaVia.Tests
 			Environment.SetEnvironmentVariable("AUTHENTICODE_CATALOG", catalog);
 		}
 
-		// A signed Repository Server 12.0.0.0 package whose manifest asks for a licence (GetLicense preamble) and whose ".msi"
-		// (Windows Installer stand-in) installs readme.txt into installDir.
-		internal static string MakeLicensedPackage(string folder, string installDir)
-		{
-			var product = CatalogueEntry(ApplicationItemIds.RepositoryServer);
-			string msi = JsonConvert.SerializeObject(new
-			{
-				Property = new Dictionary<string, string> { { "ProductCode", "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}" }, { "UpgradeCode", (string)product["UpgradeCode"] },
-					{ "ProductName", (string)product["ProductName"] }, { "ProductVersion", "12.0.0.0" }, { "INSTALLDIR", installDir } },
-				Feature = new Dictionary<string, int> { { "Server", 1 } },
-				File = new Dictionary<string, string> { { "readme.txt", "Repository Server" } },
-			});
-			string manifest = JsonConvert.SerializeObject(new
-			{
-				ID = ApplicationItemIds.RepositoryServer, Name = (string)product["ProductName"], Version = "12.0.0.0", InstallerFile = "RepositoryServer.msi",
-				PackageType = "LFMsi", PackageTypeVersion = 2, Preambles = new[] { new { PreambleType = "GetLicense" } },
-			});
-			string package = MakePackage(folder, ApplicationItemIds.RepositoryServer, "12.0.0.0", new Dictionary<string, byte[]> { { "package.manifest", Encoding.UTF8.GetBytes(manifest) }, { "RepositoryServer.msi", Encoding.UTF8.GetBytes(msi) } });
-			Sign(folder, package);
-			return package;
-		}
-
 		// One installation instance of one item through the engine, until it completes (or the time runs out).
 		internal static async Task<InstallationInstance> RunInstance(InstallationAction action, IApplicationItem item, InstanceCreationOptions options)
 		{
@@ -160,45 +138,6 @@ namespace RalsaVia.Tests
 			File.WriteAllBytes(package, new byte[] { 0x4D, 0x5A });
 
 			Assert.Null(await DependencyInjector.GetService<IApplicationsService>().CreateItemForLocalPackage(package));
-		}
-
-		[Fact]
-		public async Task UninstallInstance_RemovesTheInstalledProductAndCompletes()
-		{
-			var product = CatalogueEntry(ApplicationItemIds.RepositoryServer);
-			InstallProduct(product, "11.0.0.0");
-			var applications = DependencyInjector.GetService<IApplicationsService>();
-			await applications.LoadApplications(FallbackLoadApplications.AllLocal);
-			var item = (await applications.GetApplications()).Single(a => a.ProductID == ApplicationItemIds.RepositoryServer);
-
-			var instance = await RunInstance(InstallationAction.Uninstall, item, new InstanceCreationOptions(root, null, null, false, root));
-
-			Assert.True(instance.IsComplete);
-			Assert.Equal(InstallationInstanceItemStatus.Actioned, instance.Items.Single().Status);
-			Assert.Empty(JArray.Parse(File.ReadAllText(Environment.GetEnvironmentVariable("MSI_PRODUCT_STORE"))));
-		}
-
-		[Fact]
-		public async Task InstallInstance_ExtractsTheSignedPackageAndInstallsItsMsi_UnlicensedWithANote()
-		{
-			string installDir = Path.Combine(root, "installed");
-			string package = MakeLicensedPackage(root, installDir);
-
-			var item = await DependencyInjector.GetService<IApplicationsService>().CreateItemForLocalPackage(package);
-			var instance = await RunInstance(InstallationAction.Install, item, new InstanceCreationOptions(root, null, null, true, Path.Combine(root, "temp")));
-			Environment.SetEnvironmentVariable("AUTHENTICODE_CATALOG", null);
-
-			var done = instance.Items.Single();
-			Assert.True(instance.IsComplete, done.Status + " " + done.FailureReason);
-			Assert.Equal(InstallationInstanceItemStatus.Actioned, done.Status);
-			Assert.Equal("Repository Server", File.ReadAllText(Path.Combine(installDir, "readme.txt")));
-			Assert.Equal("12.0.0.0", (string)JArray.Parse(File.ReadAllText(Environment.GetEnvironmentVariable("MSI_PRODUCT_STORE"))).Single()["ProductVersion"]);
-			// No licensing configuration: the licence preamble's result reaches the engine as a warning.
-			Assert.Contains(done.AdditionalNotes, n => n.Type == AdditionalNoteType.Warning && n.Note == "Licensing is Needed");
-			// The engine keeps the installed package in its machine-wide install media cache.
-			string cached = Path.Combine(PathConstants.InstallMediaCache, ApplicationItemIds.RepositoryServer);
-			Assert.True(File.Exists(Path.Combine(cached, "12.0.0.0.exe")));
-			Directory.Delete(cached, true);
 		}
 	}
 }

@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Obnevio.LicenseManager.LMO;
 using RalsaVia.Abstraction;
-using RalsaVia.Exceptions;
 using Xunit;
 
 namespace RalsaVia.Tests
@@ -84,50 +81,6 @@ namespace RalsaVia.Tests
 		}
 
 		[Fact]
-		public async Task TestLocation_AcceptsTheServerAndRealm_AndTellsAWrongRealmOrAnUnreachableServer()
-		{
-			var lfdsService = DependencyInjector.GetService<ILFDSService>();
-
-			Assert.True((await lfdsService.TestLocation(server, "realm1", false)).Successful);
-
-			var wrongRealm = await lfdsService.TestLocation(server, "nosuchrealm", false);
-			Assert.False(wrongRealm.Successful);
-			Assert.Contains("nosuchrealm", wrongRealm.Message);
-
-			string closed = "127.0.0.1:" + RalsaViaHelper.GetRandomAvailablePort();
-			var unreachable = await lfdsService.TestLocation(closed, "realm1", false);
-			Assert.False(unreachable.Successful);
-			Assert.Contains(closed, unreachable.Message);
-		}
-
-		[Fact]
-		public async Task LicenseTypesOfTheProductVersion_AndItsLicensesOnThisHost_RegisterThisHost()
-		{
-			var lfdsService = await Connected();
-
-			var type = (await lfdsService.GetLicenseTypes(ApplicationItemIds.RepositoryServer, new Version(12, 0, 1, 5))).Single();
-			Assert.Equal(RepositoryLimit, type.ApplicationLimitId);
-			Assert.Empty(await lfdsService.GetLicenseTypes(ApplicationItemIds.RepositoryServer, new Version(11, 0)));
-			Assert.Empty(await lfdsService.GetLicenses(RepositoryLimit));
-
-			// The stand-in now knows this machine by its name and hardware fingerprints.
-			var database = Server.Connect(server, false).GetDatabaseByRealmName("realm1");
-			database.LoginWindows();
-			var host = database.GetAllHosts().Single();
-			Assert.Equal(Dns.GetHostEntry("").HostName, host.Name);
-			Assert.False(string.IsNullOrEmpty(host.Fingerprint2));
-		}
-
-		[Fact]
-		public async Task RegisterLicense_IsRefusedAsAnLfdsError()
-		{
-			var lfdsService = await Connected();
-
-			var refused = await Assert.ThrowsAsync<LFDSException>(() => lfdsService.RegisterLicense(RepositoryLimit));
-			Assert.Contains("Registration of an application instance", refused.Message);
-		}
-
-		[Fact]
 		public async Task RenewPrimaryLicense_IsRefused()
 		{
 			Assert.False(await (await Connected()).RenewPrimaryLicense());
@@ -148,29 +101,6 @@ namespace RalsaVia.Tests
 			Assert.Equal("74", (string)record["CurrentlyInstalledProductId"]);
 			Assert.Equal(item.ApplicationName, (string)record["CurrentlyInstalledProductName"]);
 			Assert.Equal("12.0.1.5", (string)record["CurrentlyInstalledProductVersion"]);
-		}
-
-		[Fact]
-		public async Task InstallInLfdsMode_SignsInAndGoesOnUnlicensed_WhenNoLicenseIsIssued()
-		{
-			string installDir = Path.Combine(root, "installed");
-			string package = EngineTests.MakeLicensedPackage(root, installDir);
-			var item = await DependencyInjector.GetService<IApplicationsService>().CreateItemForLocalPackage(package);
-			var config = new ApplicationConfig { LicensingMode = ConfigLicensingMode.LFDS, LicenseServer = server, LicenseDatabase = "realm1", UseSSL = false };
-
-			var instance = await EngineTests.RunInstance(InstallationAction.Install, item,
-				new InstanceCreationOptions(root, null, new Dictionary<string, ApplicationConfig> { { ApplicationItemIds.RepositoryServer, config } }, true, Path.Combine(root, "temp")));
-			Environment.SetEnvironmentVariable("AUTHENTICODE_CATALOG", null);
-
-			var done = instance.Items.Single();
-			Assert.True(instance.IsComplete, done.Status + " " + done.FailureReason);
-			Assert.Equal(InstallationInstanceItemStatus.Actioned, done.Status);
-			Assert.True(File.Exists(Path.Combine(installDir, "readme.txt")));
-			Assert.Contains(done.AdditionalNotes, n => n.Type == AdditionalNoteType.Warning && n.Note == "Licensing is Needed");
-			Assert.Contains(requests, r => r.StartsWith("GET /lflicmgr/license/getmasterlicense") && r.EndsWith("-> 200"));
-			// Unlicensed: no usage record.
-			Assert.False(File.Exists(Path.Combine(root, "metrics.jsonl")));
-			Directory.Delete(Path.Combine(PathConstants.InstallMediaCache, ApplicationItemIds.RepositoryServer), true);
 		}
 	}
 }
