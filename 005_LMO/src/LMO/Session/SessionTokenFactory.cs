@@ -39,48 +39,70 @@ namespace Obnevio.LicenseManager.LMO
 
         public static SecurityTokenData Login2(Database database, SessionTokenParameters parameters, bool useAuthAPIIssueToken = false)
         {
-            return Issue(database, ("Username", parameters?.Username), ("Password", parameters?.Username == null ? null : parameters.Password));
+            return Issue(database, new Dictionary<string, string> { { "Username", parameters?.Username }, { "Password", parameters?.Username == null ? null : parameters.Password } });
         }
 
-        public static void Login(Database database, SessionTokenParameters parameters, bool useAuthAPIIssueToken = false) => Login2(database, parameters);
+        public static void Login(Database database, SessionTokenParameters parameters, bool useAuthAPIIssueToken = false)
+        {
+            Login2(database, parameters);
+        }
 
-        public static SecurityTokenData LoginWindows2(Database database, bool useAuthAPIIssueToken = false) => Issue(database);
+        public static SecurityTokenData LoginWindows2(Database database, bool useAuthAPIIssueToken = false)
+        {
+            return Issue(database, new Dictionary<string, string>());
+        }
 
-        public static void LoginWindows(Database database, bool useAuthAPIIssueToken = false) => Issue(database);
+        public static void LoginWindows(Database database, bool useAuthAPIIssueToken = false)
+        {
+            Issue(database, new Dictionary<string, string>());
+        }
 
         public static SecurityTokenData LoginRepository2(Database database, string identityProvider, string repository, string username, string password, bool useAuthAPIIssueToken = false)
         {
-            return Issue(database, ("IdentityProvider", identityProvider), ("Repository", repository), ("Username", username), ("Password", password));
+            return Issue(database, new Dictionary<string, string> { { "IdentityProvider", identityProvider }, { "Repository", repository }, { "Username", username }, { "Password", password } });
         }
 
         public static void LoginRepository(Database database, string identityProvider, string repository, string username, string password, bool useAuthAPIIssueToken = false)
-            => LoginRepository2(database, identityProvider, repository, username, password);
+        {
+            LoginRepository2(database, identityProvider, repository, username, password);
+        }
 
         public static SecurityTokenData LoginObnevio2(Database database, string organization, string username, string password, string mfaCode)
         {
-            return Issue(database, ("Organization", organization), ("Username", username), ("Password", password), ("MfaCode", mfaCode));
+            return Issue(database, new Dictionary<string, string> { { "Organization", organization }, { "Username", username }, { "Password", password }, { "MfaCode", mfaCode } });
         }
 
         public static SecurityTokenData LoginObnevio2(Database database, string organization, string username, string password, bool useAuthAPIIssueToken, string mfaCode)
-            => LoginObnevio2(database, organization, username, password, mfaCode);
+        {
+            return LoginObnevio2(database, organization, username, password, mfaCode);
+        }
 
         public static void LoginObnevio(Database database, string organization, string username, string password, string mfaCode)
-            => LoginObnevio2(database, organization, username, password, mfaCode);
+        {
+            LoginObnevio2(database, organization, username, password, mfaCode);
+        }
 
         public static void LoginObnevio(Database database, string organization, string username, string password, bool useAuthAPIIssueToken, string mfaCode)
-            => LoginObnevio2(database, organization, username, password, mfaCode);
+        {
+            LoginObnevio2(database, organization, username, password, mfaCode);
+        }
 
         public static SecurityTokenData LoginLDAP2(Database database, string identityProvider, string username, string password, bool useAuthAPIIssueToken = false)
         {
-            return Issue(database, ("IdentityProvider", identityProvider), ("Username", username), ("Password", password));
+            return Issue(database, new Dictionary<string, string> { { "IdentityProvider", identityProvider }, { "Username", username }, { "Password", password } });
         }
 
         public static void LoginLDAP(Database database, string identityProvider, string username, string password, bool useAuthAPIIssueToken = false)
-            => LoginLDAP2(database, identityProvider, username, password);
+        {
+            LoginLDAP2(database, identityProvider, username, password);
+        }
 
-        public static void LoginSamlAssertion(Database database, string assertion) => Issue(database, ("FederationSamlResponse", assertion));
+        public static void LoginSamlAssertion(Database database, string assertion)
+        {
+            Issue(database, new Dictionary<string, string> { { "FederationSamlResponse", assertion } });
+        }
 
-        private static SecurityTokenData Issue(Database database, params (string Name, string Value)[] fields)
+        private static SecurityTokenData Issue(Database database, Dictionary<string, string> fields)
         {
             XNamespace trust = TrustNamespace, sts = StsNamespace;
             var rst = new XElement(trust + "RequestSecurityToken",
@@ -91,7 +113,7 @@ namespace Obnevio.LicenseManager.LMO
                 new XElement(sts + "ApplicationName", database.ApplicationName));
             foreach (var field in fields)
                 if (field.Value != null)
-                    rst.Add(new XElement(sts + field.Name, field.Value));
+                    rst.Add(new XElement(sts + field.Key, field.Value));
 
             try
             {
