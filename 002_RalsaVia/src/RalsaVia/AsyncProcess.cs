@@ -57,6 +57,7 @@ namespace RalsaVia
 
             process.Exited += (sender, args) =>
             {
+                process.WaitForExit(); // the output and error streams are read to their end
                 tcs.TrySetResult(process.ExitCode);
             };
 

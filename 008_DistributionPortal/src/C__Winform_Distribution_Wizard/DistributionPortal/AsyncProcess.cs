@@ -52,6 +52,7 @@ namespace DistributionPortal
 
             process.Exited += (sender, args) =>
             {
+                process.WaitForExit(); // the output and error streams are read to their end
                 tcs.SetResult(process.ExitCode);
             };
 
