@@ -87,14 +87,11 @@ namespace RalsaVia
 		[DllImport("kernel32.dll", SetLastError = true)]
 		private static extern bool GetExitCodeProcess(IntPtr hProcess, out int lpExitCode);
 
-		// Mono on Linux knows no Windows folder (""): then Windows' environment variable for it names it.
-		private static string WindowsFolder
+		// Mono on Linux knows no Windows folder or Common Files folder (""): then Windows' environment variable for it names it.
+		private static string GetFolderPath(Environment.SpecialFolder folder, string variable)
 		{
-			get
-			{
-				string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-				return windows != "" ? windows : Environment.GetEnvironmentVariable("windir") ?? "";
-			}
+			string path = Environment.GetFolderPath(folder);
+			return path != "" ? path : Environment.GetEnvironmentVariable(variable) ?? "";
 		}
 
 		public InstallerService()
@@ -171,7 +168,7 @@ namespace RalsaVia
 		{
 			try
 			{
-				string explorerPath = Path.Combine(WindowsFolder, "explorer.exe");
+				string explorerPath = Path.Combine(GetFolderPath(Environment.SpecialFolder.Windows, "windir"), "explorer.exe");
 				if (!File.Exists(explorerPath))
 				{
 					throw new FileNotFoundException();
@@ -233,7 +230,7 @@ namespace RalsaVia
 		{
 			try
 			{
-				string explorerPath = Path.Combine(WindowsFolder, "explorer.exe");
+				string explorerPath = Path.Combine(GetFolderPath(Environment.SpecialFolder.Windows, "windir"), "explorer.exe");
 				if (!File.Exists(explorerPath))
 				{
 					throw new FileNotFoundException();
@@ -265,7 +262,7 @@ namespace RalsaVia
 			try
 			{
 				Process.Start(
-					Path.Combine(WindowsFolder, "explorer.exe"),
+					Path.Combine(GetFolderPath(Environment.SpecialFolder.Windows, "windir"), "explorer.exe"),
 					PathConstants.LogsFolder);
 				return true;
 			}
@@ -393,10 +390,8 @@ namespace RalsaVia
 						if (uninstallString.Contains(knownProductBasePath))
 						{
 							isKnownSetuplfProduct = true;
-							// Mono on Linux knows no Common Files folder (""): then Windows' environment variable for it names it.
-							string commonFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFilesX86);
 							var filePath = Path.Combine(
-								commonFilesX86 != "" ? commonFilesX86 : Environment.GetEnvironmentVariable("CommonProgramFiles(x86)") ?? "", "Obnevio",
+								GetFolderPath(Environment.SpecialFolder.CommonProgramFilesX86, "CommonProgramFiles(x86)"), "Obnevio",
 								knownProductBasePath, "SetupLf.exe");
 							result1 = await RunLFSetupUnInstall(applicationInstallInfo, filePath);
 							break;
