@@ -465,8 +465,8 @@ namespace RalsaVia.WebUI.Tests
         /// <summary>
         /// A local package "&lt;ProductId&gt; &lt;Version&gt;.exe" as the engine takes one: a 7-Zip self-extractor (p7zip's
         /// 7zCon.sfx + a 7z archive) of package.manifest and an ".msi" for the Windows Installer stand-in; its hash goes into
-        /// the trust catalogue of the Authenticode stand-in as Obnevio's. The product installs per user: the worker that runs an
-        /// install needing elevation is not elevated here, and Windows Installer registers a per-machine product machine-wide.
+        /// the trust catalogue of the Authenticode stand-in as Obnevio's. The product installs per machine (ALLUSERS=1), as products
+        /// needing elevation do: the Windows Installer stand-in enters it in the web UI's machine registry (HKLM).
         /// </summary>
         private string CreatePackage(string folder, string version, string installDir, string productId = ProductId, string upgradeCode = UpgradeCode, string name = "Obnevio Admin Hub")
         {
@@ -483,7 +483,7 @@ namespace RalsaVia.WebUI.Tests
                 Property = new Dictionary<string, string>
                 {
                     ["ProductCode"] = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}", ["UpgradeCode"] = upgradeCode,
-                    ["ProductName"] = name, ["ProductVersion"] = version, ["INSTALLDIR"] = installDir,
+                    ["ProductName"] = name, ["ProductVersion"] = version, ["ALLUSERS"] = "1", ["INSTALLDIR"] = installDir,
                 },
                 Feature = new Dictionary<string, int> { ["Main"] = 1 },
                 File = new Dictionary<string, string> { ["readme.txt"] = "Admin Hub " + version },
