@@ -53,7 +53,14 @@ namespace RalsaVia.Abstraction
         /// <summary>
         /// Output folder for temporary files (like downloaded packages, extracted packages, etc)
         /// </summary>
-        public static string TempFolder => Path.Combine(InstallerFolder, "Temp");
+        public static string TempFolder
+        {
+            get
+            {
+                Initialize();
+                return Path.Combine(InstallerFolder, "Temp");
+            }
+        }
 
         /// <summary>
         /// Folder for logs
