@@ -198,6 +198,17 @@ namespace RalsaVia.Tests
 		}
 
 		[Fact]
+		public async Task Uninstall_OfASetupEndingWithAnError_FailsAndKeepsTheSetupProduct()
+		{
+			var (_, item) = await InstalledSetupProduct(1);
+
+			var uninstall = (await RunInstance(InstallationAction.Uninstall, item, Options(root, new ApplicationConfig { Unattended = true }))).Items.Single();
+
+			Assert.Equal(InstallationInstanceItemStatus.Failed, uninstall.Status);
+			Assert.Single(InstalledProducts());
+		}
+
+		[Fact]
 		public async Task Repair_OfASetupProductUnattended_IsRefused()
 		{
 			var (_, item) = await InstalledSetupProduct();

@@ -295,7 +295,15 @@ namespace RalsaVia
 				{
 					if (!applicationBeingProcessed.InstanceItem.CancellationTokenSource.IsCancellationRequested)
 					{
-						await Task.Run(async () => await ProcessApplication(applicationBeingProcessed));
+						try
+						{
+							await Task.Run(async () => await ProcessApplication(applicationBeingProcessed));
+						}
+						catch (Exception ex)
+						{
+							logger.LogError(ex, $"Failed to process {applicationBeingProcessed.InstanceItem.Application?.ApplicationName}.");
+							OnInstallationCompleted(applicationBeingProcessed.InstanceItem, CompletedStatus.Failed, ex.Message, applicationBeingProcessed.PackageFolderPath);
+						}
 					}
 					else if (!applicationBeingProcessed.CanceledWhenQueue)
 					{
@@ -894,6 +902,15 @@ namespace RalsaVia
 						string.Empty,
 						applicationInstallInfo.PackageFolderPath);
 					result = CompletedStatus.Canceled;
+				}
+				else if (code != 0)
+				{
+					logger.LogWarning($"Uninstall of {instanceItem.Application.ApplicationName} returned code {code}.");
+					OnInstallationCompleted(instanceItem,
+						CompletedStatus.Failed,
+						string.Empty,
+						applicationInstallInfo.PackageFolderPath);
+					result = CompletedStatus.Failed;
 				}
 				else
 				{
