@@ -16,6 +16,7 @@ namespace RalsaVia
         private IAPIKeyService apiKeyService;
         private ICommandLineOptions options;
         private ILoggerService logger;
+        private readonly System.Threading.SemaphoreSlim authorizationLock = new System.Threading.SemaphoreSlim(1, 1);
         public event EventHandler AuthorizationChanged;
 
         public SupportSiteHttpService()
@@ -74,11 +75,22 @@ namespace RalsaVia
 
         public async Task<HttpResponseMessage> PostAsync(string url, HttpContent content)
         {
+            byte[] body = content == null ? null : await content.ReadAsByteArrayAsync();
+            var contentHeaders = content?.Headers.ToList();
             HttpResponseMessage response = await httpClient.PostAsync(url, content);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
                 await AuthorizeUsingSavedKey();
-                return await httpClient.PostAsync(url, content);
+                HttpContent retryContent = null;
+                if (body != null)
+                {
+                    retryContent = new ByteArrayContent(body);
+                    foreach (var header in contentHeaders)
+                    {
+                        retryContent.Headers.TryAddWithoutValidation(header.Key, header.Value);
+                    }
+                }
+                return await httpClient.PostAsync(url, retryContent);
             }
             return response;
         }
@@ -124,16 +136,18 @@ namespace RalsaVia
 
         private async Task AuthorizeUsingSavedKey()
         {
+            await authorizationLock.WaitAsync();
+            AuthenticationHeaderValue newAuthorization = null;
             try
             {
-                httpClient.DefaultRequestHeaders.Authorization = null;
                 string savedApiKey = apiKeyService.GetAPIKey();
                 if (!string.IsNullOrEmpty(savedApiKey))
                 {
                     var result = await this.GetSessionKey(savedApiKey);
                     if (result.Successful)
                     {
-                        httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", result.Message);
+                        newAuthorization = new AuthenticationHeaderValue("Bearer", result.Message);
+                        httpClient.DefaultRequestHeaders.Authorization = newAuthorization;
                         if (this.AuthorizationChanged != null)
                         {
                             this.AuthorizationChanged(this, EventArgs.Empty);
@@ -150,6 +164,14 @@ namespace RalsaVia
                 logger.LogError(ex, "Failed to authenticate with the Support Site using the Obnevio Installation Code because: " + ex.Message);
                 string errorMessage = Errors.SupportSite_FailedToGetAuthorization;
                 ApplicationErrorService.OnErrorOccurred(new ApplicationErrorEventArgs(typeof(ISupportSiteHttpService), errorMessage, ex));           
+            }
+            finally
+            {
+                if (newAuthorization == null)
+                {
+                    httpClient.DefaultRequestHeaders.Authorization = null;
+                }
+                authorizationLock.Release();
             }
         }
 
