@@ -23,6 +23,7 @@ namespace RalsaVia
 
         private List<IApplicationItem> applicationsStillToProcess = new List<IApplicationItem>();
         private ConcurrentDictionary<IApplicationItem, InstallationInstanceItem> installationProgressControlMap = new ConcurrentDictionary<IApplicationItem, InstallationInstanceItem>();
+        private readonly object completionLock = new object();
         private int NewLogCounter;
         private int ItemChangedEventCounter;
         private InstallationInstance installationInstance = null;
@@ -214,7 +215,7 @@ namespace RalsaVia
                         OnNewMessage(InstallationInstanceMessageType.InstallLog_ActionSkipped, instanceItem);
                         removeApps.Add(instanceItem.Application);
                     }
-                    else if (instanceItem.Application.InstalledVersion != null && instanceItem.Application.InstalledVersion.CompareTo(instanceItem.Application.AvailableVersion) >= 0)
+                    else if (instanceItem.Application.InstalledVersion != null && instanceItem.Application.AvailableVersion != null && instanceItem.Application.InstalledVersion.CompareTo(instanceItem.Application.AvailableVersion) >= 0)
                     {
                         instanceItem.Status = InstallationInstanceItemStatus.Skipped;
                         instanceItem.FailureReason = Properties.Resources.InstallLog_Skipped_NoUpdate;
@@ -772,9 +773,12 @@ namespace RalsaVia
         /// <param name="instanceItem">The item whose application completes the installation.</param>
         private void MarkApplicationAsComplete(InstallationInstanceItem instanceItem)
         {
-            applicationsStillToProcess.Remove(instanceItem.Application);
-            instanceItem.CancellationTokenSource.Dispose();
-            CheckIfAllApplicationsComplete();
+            lock (completionLock)
+            {
+                applicationsStillToProcess.Remove(instanceItem.Application);
+                instanceItem.CancellationTokenSource.Dispose();
+                CheckIfAllApplicationsComplete();
+            }
         }
 
         /// <summary>
