@@ -37,12 +37,20 @@ namespace RalsaVia.UI
                 arguments += " --installdir " + @"""" + installdir + @"""" ;
             }
 
-            Process.Start(new ProcessStartInfo()
+            try
             {
-                FileName = PathConstants.RalsaViaCLIFile,
-                Arguments = arguments,
-                Verb = "runas"
-            });
+                Process.Start(new ProcessStartInfo()
+                {
+                    FileName = PathConstants.RalsaViaCLIFile,
+                    Arguments = arguments,
+                    Verb = "runas"
+                });
+            }
+            catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
+            {
+                // The elevation prompt was declined; keep the form open.
+                return;
+            }
             
             FindForm().Close();
         }
