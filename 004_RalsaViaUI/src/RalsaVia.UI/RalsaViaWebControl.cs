@@ -190,6 +190,7 @@ namespace RalsaVia.UI
 
         private async void Form_FormClosing(object sender, FormClosingEventArgs e)
         {
+            e.Cancel = true;
             if(await ConfirmCloseAsync())
             {
                 _hostForm.FormClosing -= Form_FormClosing;
