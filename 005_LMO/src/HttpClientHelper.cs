@@ -62,6 +62,7 @@ namespace Obnevio.LicenseManager.LMO
             using (var sw = new StreamWriter(stream, Encoding.UTF8, 4096, true))
             using (var jsonWriter = new JsonTextWriter(sw))
                 serializer.Serialize(jsonWriter, payload);
+            stream.Position = 0;
             request.Content = new StreamContent(stream);
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
             return request;
