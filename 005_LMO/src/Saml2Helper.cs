@@ -61,9 +61,9 @@ namespace Obnevio.LicenseManager.LMO
 
         internal static XmlNode GetAttributeFromAssertion(XmlDocument assertionXml, string attrName)
         {
-            var attrStat = assertionXml.FirstChild.ChildNodes.OfType<XmlNode>().FirstOrDefault(node => node.Name == "AttributeStatement");
+            var attrStat = assertionXml.DocumentElement.ChildNodes.OfType<XmlNode>().FirstOrDefault(node => node.LocalName == "AttributeStatement");
             if (attrStat == null) return null;
-            return attrStat.ChildNodes.OfType<XmlNode>().FirstOrDefault(node => (node.Name == "Attribute") && (node.Attributes["Name"].Value == attrName));
+            return attrStat.ChildNodes.OfType<XmlNode>().FirstOrDefault(node => (node.LocalName == "Attribute") && (node.Attributes["Name"]?.Value == attrName));
         }
 
         /// <summary>
