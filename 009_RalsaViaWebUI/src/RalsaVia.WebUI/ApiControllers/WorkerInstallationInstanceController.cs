@@ -483,6 +483,10 @@ namespace RalsaVia.WebUI.ApiControllers
                     else
                     {
                         offset += result.Count;
+                        if (offset == receiveBuffer.Length)
+                        {
+                            Array.Resize(ref receiveBuffer, receiveBuffer.Length * 2);
+                        }
                     }
                 }
             }
