@@ -43,6 +43,8 @@ namespace RalsaVia.WebUI.Services
 
             var thread = new Thread(async () =>
             {
+                try
+                {
                 using (var dialog = new OpenFileDialog())
                 {
                     dialog.InitialDirectory = _initialDirectory;
@@ -114,6 +116,11 @@ namespace RalsaVia.WebUI.Services
                     {
                         tcs.SetResult(null);
                     }
+                }
+                }
+                catch (Exception ex)
+                {
+                    tcs.TrySetException(ex);
                 }
                 Application.ExitThread();
             });
