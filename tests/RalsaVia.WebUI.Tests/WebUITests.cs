@@ -282,6 +282,22 @@ namespace RalsaVia.WebUI.Tests
         }
 
         [Fact]
+        public async Task InstallationInstance_OfAFeedProductAndALocalPackage_KeepsEachProductsAction()
+        {
+            await UseLocalFeedAsync();
+            var package = CreatePackage(Path.Combine(_web.Root, "packages"), _version, Path.Combine(_web.Root, "app2"), SecondProductId, "{5B900CB6-053E-5AB9-9D46-EA1093A00FAA}", "Obnevio Workflow Designer");
+
+            var (_, instance) = await SendAsync(HttpMethod.Post, "api/installationinstance", new
+            {
+                Products = new object[] { new { ProductID = ProductId, Action = 2 }, new { ProductID = SecondProductId, Action = 0, PackagePath = package } } // DownloadOnly, Install
+            });
+
+            var items = instance["Items"];
+            Assert.Equal(2, (int)items.Single(x => (string)x["Application"]["ProductID"] == ProductId)["Action"]);
+            Assert.Equal(0, (int)items.Single(x => (string)x["Application"]["ProductID"] == SecondProductId)["Action"]);
+        }
+
+        [Fact]
         public async Task OpenDownloadFolderAndInstallationLog_HandTheirFoldersToTheShell()
         {
             await UseLocalFeedAsync();

@@ -102,7 +102,13 @@ namespace RalsaVia.WebUI.ApiControllers
           }
         }
 
-        var actionList = action.Products.Select(r => r.Action);
+        var actionList = action.Products
+          .Where(x => !string.IsNullOrEmpty(x.PackagePath))
+          .Zip(applications, (p, a) => (p, a))
+          .Where(t => t.a != null)
+          .Select(t => t.p.Action)
+          .Concat(nonPackages.Select(r => r.Action))
+          .ToList();
 
         StartInstallationInstanceAsync(instanceId, actionList, selectedApplications);
 
