@@ -198,12 +198,12 @@ namespace RalsaVia
 					return false;
 				}
 
-				var mostRecentLogFile = Directory.GetFiles(logFolderPath, "*.log", SearchOption.TopDirectoryOnly);
-				if (mostRecentLogFile.Length == 1)
+				var logFiles = Directory.GetFiles(logFolderPath, "*.log", SearchOption.TopDirectoryOnly);
+				if (logFiles.Length == 1)
 				{
 					try
 					{
-						var filePath = Path.GetFullPath(mostRecentLogFile[0]);
+						var filePath = Path.GetFullPath(logFiles[0]);
 						if (!File.Exists(filePath))
 						{
 							return false;
@@ -214,7 +214,7 @@ namespace RalsaVia
 					}
 					catch (Exception ex)
 					{
-						logger.LogError(ex, $"Failed to open the log file {mostRecentLogFile[0]} because: {ex.Message}");
+						logger.LogError(ex, $"Failed to open the log file {logFiles[0]} because: {ex.Message}");
 					}
 				}
 			}
@@ -337,19 +337,19 @@ namespace RalsaVia
 
 			if (applicationInstallInfo.IsUninstall)
 			{
-				var productInfo = ProductFamily.ReleasedSetupLfProducts.Where(
+				var setupProducts = ProductFamily.ReleasedSetupLfProducts.Where(
 					x => string.Compare(x.UpgradeCode, applicationInstallInfo.InstanceItem.Application?.UpgradeCode, true) == 0);
 
 				if (SpecialProducts.IsSpecialProduct(applicationInstallInfo.InstanceItem.Application?.ProductID))
 				{
-					productInfo = ProductFamily.ReleasedSetupLfProducts.Where(
+					setupProducts = ProductFamily.ReleasedSetupLfProducts.Where(
 					x => string.Compare(x.UpgradeCode, applicationInstallInfo.InstanceItem.Application?.InstalledApplication?.UpgradeCode, true) == 0);
 				}
 
 				var registry = DependencyInjector.GetService<IRegistryService>();
 				string uninstallString = null;
 				string setupProductCode = null;
-				foreach (ProductFamily productFamily in productInfo)
+				foreach (ProductFamily productFamily in setupProducts)
 				{
 					GetRegistryValueResult result = registry.GetRegistryValue(
 						RegistryHive.LocalMachine,
@@ -365,10 +365,10 @@ namespace RalsaVia
 					}
 				}
 
-				CompletedStatus result1 = CompletedStatus.Successful;
+				CompletedStatus uninstallStatus = CompletedStatus.Successful;
 				if (string.IsNullOrEmpty(uninstallString))
 				{
-					result1 = await RunMsiUninstall(applicationInstallInfo);
+					uninstallStatus = await RunMsiUninstall(applicationInstallInfo);
 				}
 				else
 				{
@@ -401,7 +401,7 @@ namespace RalsaVia
 							var filePath = Path.Combine(
 								GetFolderPath(Environment.SpecialFolder.CommonProgramFilesX86, "CommonProgramFiles(x86)"), "Obnevio",
 								knownProductBasePath, "SetupLf.exe");
-							result1 = await RunLFSetupUnInstall(applicationInstallInfo, filePath);
+							uninstallStatus = await RunLFSetupUnInstall(applicationInstallInfo, filePath);
 							break;
 						}
 					}
@@ -410,12 +410,12 @@ namespace RalsaVia
 					{
 						// Should not run at this scenario.
 						logger.LogWarning($"Unknown SetupLf: {uninstallString}. Uninstall the MSI.");
-						result1 = await RunMsiUninstall(applicationInstallInfo);
+						uninstallStatus = await RunMsiUninstall(applicationInstallInfo);
 					}
 				}
 
 				// Check if the product is removed successfully to remove the Obnevio Setup product.
-				if (result1 == CompletedStatus.Successful)
+				if (uninstallStatus == CompletedStatus.Successful)
 				{
 					var setupProductCheckResult = setupProductCode == null ? null : registry.GetRegistryValue(RegistryHive.LocalMachine, RegistryView.Default,
 						@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + setupProductCode, null);
@@ -630,34 +630,34 @@ namespace RalsaVia
 				return missingPrereqs;
 			}
 
-			foreach (IPrereqManifest product in prereqs)
+			foreach (IPrereqManifest prereq in prereqs)
 			{
 				try
 				{
-					switch (product.CheckType)
+					switch (prereq.CheckType)
 					{
 						case PrereqTypes.Registry:
-							if (!this.CheckPrereqRegistry(product))
+							if (!this.CheckPrereqRegistry(prereq))
 							{
-								missingPrereqs.Add(product);
+								missingPrereqs.Add(prereq);
 							}
 							break;
 
 						case PrereqTypes.WindowsFeature:
-							if (!this.CheckWindowsFeature(product))
+							if (!this.CheckWindowsFeature(prereq))
 							{
-								missingPrereqs.Add(product);
+								missingPrereqs.Add(prereq);
 							}
 							break;
 
 						default:
-							logger.LogMessage($"Prerequisite '{product.Name}' has invalid type '{product.CheckType}'.");
+							logger.LogMessage($"Prerequisite '{prereq.Name}' has invalid type '{prereq.CheckType}'.");
 							break;
 					}
 				}
 				catch (Exception ex)
 				{
-					logger.LogError(ex, $"The prerequisite '{product.Name}' ({product.CheckType}) could not be checked because: {ex.Message}");
+					logger.LogError(ex, $"The prerequisite '{prereq.Name}' ({prereq.CheckType}) could not be checked because: {ex.Message}");
 					throw;
 				}
 			}

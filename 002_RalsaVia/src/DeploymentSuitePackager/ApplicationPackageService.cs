@@ -28,7 +28,7 @@ namespace RalsaVia
         {
             ILoggerService thisLogger = logger.GetInstallLogFile(instanceItem.Application, action, "extract.log");
 
-            bool @do = action != InstallationAction.Uninstall;
+            bool verifyChecksum = action != InstallationAction.Uninstall;
             var totalSteps = 5;
 
             OnExtractionStarted(instanceItem.Application);
@@ -36,7 +36,7 @@ namespace RalsaVia
             // Step 1: Verify checksum
             OnExtractionProgress(instanceItem.Application, 0, totalSteps, Resources.ExtractionStep_VerifyingChecksum);
 
-            if ((@do && !VerifyChecksum(thisLogger, source, instanceItem)))
+            if ((verifyChecksum && !VerifyChecksum(thisLogger, source, instanceItem)))
             {
                 string error = Errors.ExtractionError_MismatchedChecksums;
                 OnExtractionCompleted(instanceItem, CompletedStatus.Failed, null, null, null, source, error);

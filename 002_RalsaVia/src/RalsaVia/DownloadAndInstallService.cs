@@ -204,8 +204,8 @@ namespace RalsaVia
                 if(!installationProgressControlMap.TryGetValue(app, out InstallationInstanceItem instanceItem))
                     continue;
 
-                InstallationAction droneAction = instanceItem.Action;
-                if (droneAction == InstallationAction.Install)
+                InstallationAction action = instanceItem.Action;
+                if (action == InstallationAction.Install)
                 {
                     if (instanceItem.Application.AvailableVersion == null && string.IsNullOrEmpty(instanceItem.Application.PackagePath))
                     {
@@ -245,7 +245,7 @@ namespace RalsaVia
                         downloadService.DownloadApplicationPackages(instanceItem, installationInstance.TempSessionFolder, true);
                     }
                 }
-                else if (droneAction == InstallationAction.Repair)
+                else if (action == InstallationAction.Repair)
                 {
                     if (instanceItem.Application.InstalledVersion != null)
                     {
@@ -279,7 +279,7 @@ namespace RalsaVia
                         removeApps.Add(instanceItem.Application);
                     }
                 }
-                else if (droneAction == InstallationAction.DownloadOnly)
+                else if (action == InstallationAction.DownloadOnly)
                 {
                     if (instanceItem.Application.AvailableVersion == null)
                     {
@@ -303,7 +303,7 @@ namespace RalsaVia
                         downloadService.DownloadApplicationPackages(instanceItem, downloadPath, false);
                     }
                 }
-                else if(droneAction == InstallationAction.Uninstall)
+                else if(action == InstallationAction.Uninstall)
                 {
                     if (instanceItem.Application.InstalledVersion != null)
                     {
@@ -358,7 +358,7 @@ namespace RalsaVia
             installationInstance = new InstallationInstance(id);
             OnNewMessage(InstallationInstanceMessageType.InstallLog_Initializing);
 
-            var process = new List<IApplicationItem>();
+            var applications = new List<IApplicationItem>();
 
             foreach (var pair in selectedApplications.Zip(installActions, (app, action) => new {Application = app, InstallAction = action}))
             {
@@ -367,10 +367,10 @@ namespace RalsaVia
                 var instanceItem = new InstallationInstanceItem(installationInstance.Id, pair.Application, pair.InstallAction, installLogFolder, installationInstance.CreatedTime);
                 installationInstance.Items.Add(instanceItem);
                 installationProgressControlMap.TryAdd(pair.Application, instanceItem);
-                process.Add(pair.Application);
+                applications.Add(pair.Application);
             }
 
-            this.applicationsStillToProcess = new List<IApplicationItem>(process);
+            this.applicationsStillToProcess = new List<IApplicationItem>(applications);
         }
 
         /// <summary>

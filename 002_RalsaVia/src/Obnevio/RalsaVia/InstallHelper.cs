@@ -639,19 +639,19 @@ namespace RalsaVia
             public bool IncrementCurrentPrereqProgress(long ticks)
             {
                 prereqCurrentTicks += ticks;
-                decimal ticksTotal;
+                decimal progressFraction;
                 if (prereqCurrentTicks > TOTAL_TICKS_PER_PREREQ)
                 {
                     // past 75%, progress continues at a third of the earlier rate
-                    ticksTotal = 0.75m + (decimal)(prereqCurrentTicks - TOTAL_TICKS_PER_PREREQ) / TOTAL_TICKS_PER_PREREQ / 4m;
+                    progressFraction = 0.75m + (decimal)(prereqCurrentTicks - TOTAL_TICKS_PER_PREREQ) / TOTAL_TICKS_PER_PREREQ / 4m;
                 }
                 else
                 {
                     // slow progress towards first 75%
-                    ticksTotal = 3m * prereqCurrentTicks / TOTAL_TICKS_PER_PREREQ / 4m;
+                    progressFraction = 3m * prereqCurrentTicks / TOTAL_TICKS_PER_PREREQ / 4m;
                 }
                 int prevProgress = this.currentProgress;
-                this.currentProgress = preResetProgress + (int)(prereqProgressWeight * ticksTotal);
+                this.currentProgress = preResetProgress + (int)(prereqProgressWeight * progressFraction);
                 return prevProgress != this.currentProgress;
             }
 

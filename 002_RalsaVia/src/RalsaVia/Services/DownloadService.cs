@@ -192,9 +192,9 @@ namespace RalsaVia
             OnDownloadProgressChanged(info.Application, 5, 110, "", null, null, null);
 
             using (var downloadFileStream = File.Create(info.DownloadFilePath))
-            using (var webClient = CreateWebClient())
+            using (var httpClient = CreateHttpClient())
             {
-                HttpResponseMessage response = await webClient.GetAsync(new Uri(downloadUrl),
+                HttpResponseMessage response = await httpClient.GetAsync(new Uri(downloadUrl),
                                                                          HttpCompletionOption.ResponseHeadersRead,
                                                                          cancellationToken);
 
@@ -365,7 +365,7 @@ namespace RalsaVia
         /// Creates the HttpClient used for downloading packages.
         /// </summary>
         /// <returns></returns>
-        private HttpClient CreateWebClient()
+        private HttpClient CreateHttpClient()
         {
             var client = new HttpClient();
 
