@@ -154,9 +154,7 @@ namespace RalsaVia
                 // MSI needs to be uninstalled
                 try
                 {
-                    var prop = "";
-                    prop += " REBOOT=ReallySuppress";
-                    Installer.ConfigureProduct(installedApp.ProductCode, 0, InstallState.Absent, prop);
+                    Installer.ConfigureProduct(installedApp.ProductCode, 0, InstallState.Absent, " REBOOT=ReallySuppress");
                 }
                 catch (Exception ex)
                 {

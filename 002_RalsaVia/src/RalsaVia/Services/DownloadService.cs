@@ -367,9 +367,7 @@ namespace RalsaVia
         /// <returns></returns>
         private HttpClient CreateHttpClient()
         {
-            var client = new HttpClient();
-
-            return client;
+            return new HttpClient();
         }
 
         /// <summary>
