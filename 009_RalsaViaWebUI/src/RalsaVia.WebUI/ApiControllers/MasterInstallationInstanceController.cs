@@ -196,8 +196,8 @@ namespace RalsaVia.WebUI.ApiControllers
         else
         {
           IHttpActionResult result = await instance.DeleteInstallationInstanceAsync(id);
-          HttpResponseMessage task = await result.ExecuteAsync(System.Threading.CancellationToken.None);
-          if (task.IsSuccessStatusCode)
+          HttpResponseMessage response = await result.ExecuteAsync(System.Threading.CancellationToken.None);
+          if (response.IsSuccessStatusCode)
           {
             _instances.TryRemove(id, out instance);
           }

@@ -36,14 +36,14 @@ namespace RalsaVia.WebUI.ApiControllers
         #endregion
 
         #region Constructor
-        public WorkerInstallationInstanceController(IAPIKeyService apiService,
+        public WorkerInstallationInstanceController(IAPIKeyService apiKeyService,
             HttpClient httpClient,
             IEnumerable<ISupportSiteApplicationPackageInfo> installedPackages,
             IEnumerable<IInstalledApplication> installedApplications,
             IEnumerable<ISupportSiteApplicationPackageInfo> availablePackages,
             int port)
         {
-            _apiKeyService = apiService;
+            _apiKeyService = apiKeyService;
             _httpClient = httpClient;
             _installedPackages = installedPackages;
             _installedApplications = installedApplications;
@@ -180,8 +180,7 @@ namespace RalsaVia.WebUI.ApiControllers
                     // for Process::exit() erorr
                     else
                     {
-                        var ex4 = (Exception)ex;
-                        DependencyInjector.GetService<ILoggerService>().LogError(ex4, "The process " + Path.GetFileName(webUIExeFile) + " crashed immediately after starting with the following error: " + ex4.Message);
+                        DependencyInjector.GetService<ILoggerService>().LogError(ex, "The process " + Path.GetFileName(webUIExeFile) + " crashed immediately after starting with the following error: " + ex.Message);
                         _instanceViewModel.ErrorMessage = Errors.ElevatedProcessFile_Failure;
                         await DependencyInjector.GetService<IMessageDispatcher>().DispatchAsync(new WebSocketMessageWrapper()
                         {

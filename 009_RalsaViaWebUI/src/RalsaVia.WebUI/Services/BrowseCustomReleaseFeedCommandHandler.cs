@@ -37,7 +37,7 @@ namespace RalsaVia.WebUI.Services
         private Task<string> ShowFolderDialogAsync(BrowseCustomReleaseFeedCommand command)
         {
             var tcs = new TaskCompletionSource<string>();
-            var apiService = DependencyInjector.GetService<IAPIKeyService>();
+            var apiKeyService = DependencyInjector.GetService<IAPIKeyService>();
 
             var thread = new Thread(() =>
             {
@@ -45,7 +45,7 @@ namespace RalsaVia.WebUI.Services
                 {
                     dialog.Description = command.Description;
                     dialog.ShowNewFolderButton = true;
-                    dialog.SelectedPath = apiService.GetLocalReleaseFeed();
+                    dialog.SelectedPath = apiKeyService.GetLocalReleaseFeed();
 
                     if (dialog.ShowDialog(DependencyInjector.GetService<IWin32Window>()) == DialogResult.OK)
                     {

@@ -91,9 +91,9 @@ namespace RalsaVia.WebUI.Services
             return tcs.Task;
         }
 
-        private string InitDefaultLocation(int defaultLocation)
+        private string InitDefaultLocation(int locationType)
         {
-            switch (defaultLocation)
+            switch (locationType)
             {
                 case 0:
                     return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");

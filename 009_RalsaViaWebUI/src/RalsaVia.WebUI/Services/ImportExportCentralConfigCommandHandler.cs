@@ -22,7 +22,7 @@ namespace RalsaVia.WebUI.Services
 
         public async Task ExecuteAsync(ImportExportCentralConfigCommand command)
         {           
-            var filePath = await ShowFolderDialogAsync(command);
+            var filePath = await ShowFileDialogAsync(command);
 
             if (filePath != null)
             {
@@ -34,7 +34,7 @@ namespace RalsaVia.WebUI.Services
             }
         }
 
-        private Task<ImportExportCentralConfigCommandResult> ShowFolderDialogAsync(ImportExportCentralConfigCommand command)
+        private Task<ImportExportCentralConfigCommandResult> ShowFileDialogAsync(ImportExportCentralConfigCommand command)
         {
             var tcs = new TaskCompletionSource<ImportExportCentralConfigCommandResult>();
 
@@ -101,26 +101,26 @@ namespace RalsaVia.WebUI.Services
 
                 _initialDirectory = Path.GetDirectoryName(dialog.FileNames[0]);
 
-                using (var sw = new MemoryStream())
+                using (var buffer = new MemoryStream())
                 {
                     if (!string.IsNullOrEmpty(sourceCentralConfig))
                     {
-                        using (var sr = File.OpenRead(sourceCentralConfig))
+                        using (var source = File.OpenRead(sourceCentralConfig))
                         {
-                            sr.CopyTo(sw);
+                            source.CopyTo(buffer);
                         }
                     }
                     else
                     {
-                        byte[] contextXml = Resources.centralconfig;
-                        sw.Write(contextXml, 0, contextXml.Length);
+                        byte[] defaultCentralConfig = Resources.centralconfig;
+                        buffer.Write(defaultCentralConfig, 0, defaultCentralConfig.Length);
                     }
 
-                    sw.Seek(0, SeekOrigin.Begin);
+                    buffer.Seek(0, SeekOrigin.Begin);
 
                     using (var output = dialog.OpenFile())
                     {
-                        sw.CopyTo(output);
+                        buffer.CopyTo(output);
                     }
                 }
 

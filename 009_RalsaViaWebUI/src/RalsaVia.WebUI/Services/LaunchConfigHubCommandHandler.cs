@@ -46,27 +46,27 @@ namespace RalsaVia.WebUI.Services
                 WebUICommandLineArgs cmdLineArg = new WebUICommandLineArgs();
                 var pid = cmdLineArg.GetPID();
 
-                var centralConfigPath = GetCentralConfigEditorPath();
+                var editorPath = GetCentralConfigEditorPath();
 
-                if(string.IsNullOrEmpty(centralConfigPath) )
+                if(string.IsNullOrEmpty(editorPath) )
                 {
-                    centralConfigPath = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Obnevio", "DistributionPortalCentralConfig", "DistributionPoralCentralConfig.exe");
-                    fileExists = File.Exists(centralConfigPath);
+                    editorPath = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Obnevio", "DistributionPortalCentralConfig", "DistributionPoralCentralConfig.exe");
+                    fileExists = File.Exists(editorPath);
 
                     if (!fileExists)
                     {
-                        centralConfigPath = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Obnevio", "DistributionPortalCentralConfig", "DistributionPortalCentralConfig.exe");
-                        fileExists = File.Exists(centralConfigPath);
+                        editorPath = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Obnevio", "DistributionPortalCentralConfig", "DistributionPortalCentralConfig.exe");
+                        fileExists = File.Exists(editorPath);
                     }
                 }
                 else
                 {
-                    fileExists = File.Exists(centralConfigPath);
+                    fileExists = File.Exists(editorPath);
                 }
 
                 if (fileExists)
                 {
-                    Process.Start(centralConfigPath, $"-pid {pid} -file \"{command.CentralConfigFile?.Replace("\"", string.Empty)}\"");
+                    Process.Start(editorPath, $"-pid {pid} -file \"{command.CentralConfigFile?.Replace("\"", string.Empty)}\"");
                 }
                 else
                 {

@@ -24,7 +24,7 @@ namespace RalsaVia.WebUI.Services
 
         private const string REG_KEY_CULTURE = "culture";
         private const string DEFAULT_CULTURE = "en";
-        private readonly string _culture;
+        private readonly string _cultureValueName;
 
         public LocalizationService()
         {
@@ -50,7 +50,7 @@ namespace RalsaVia.WebUI.Services
                     break;
             }
 
-            _culture = REG_KEY_CULTURE + opsSuffix;
+            _cultureValueName = REG_KEY_CULTURE + opsSuffix;
             SetCulture();
 
         }
@@ -129,13 +129,13 @@ namespace RalsaVia.WebUI.Services
         {
             if (CultureConstants.SupportedCultures.TryGetValue(culture, out _))
             {
-                _registryService.SetRegistryValue(_culture, culture);
+                _registryService.SetRegistryValue(_cultureValueName, culture);
             }
         }
 
         private void SetCulture()
         {
-            var culture = _registryService.GetRegistryValue(_culture, out _);
+            var culture = _registryService.GetRegistryValue(_cultureValueName, out _);
 
             if (!string.IsNullOrEmpty(culture))
             {

@@ -24,7 +24,7 @@ namespace RalsaVia.WebUI.Services
 
         public async Task ExecuteAsync(SelectPackagesCommand command)
         {
-            var packages = await ShowFolderDialogAsync(command);
+            var packages = await ShowOpenFileDialogAsync(command);
 
             if (packages != null)
             {
@@ -36,7 +36,7 @@ namespace RalsaVia.WebUI.Services
             }
         }
 
-        private Task<SelectPackagesCommandResult> ShowFolderDialogAsync(SelectPackagesCommand command)
+        private Task<SelectPackagesCommandResult> ShowOpenFileDialogAsync(SelectPackagesCommand command)
         {
             var tcs = new TaskCompletionSource<SelectPackagesCommandResult>();
             var appService = DependencyInjector.GetService<IApplicationsService>();
@@ -69,8 +69,8 @@ namespace RalsaVia.WebUI.Services
                                applicationItem.AvailableVersion == null ||
                                applicationItem.ProductID == "RalsaVia")
                             {
-                                var packageliteUrl = dialog.FileNames.ElementAt(i);
-                                invalidPackages.Add(packageliteUrl);
+                                var packagePath = dialog.FileNames.ElementAt(i);
+                                invalidPackages.Add(packagePath);
                             }
                             else
                             {
