@@ -24,7 +24,7 @@ namespace RalsaVia.UI
             InitializeChromium();
         }
 
-        private const int RequireRestartExitCode = 100005;
+        private const int RequireRestartExitCode = WebUIProcessExitCodes.PortalRestart;
 
         private WebView2 browser;
 

@@ -557,18 +557,18 @@ namespace RalsaVia.WebUI.ApiControllers
         private async Task CheckExitCode(string webUIExeFile, int exitCode)
         {
             _instanceViewModel.IsComplete = true;
-            if (exitCode == 0)
+            if (exitCode == WebUIProcessExitCodes.Successful)
             {
                 return;
             }
 
             // Linux keeps only the low 8 bits of an exit code (100001 arrives as 161, 100002 as 162).
             bool unix = Environment.OSVersion.Platform == PlatformID.Unix;
-            if (exitCode == 100002 || (unix && exitCode == (100002 & 0xFF)))
+            if (exitCode == WebUIProcessExitCodes.ErrorDeserializingDataFile || (unix && exitCode == (WebUIProcessExitCodes.ErrorDeserializingDataFile & 0xFF)))
             {
                 _instanceViewModel.ErrorMessage = Errors.ElevatedProcessFile_Failure;
             }
-            else if (exitCode == 100001 || (unix && exitCode == (100001 & 0xFF)))
+            else if (exitCode == WebUIProcessExitCodes.ErrorReadingDataFile || (unix && exitCode == (WebUIProcessExitCodes.ErrorReadingDataFile & 0xFF)))
             {
                 _instanceViewModel.ErrorMessage = Errors.ElevatedProcessFile_Failure;
             }

@@ -15,7 +15,7 @@ namespace RalsaVia.WebUI.Services
         public Task ExecuteAsync(RestartPortalCommand command)
         {
             var hWnd = DependencyInjector.GetService<IWin32Window>().Handle;
-            const uint Msg = 0x464;
+            const uint Msg = CustomMessage.WM_CUSTOM_RESTART;
             SendMessage(hWnd, Msg, IntPtr.Zero, IntPtr.Zero);
 
             return Task.CompletedTask;
