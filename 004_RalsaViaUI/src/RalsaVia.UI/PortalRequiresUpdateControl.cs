@@ -28,8 +28,8 @@ namespace RalsaVia.UI
 
         private void UpdateButton_Click(object sender, EventArgs e)
         {
-            string newMSIPackage = Path.Combine(PathConstants.PluginsFolder, "RalsaVia " + _latestVersion.ToString() + ".exe");
-            string arguments = "install-local-package --iacceptlicenseagreement --iagreetoprereqs " + "--package " + @"""" + newMSIPackage + @"""" ;
+            string newPackagePath = Path.Combine(PathConstants.PluginsFolder, "RalsaVia " + _latestVersion + ".exe");
+            string arguments = "install-local-package --iacceptlicenseagreement --iagreetoprereqs " + "--package " + @"""" + newPackagePath + @"""" ;
             
             string installdir = GetInstalledInstallerDir();
             if (!string.IsNullOrEmpty(installdir))

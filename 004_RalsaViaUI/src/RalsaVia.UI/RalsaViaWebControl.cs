@@ -217,9 +217,9 @@ namespace RalsaVia.UI
                     var content = await response.Content.ReadAsStringAsync();
                     var list = Newtonsoft.Json.JsonConvert.DeserializeObject<List<ExistingInstance>>(content);
 
-                    int runningInstance = list.Where(x => !x.IsComplete).Count();
+                    int runningInstanceCount = list.Where(x => !x.IsComplete).Count();
 
-                    if (runningInstance > 0)
+                    if (runningInstanceCount > 0)
                     {
                         DialogResult result = MessageBox.Show(this, Properties.Resources.ExitRunningInstallationConfirm_Description, Properties.Resources.ExitRunningInstallationConfirm_Title, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
 

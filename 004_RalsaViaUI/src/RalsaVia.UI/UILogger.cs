@@ -23,13 +23,13 @@ namespace RalsaVia.UI
 
         private static void LogRawMessage(string message)
         {
-            File.AppendAllText(_logFile, WriteLogPreamble() + " " + message + "\r\n");
+            File.AppendAllText(_logFile, GetLogPreamble() + " " + message + "\r\n");
         }
 
         /// <summary>
         /// The log preamble is the prefix for each log message.
         /// </summary>
-        private static string WriteLogPreamble()
+        private static string GetLogPreamble()
         {
             try
             {

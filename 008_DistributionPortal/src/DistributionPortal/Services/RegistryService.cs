@@ -21,14 +21,14 @@ namespace DistributionPortal.Services
         /// <returns>The value within the requested key as a string, or null if the key or value are not found</returns>
         public string GetRegistryValue(string key, string valueName)
         {
-            GetRegistryValueResult localMachineResult = GetRegistryValueInternal(RegistryHive.LocalMachine, RegistryView.Default, key, valueName);
+            GetRegistryValueResult result = GetRegistryValueInternal(RegistryHive.LocalMachine, RegistryView.Default, key, valueName);
 
-            if (!localMachineResult.DoesKeyExist || !localMachineResult.HasValue)
+            if (!result.DoesKeyExist || !result.HasValue)
             {
-                localMachineResult = GetRegistryValueInternal(RegistryHive.CurrentUser, RegistryView.Default, key, valueName);
+                result = GetRegistryValueInternal(RegistryHive.CurrentUser, RegistryView.Default, key, valueName);
             }
 
-            return localMachineResult.Value?.ToString();
+            return result.Value?.ToString();
         }
 
         /// <summary>
