@@ -132,9 +132,7 @@ namespace Obnevio.LicenseManager.LMO
     /// <returns>SPN</returns>
     private static string GetSPN(string serverName)
     {
-      string spnUrl;
-      spnUrl = "HTTP/" + serverName;
-      return (spnUrl);
+      return "HTTP/" + serverName;
     }
 
     /// <summary>
