@@ -198,12 +198,13 @@ namespace RalsaVia.Tests
 		}
 
 		[Fact]
-		public async Task Uninstall_OfASetupEndingWithAnError_FailsAndKeepsTheSetupProduct()
+		public async Task Setup_EndingWithAnError_Fails_OnInstallAndOnUninstall_AndKeepsTheSetupProduct()
 		{
-			var (_, item) = await InstalledSetupProduct(1);
+			var (install, item) = await InstalledSetupProduct(1);
 
 			var uninstall = (await RunInstance(InstallationAction.Uninstall, item, Options(root, new ApplicationConfig { Unattended = true }))).Items.Single();
 
+			Assert.Equal(InstallationInstanceItemStatus.Failed, install.Status);
 			Assert.Equal(InstallationInstanceItemStatus.Failed, uninstall.Status);
 			Assert.Single(InstalledProducts());
 		}

@@ -1028,6 +1028,16 @@ namespace RalsaVia
 					return;
 				}
 
+				if (processResult.Item2 != 0)
+				{
+					logger.LogWarning($"Install of {instanceItem.Application.ApplicationName} returned code {processResult.Item2}.");
+					OnInstallationCompleted(instanceItem,
+											CompletedStatus.Failed,
+											string.Empty,
+											applicationInstallInfo.PackageFolderPath);
+					return;
+				}
+
 				CacheInstallMedia(applicationInstallInfo, true);
 				OnInstallationCompleted(instanceItem,
 										CompletedStatus.Successful,
