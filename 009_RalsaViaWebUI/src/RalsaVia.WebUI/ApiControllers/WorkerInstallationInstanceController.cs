@@ -414,6 +414,7 @@ namespace RalsaVia.WebUI.ApiControllers
                 catch(Exception ex)
                 {
                     logger.LogError(ex, "Failed to connect worker's web socket");
+                    break;
                 }
                 Thread.Sleep(500);
             }
